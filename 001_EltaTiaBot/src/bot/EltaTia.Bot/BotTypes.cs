@@ -1,0 +1,8 @@
+namespace EltaTia.Bot;
+
+public enum BotLevel
+{
+    Easy,
+    Medium,
+    Hard,
+}

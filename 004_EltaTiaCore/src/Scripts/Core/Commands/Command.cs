@@ -1,0 +1,4 @@
+namespace EltaTia.Core.Commands
+{
+    public sealed record MulliganDone : Command;
+}

@@ -1,0 +1,7 @@
+namespace EltaTia.Core.Commands
+{
+    public sealed record PassSetupRecruit : Command
+    {
+        public PassSetupRecruit() { }
+    }
+}

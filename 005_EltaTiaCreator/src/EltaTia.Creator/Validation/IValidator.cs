@@ -1,0 +1,5 @@
+namespace EltaTia.Creator.Validation
+{
+    public enum FindingSeverity { Error, Warning }
+
+}

@@ -1,0 +1,9 @@
+namespace EltaTia.Net.Client {
+    public enum ConnectionStage {
+        Connecting,
+        LoadingData,
+        Ready,
+        Rejected,
+        Closed
+    }
+}
