@@ -74,10 +74,10 @@ public sealed class ComputerPlayer
         {
             case DecisionKind.ChooseLeader:
                 return SetupPolicy.ChooseLeader(engine, legal);
-            case DecisionKind.MulliganDrawn:
-                return SetupPolicy.Mulligan(engine, seat, legal, afterDrawn: false, _settings.Mulligan);
-            case DecisionKind.MulliganKept:
-                return SetupPolicy.Mulligan(engine, seat, legal, afterDrawn: true, alwaysAllowRedraw: true);
+            case DecisionKind.Mulligan:
+                return SetupPolicy.Mulligan(engine, seat, legal, keepSelection: false, _settings.Mulligan);
+            case DecisionKind.KeepCards:
+                return SetupPolicy.Mulligan(engine, seat, legal, keepSelection: true, enabled: true);
         }
 
         var rng = new Pcg32(seed, Sequence);
@@ -85,7 +85,7 @@ public sealed class ComputerPlayer
 
         // A long action run in one phase buys nothing but machine time -
         // past the per-phase cap, the bot takes the quiet action.
-        if (pending.Kind == DecisionKind.MainAction && quiet is not null
+        if (pending.Kind == DecisionKind.MainPhase && quiet is not null
             && CountPhaseAction(engine.State, seat) > _settings.MaxActionsPerPhase)
         {
             return quiet;
@@ -126,7 +126,7 @@ public sealed class ComputerPlayer
         return ++_phaseActions;
     }
 
-    private (int Turn, Step Step, PlayerId Seat) _phase = (-1, Step.End, PlayerId.P1);
+    private (int Turn, Step Step, PlayerId Seat) _phase = (-1, Step.LeaderSelection, PlayerId.P1);
     private int _phaseActions;
 
     private Command Search(GameEngine engine, PlayerId seat, PendingDecision pending, List<Command> legal, Command? quiet, Pcg32 rng)
@@ -175,7 +175,7 @@ public sealed class ComputerPlayer
     /// </summary>
     private double[] ScoreAll(GameEngine engine, PlayerId seat, PendingDecision? pending, List<Command> candidates, Pcg32 rng)
     {
-        bool mainPhase = pending is not null && pending.Kind == DecisionKind.MainAction;
+        bool mainPhase = pending is not null && pending.Kind == DecisionKind.MainPhase;
         var scores = new double[candidates.Count];
         var sw = _settings.TimeBudgetMs > 0 ? Stopwatch.StartNew() : null;
         int samplesRun = 0;

@@ -94,12 +94,12 @@ public sealed class PositionEvaluator
     // End, and either not their turn or their own Upkeep.
     private static bool DrawPending(PlayerView view, PlayerId player)
     {
-        if (view.Step < Step.Upkeep || view.Step == Step.End)
+        if (view.Step < Step.EscalationChoice)
         {
             return false;
         }
 
-        return view.TurnPlayer != player || view.Step == Step.Upkeep;
+        return view.TurnPlayer != player || view.Step == Step.EscalationChoice;
     }
 
     // Threats against the side on turn count in full; the other side's are

@@ -32,7 +32,7 @@ internal static class SetupPolicy
 
     public static int KeepValue(CardDefinition def, int soulsInHand, int nonSoulsBefore)
     {
-        if (def.Type == CardType.soul)
+        if (def.Type == CardType.Soul)
         {
             return def.Rank switch { 0 => 10, 1 => 9, 2 => 6, _ => 3 };
         }
@@ -46,13 +46,13 @@ internal static class SetupPolicy
         var hand = self.Hand
             .Select(c => (c.Id, Def: engine.State.Cards.Get(c.CardId)))
             .ToList();
-        var souls = hand.Count(d => d.Def.Type == CardType.soul);
+        var souls = hand.Count(d => d.Def.Type == CardType.Soul);
         var prevNonSouls = 0;
         var values = new List<(InstanceId, int)>();
         foreach (var (id, def) in hand)
         {
             values.Add((id, KeepValue(def, souls, prevNonSouls)));
-            if (def.Type != CardType.soul) prevNonSouls++;
+            if (def.Type != CardType.Soul) prevNonSouls++;
         }
         return values;
     }

@@ -30,12 +30,12 @@ internal sealed class Simulator
 
     public static bool IsQuietDecision(PendingDecision? d)
         => d is null
-           || d.Kind == DecisionKind.choose_leader
-           || d.Kind == DecisionKind.mulligan
-           || d.Kind == DecisionKind.decide_timing
-           || d.Kind == DecisionKind.choose_replenish_card
-           || d.Kind == DecisionKind.recruit_or_pass
-           || d.Kind == DecisionKind.choose_targets;
+           || d.Kind == DecisionKind.ChooseLeader
+           || d.Kind == DecisionKind.Mulligan
+           || d.Kind == DecisionKind.MainPhase
+           || d.Kind == DecisionKind.KeepCards
+           || d.Kind == DecisionKind.SetupRecruit
+           || d.Kind == DecisionKind.ChooseTarget;
 
     /// <summary>Resolve one command on the copy, then auto-play it until a quiet decision
     /// (or the settle limit). Returns false if a command was rejected or failed.</summary>
@@ -73,13 +73,12 @@ internal sealed class Simulator
     {
         switch (pending.Kind)
         {
-            case DecisionKind.chain:
+            case DecisionKind.Priority:
                 return TrySubmit(engine, player, Pass);
-            case DecisionKind.discard:
-            case DecisionKind.reveal:
-            case DecisionKind.returned_to_visage:
-            case DecisionKind.promote:
-            case DecisionKind.resurrect:
+            case DecisionKind.ChooseCards:
+            case DecisionKind.ChooseNumber:
+            case DecisionKind.ChooseSlot:
+            case DecisionKind.OrderEffects:
                 return TrySubmit(engine, player, FirstOption);
         }
         return false;

@@ -32,7 +32,7 @@ namespace EltaTia.Core.Determinism
             var rng = new Pcg32(seed, Sequence);
 
             var visible = new HashSet<InstanceId>(ViewBuilder.Build(s, observer).AllVisibleCards().Select(c => c.Id));
-            if (s.Step == Phase.Setup) visible.UnionWith(s.Player(observer).Deck);
+            if (s.Step <= Step.SetupRecruit) visible.UnionWith(s.Player(observer).Deck);
 
             foreach (var owner in PlayerId.Both)
             {

@@ -49,12 +49,9 @@ namespace EltaTia.Core.Effects
             bool targeting = effect.Trigger == TriggerEvent.SelfTargetedByEffect;
             var rc = new ResolutionContext(
                 effect.Id, p, card, 0, card, null,
-                triggerSource: ambusher,
-                triggerCaster: null, oppScout: null, selfScout: null,
-                triggerTarget: targeting ? ambusher : (InstanceId?)null,
-                triggerTargetController: null,
-                ambushCardId: null,
-                targetedStackIndex: targeting && s.Stack.Count > 0 ? s.Stack.Count - 1 : (int?)null);
+                ambusher: ambusher,
+                triggerSubject: targeting ? ambusher : (InstanceId?)null,
+                triggeringEntry: targeting && s.Stack.Count > 0 ? s.Stack.Count - 1 : (int?)null);
             return WithTargets(rc, effect, targets);
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using EltaTia.Core.Card;
 using EltaTia.Core.Data;
 using EltaTia.Core.Rules;
 

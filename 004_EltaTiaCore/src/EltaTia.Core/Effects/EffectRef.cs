@@ -1,5 +1,5 @@
 namespace EltaTia.Core.Effects {
-    public enum RefKind { Source, Target, SoulOn, AttackTarget, DirectSuperior }
+    public enum RefKind { Source, Target, SoulOn, AttackTarget, DirectSuperior, Self, Caster, Ambusher, Wielder, Attacker, TriggerSubject }
 
     public sealed class EffectRef {
         public RefKind Kind { get; }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 namespace EltaTia.Core.Effects {
-    public enum StatName { Atk, Def, Rank }
+    public enum StatName { Atk, Def, Rank, Hp, MaxHp, CurrentHp }
 
     public abstract class Expr {}
 

@@ -34,7 +34,7 @@ internal static class TriggerMatcher
                 break;
             case SoulCaptured c
                 when battle is { Stage: BattleStage.Capture,
-                                 TargetKind: BattleTargetKind.Soul } b
+                                 TargetKind: TargetKind.Soul } b
                     && c.Soul == b.Target && b.Attacker != c.Soul:
                 Fire(g, b.Attacker, TriggerEvent.SelfCapturedSoulInBattle,
                     b.Attacker, b.Target, subject: c.Soul);
@@ -48,7 +48,7 @@ internal static class TriggerMatcher
                 Fire(g, battle.Attacker, TriggerEvent.SelfBattled,
                     battle.Attacker, battle.Target,
                     subject: battle.Attacker);
-                if (battle.TargetKind == BattleTargetKind.Soul
+                if (battle.TargetKind == TargetKind.Soul
                     && battle.Target != battle.Attacker)
                     Fire(g, battle.Target, TriggerEvent.SelfBattled,
                         battle.Attacker, battle.Target,
@@ -70,7 +70,7 @@ internal static class TriggerMatcher
         var entry = s.Stack[top];
         if (entry.Context is not { } rc) return;
         var eval = new EvalContext(s, entry.Controller, null,
-            Targets: rc.TargetMap());
+            targets: rc.TargetMap());
         for (var i = 0; i < entry.Targets.Count && i < entry.TargetNames.Count; i++)
         {
             // A spot is not a card, so a spot target does not satisfy

@@ -172,9 +172,9 @@ public sealed class ResolutionContext
     }
 
     public EvalContext ToEval(GameState s) => new(s, Controller, Self,
-        Caster: Caster, Ambusher: Ambusher, Wielder: Wielder,
-        Attacker: Attacker, AttackTarget: AttackTarget,
-        TriggerSubject: TriggerSubject, Targets: TargetMap());
+        caster: Caster, ambusher: Ambusher, wielder: Wielder,
+        attacker: Attacker, attackTarget: AttackTarget,
+        triggerSubject: TriggerSubject, targets: TargetMap());
 
     internal void Hash(Fnv1a64 h)
     {

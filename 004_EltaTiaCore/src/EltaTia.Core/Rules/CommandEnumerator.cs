@@ -206,7 +206,7 @@ public static class CommandEnumerator
             yield return new CastEvent(card, slot, null);
             yield break;
         }
-        var ctx = Activation.ForEvent(effect, p, card, soul.Value);
+        var ctx = Activation.ForEvent(effect, p, card, soul.Value, null);
         foreach (var targets in TargetRules.Assignments(s, ctx, effect))
         {
             yield return new CastEvent(card, slot, targets);
@@ -222,7 +222,7 @@ public static class CommandEnumerator
             yield return new SetOffAmbush(slot, ambush, null);
             yield break;
         }
-        var ctx = Activation.ForAmbush(s, effect, p, ambush, soul.Value);
+        var ctx = Activation.ForAmbush(s, effect, p, ambush, soul.Value, null);
         foreach (var targets in TargetRules.Assignments(s, ctx, effect))
         {
             yield return new SetOffAmbush(slot, ambush, targets);

@@ -99,7 +99,7 @@ namespace EltaTia.Core.Flow
             {
                 // The rank-3 window closes the escalation (GDD §2.6), for the
                 // turn player only or for both players depending on the rules.
-                var played = s.Rules.Escalation == EscalationRules.Variant
+                var played = s.Rules.Escalation == EscalationRule.Variant
                     ? new List<PlayerId> { s.TurnPlayer }
                     : PlayerId.Both.ToList();
                 ctx.Emit(new EscalationEnded(played));

@@ -650,9 +650,9 @@ namespace EltaTia.Core.Rules
                 i++)
             {
                 if (entry.Targets[i].Kind != TargetSpecKind.SoulSpot
-                    && c.ResolveTarget(
+                    && Evaluator.ResolveTarget(c,
                         entry.TargetNames[i],
-                        optional: false) == card)
+                        soulOnSpot: false) == card)
                 {
                     return true;
                 }

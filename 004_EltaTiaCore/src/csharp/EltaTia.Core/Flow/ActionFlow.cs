@@ -25,7 +25,7 @@ namespace EltaTia.Core.Flow
         }
 
         public static void Recruit(GameContext ctx, PlayerId p, RecruitSoul cmd) =>
-            ctx.Emit(new SoulRecruited(p, cmd.Card, cmd.Slot, ctx.State.TurnNumber, true));
+            ctx.Emit(new SoulRecruited(p, cmd.Card, cmd.Slot, 0, true));
 
         public static void InvokeRealm(GameContext ctx, PlayerId p, InvokeRealm cmd) =>
             ctx.Emit(new RealmInvoked(p, cmd.Card, cmd.RealmSlot));

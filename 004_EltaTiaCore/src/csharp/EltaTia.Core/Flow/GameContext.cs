@@ -31,9 +31,9 @@ namespace EltaTia.Core.Flow
         public void Emit(GameEvent evt)
         {
             if (_events.Count >= State.Rules.MaxEventsPerCommand)
-                throw new InvariantViolationException(
+                throw new InvariantViolationException(new[] {
                     $"Event limit of {State.Rules.MaxEventsPerCommand} per command " +
-                    $"exceeded (likely an engine loop).");
+                    $"exceeded (likely an engine loop)." });
             evt.Apply(State);
             _events.Add(evt);
             if (State.Rules.CheckInvariants)

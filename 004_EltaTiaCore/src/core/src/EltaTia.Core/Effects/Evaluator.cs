@@ -148,7 +148,7 @@ public static class Evaluator
                     InstanceId? target = Resolve(ctx, top.Ref);
                     if (target == null || ctx.State.Stack.Count == 0) return false;
                     StackEntry entry = ctx.State.Stack[ctx.State.Stack.Count - 1];
-                    var entryCtx = new EvalContext(ctx.State, entry.Controller,
+                    var entryCtx = new EvalContext(ctx.State, entry.Controller, null,
                         targets: TargetMap(entry));
                     return entry.Targets.Any(t => TargetInstance(entryCtx, t) == target.Value);
                 }
@@ -159,7 +159,7 @@ public static class Evaluator
         switch (p)
         {
             case ControllerPred c:
-                return c.Player == RefPlayer.You ? inst.Controller == ctx.Controller : inst.Controller != ctx.Controller;
+                return c.Player == PlayerRef.You ? inst.Controller == ctx.Controller : inst.Controller != ctx.Controller;
             case TypePred t: return def.Type == t.Type;
             case IsLeaderPred: return def.IsLeader;
             case AttributePred a: return def.Attribute == a.Attribute;

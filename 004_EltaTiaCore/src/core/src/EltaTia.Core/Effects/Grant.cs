@@ -114,8 +114,8 @@ public static class Grants
 {
     internal static Grant Create(GameState s, PlayerId controller, InstanceId? source,
         InstanceId? target, PlayerId? spotPlayer, SlotId? spot, EffectDuration duration,
-        StatLine stats, string keyword, IReadOnlyList<string> effectIds,
-        RestrictionSpec restriction)
+        StatLine stats, string keyword = null, IReadOnlyList<string> addedEffects = null,
+        RestrictionSpec restriction = null)
     {
         int expires = duration switch
         {
@@ -127,7 +127,7 @@ public static class Grants
         long targetStamp = target is InstanceId t ? s.Instance(t).Timestamp : 0L;
         long sourceStamp = source is InstanceId src ? s.Instance(src).Timestamp : 0L;
         return new Grant(s.NextTimestamp, target, targetStamp, spotPlayer ?? controller,
-            spot, stats, keyword, effectIds, restriction?.CannotAttack == true,
+            spot, stats, keyword, addedEffects, restriction?.CannotAttack == true,
             restriction?.CannotRecruitUnderlings == true,
             duration, controller, source, sourceStamp, expires);
     }
