@@ -50,8 +50,8 @@ public sealed class BattlefieldMood
 
     public static HalfLight LightFor(CardAttribute? leader) => leader switch
     {
-        CardAttribute.Morning => HalfLight.Morning,
-        CardAttribute.Night => HalfLight.Night,
+        CardAttribute.Light => HalfLight.Morning,
+        CardAttribute.Dark => HalfLight.Night,
         _ => HalfLight.Twilight
     };
 

@@ -45,6 +45,8 @@ namespace EltaTia.Client.Data
         public int DataVersion;
         /// <summary>Balance knobs — defaults unless the texts carry a rules document.</summary>
         public RulesConfig Rules = RulesConfig.Default;
+        /// <summary>What the card loader let pass but reported.</summary>
+        public IReadOnlyList<string> Warnings = new string[0];
     }
 
     /// <summary>
@@ -69,10 +71,12 @@ namespace EltaTia.Client.Data
                 // Rules first: an illegal host setting must fail before we trust
                 // any deck-size check downstream.
                 if (texts.Rules != null) content.Rules = RulesConfig.FromJson(texts.Rules);
+                foreach (var e in content.Rules.Validate()) errors.Add("rules: " + e);
 
                 var keywords = KeywordLibrary.Load(texts.Keywords);
                 IReadOnlyList<string> setWhere;
                 content.Cards = CardDatabaseLoader.Load(texts.CardSets, keywords, out setWhere);
+                content.Warnings = setWhere;
                 content.Layout = BoardLayoutLoader.Load(texts.Board);
                 content.Positions = BoardPositionsLoader.Load(texts.Positions, content.Layout);
                 content.Text = TextTable.Load(texts.German);

@@ -86,6 +86,7 @@ namespace EltaTia.Client.Data
                 catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 5)
                 { System.Threading.Thread.Sleep(40 * attempt); }
             }
+            Prune(server, new[] { package.Version });
         }
 
         public DataPackage Newest(string server)

@@ -202,7 +202,7 @@ public sealed class PlatformLook : ISlotLook
         _rim.size = Size;
         _rim.gameObject.SetActive(false);
 
-        if (battlefield.Lighting == BattlefieldLighting.Drafty)
+        if (battlefield.Lighting == BattlefieldLighting.Relief)
             _pulseLight = BattlefieldAssets.PointLight(root, "PulseLight",
                 Mathf.Max(Size.x, Size.y) * 1.3f, 1.2f);
 

@@ -47,14 +47,14 @@ namespace EltaTia.Client.Unity.Game
             var hand = data.HandCount == 1 ? _t.Get("hud.handCountOne") : _t.Get("hud.handCount", data.HandCount);
             _sub.text = data.AtTurn ? _t.Get("hud.atTurn") + "  ·  " + hand : hand;
             _box.EnableInClassList("plate-box--turn", data.AtTurn || data.HasPriority);   // AtTurn = their phase to act; HasPriority = may respond
-            _glow.EnableInClassList("plate-glow--light", data.Light == HalfLight.Ethereal);
-            _glow.EnableInClassList("plate-glow--dark", data.Light == HalfLight.Nefarious);
+            _glow.EnableInClassList("plate-glow--light", data.Light == HalfLight.Morning);
+            _glow.EnableInClassList("plate-glow--dark", data.Light == HalfLight.Night);
             _glow.EnableInClassList("plate-glow--twilight", data.Light == HalfLight.Twilight);
             var sig = data.Light == HalfLight.Twilight ? null
                 : Resources.Load<Texture2D>("EltaTia/Cards/symbols/"
-                    + (data.Light == HalfLight.Ethereal ? "sigil-ethereal" : "sigil-nefarious"));
+                    + (data.Light == HalfLight.Morning ? "sigil-ethereal" : "sigil-nefarious"));
             _sigil.style.backgroundImage = sig;                       // null clears it
-            _sigil.style.unityBackgroundImageTintColor = data.Light == HalfLight.Ethereal
+            _sigil.style.unityBackgroundImageTintColor = data.Light == HalfLight.Morning
                 ? new Color(0.92f, 0.80f, 0.50f) : new Color(0.73f, 0.54f, 0.94f);
             Ui.Show(_sigil, sig != null);
         }

@@ -225,9 +225,9 @@ public sealed class Interaction
 
                 path.Add(new PickAction(ActionKind.Attack));
                 // The attack's target kind picks one of the two shapes below.
-                var kind = e.TargetKind == Core.TargetKind.Unit
-                    ? TargetSpecKind.Unit
-                    : TargetSpecKind.Slot;
+                var kind = e.TargetKind == Core.TargetKind.Soul
+                    ? TargetSpecKind.Soul
+                    : TargetSpecKind.Realm;
                 path.Add(new PickTarget(new TargetRef(kind, p.Opponent, e.TargetSlot)));
                 break;
             }

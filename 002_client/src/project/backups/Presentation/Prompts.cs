@@ -24,10 +24,10 @@ public static class Prompts
         {
             return choice.Kind switch
             {
-                ChoiceKind.Order => text.Get(choice.Purpose == "place" ? "prompt.placeEffects" : "prompt.orderEffects"),
-                ChoiceKind.Number => text.Get("prompt.chooseNumber"),
-                ChoiceKind.Slot => text.Get(choice.Purpose == "teleport" ? "prompt.teleport" : "prompt.chooseSlot"),
-                ChoiceKind.EffectTarget => text.Get("prompt.effectTarget"),
+                ChoiceKind.OrderEffects => text.Get(choice.Purpose == "place" ? "prompt.placeEffects" : "prompt.orderEffects"),
+                ChoiceKind.ChooseNumber => text.Get("prompt.chooseNumber"),
+                ChoiceKind.ChooseSlot => text.Get(choice.Purpose == "teleport" ? "prompt.teleport" : "prompt.chooseSlot"),
+                ChoiceKind.ChooseTarget => text.Get("prompt.effectTarget"),
                 _ => text.Get(CardsPrompt(choice.Purpose)),
             };
         }
@@ -59,10 +59,10 @@ public static class Prompts
         return pending.Kind switch
         {
             DecisionKind.ChooseLeader => text.Get("prompt.chooseLeader"),
-            DecisionKind.KeepDraw => text.Get("prompt.keep", rules.Section2_3DrawCount - rules.Section2_3KeepCount),
+            DecisionKind.KeepCards => text.Get("prompt.keep", rules.Section2_3DrawCount - rules.Section2_3KeepCount),
             DecisionKind.Mulligan => text.Get("prompt.mulligan"),
             DecisionKind.SetupRecruit => text.Get("prompt.setupRecruit"),
-            DecisionKind.Escalation => text.Get("prompt.escalation", view.EscalationRankDue),
+            DecisionKind.EscalationChoice => text.Get("prompt.escalation", view.EscalationRankDue),
             DecisionKind.Priority => text.Get("prompt.priority"),
             _ => text.Get("prompt.mainPhase"),
         };

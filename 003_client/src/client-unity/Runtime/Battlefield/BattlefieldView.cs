@@ -72,13 +72,13 @@ namespace EltaTia.Client.Unity.Battlefield
         private BattlefieldMood _mood = BattlefieldMood.Twilight;
         private readonly Dictionary<PlayerId, (float, float)> _leyFlares = new Dictionary<PlayerId, (float, float)>();
         private Vector2 _riftGlowSize = Vector2.one;
-        private bool Relief => _def.Lighting == BattlefieldLighting.SpriteAndLight;
+        private bool Relief => _def.Lighting == BattlefieldLighting.Relief;
 
         // How bright the ground is drawn under relief lighting: below full, so the field's lights read over it.
         private const float ReliefGround = 0.85f;
 
         private readonly Color[] _tints = new Color[3], _accents = new Color[3], _banners = new Color[3];
-        private static readonly HalfLight[] AllLights = { HalfLight.Night, HalfLight.Dawn, HalfLight.Dusk };
+        private static readonly HalfLight[] AllLights = { HalfLight.Twilight, HalfLight.Morning, HalfLight.Night };
 
         private readonly List<(bool Own, Rendering.Light2D Light)> _riftLights =
             new List<(bool, Rendering.Light2D)>();
@@ -228,8 +228,8 @@ namespace EltaTia.Client.Unity.Battlefield
             var ray = BattlefieldAssets.Part(_def, _def.Part("lightRay"));
             var fog = BattlefieldAssets.Part(_def, _def.Part("fog"));
             var mote = BattlefieldAssets.Part(_def, _def.Part("mote"));
-            var dawnTint = BattlefieldAssets.ToColor(_def.Light(HalfLight.Dawn).Accent, 1f);
-            var duskTint = BattlefieldAssets.ToColor(_def.Light(HalfLight.Dusk).Accent, 1f);
+            var dawnTint = BattlefieldAssets.ToColor(_def.Light(HalfLight.Morning).Accent, 1f);
+            var duskTint = BattlefieldAssets.ToColor(_def.Light(HalfLight.Night).Accent, 1f);
 
             foreach (PlayerId owner in PlayerId.Both)
             {
@@ -241,7 +241,7 @@ namespace EltaTia.Client.Unity.Battlefield
                     r.transform.localRotation = Quaternion.Euler(0, 0, 28);
                     _ambient.Add(new Ambient
                     {
-                        Owner = owner, Light = HalfLight.Dawn, Sr = r,
+                        Owner = owner, Light = HalfLight.Morning, Sr = r,
                         Alpha = 0.045f, Speed = 1f / 26f, Phase = i / 4f + 0.13f * i, Span = halfW * 2,
                         Y = -3f - 1.6f * i, Color = Color.Lerp(dawnTint, Color.white, 0.4f),
                     });
@@ -252,7 +252,7 @@ namespace EltaTia.Client.Unity.Battlefield
                     var f = Sprite(transform, $"Fog {owner} {i}", fog, Vector3.zero, OrderAmbient);
                     _ambient.Add(new Ambient
                     {
-                        Owner = owner, Light = HalfLight.Dusk, Sr = f,
+                        Owner = owner, Light = HalfLight.Night, Sr = f,
                         Alpha = 0.06f, Speed = 1f / 40f, Phase = i / 3f, Span = halfW * 2,
                         Y = -1.8f - 2.6f * i, Color = Color.Lerp(duskTint, new Color(0.62f, 0.62f, 0.68f), 0.75f),
                     });
@@ -266,7 +266,7 @@ namespace EltaTia.Client.Unity.Battlefield
                     float height = PlatformMotion.Hash01($"moteY{owner}{i}");
                     _ambient.Add(new Ambient
                     {
-                        Owner = owner, Light = HalfLight.Dawn, Sr = s,
+                        Owner = owner, Light = HalfLight.Morning, Sr = s,
                         Alpha = 0.5f, Speed = 1f / (30f + 20f * height), Phase = phase, Span = halfW * 1.6f,
                         Y = -0.6f - 9f * height, Twinkle = 2f + 3f * phase,
                         Color = Color.Lerp(dawnTint, Color.white, 0.6f),
@@ -280,7 +280,7 @@ namespace EltaTia.Client.Unity.Battlefield
             // Relief only: each light ray carries a point light of its own.
             if (Relief)
             {
-                foreach (var a in _ambient.Where(a => a.Twinkle <= 0f && a.Light == HalfLight.Dawn))
+                foreach (var a in _ambient.Where(a => a.Twinkle <= 0f && a.Light == HalfLight.Morning))
                 {
                     a.Light2D = BattlefieldAssets.PointLight(a.Sr.transform, "Light",
                         intensity: 3.4f, radius: 2f);
@@ -383,7 +383,7 @@ namespace EltaTia.Client.Unity.Battlefield
             switch (kind)
             {
                 case ClientZone.Hand: part = "pedestal"; break;
-                case ClientZone.Discard: part = "ritualCircle"; glow = true; break;
+                case ClientZone.Elysium: part = "ritualCircle"; glow = true; break;
                 case ClientZone.Deck: part = "shrine"; break;
                 default: part = "veilRift"; glow = true; break;          // the abyss
             }
@@ -464,7 +464,7 @@ namespace EltaTia.Client.Unity.Battlefield
 
         private static float RiftLevel(RiftStrength s) => s switch
         {
-            RiftStrength.Small => 0.2f, RiftStrength.Medium => 0.45f, _ => 1f,
+            RiftStrength.Faint => 0.2f, RiftStrength.Weak => 0.45f, _ => 1f,
         };
 
         /// <summary>One light's read, over the half's lights weighted by where it is.</summary>
@@ -526,7 +526,7 @@ namespace EltaTia.Client.Unity.Battlefield
         }
 
         /// <summary>0 where a half shows its base light, 1 where it has fully turned to another.</summary>
-        private static float Strength(Half half) => 1f - half.Weight(HalfLight.Night);
+        private static float Strength(Half half) => 1f - half.Weight(HalfLight.Twilight);
         private static Color WithAlpha(Color c, float a) => new Color(c.r, c.g, c.b, a);
 
         // ---- motion --------------------------------------------------------------------
@@ -652,7 +652,7 @@ namespace EltaTia.Client.Unity.Battlefield
             _slotLooks.TryGetValue((owner, slot), out var l) ? l : null;
 
         /// <summary>The light an owner's half is heading for.</summary>
-        internal HalfLight LightShown(PlayerId owner) => _halves.TryGetValue(owner, out var h) ? h.To : HalfLight.Night;
+        internal HalfLight LightShown(PlayerId owner) => _halves.TryGetValue(owner, out var h) ? h.To : HalfLight.Twilight;
         internal bool LightChanging(PlayerId owner) => _halves.TryGetValue(owner, out var h) && h.Progress < 1f;
         internal int AmbientCount => _ambient.Count;
         internal SpriteRenderer Table => _table;

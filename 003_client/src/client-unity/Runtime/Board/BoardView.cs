@@ -149,7 +149,7 @@ public sealed class BoardView : MonoBehaviour
                 _slots[(p, r.Id)] = SlotView.Create(transform, p, r.Id, r.MaxRank, true, Pos(p, r.Id),
                     t => _battlefield!.CreateSlotLook(t, p, side.Id, side.MaxRank, true, false));
             }
-            foreach (var z in new[] { ClientZone.Deck, ClientZone.Event, ClientZone.Elysium, ClientZone.Exile })
+            foreach (var z in new[] { ClientZone.Deck, ClientZone.EventSlot, ClientZone.Elysium, ClientZone.Exile })
             {
                 _zoneFrames.Add(ZoneFrame(p, z));
             }
@@ -408,7 +408,7 @@ public sealed class BoardView : MonoBehaviour
 
             if (side.EventSlot != null)
             {
-                Card(IdKey(side.EventSlot.Id), side.EventSlot, Pos(player, ClientZone.Event), 1f, 30);
+                Card(IdKey(side.EventSlot.Id), side.EventSlot, Pos(player, ClientZone.EventSlot), 1f, 30);
             }
             // piles show their count; the deck face down, the other piles their top card
             Card($"pile:{player}:deck", null, Pos(player, ClientZone.Deck), 1f, 25, pile: side.DeckCount);

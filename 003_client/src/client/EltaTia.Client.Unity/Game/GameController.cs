@@ -626,7 +626,7 @@ namespace EltaTia.Client.Unity.Game
                 Name(view.TurnPlayer), view.TurnPlayer == viewer, view.Window is null ? null : Name(view.Window.Priority));
             var plates = PlayerPlates.For(view, BattlefieldMood.From(view, _content.Layout, id => _content.Cards.TryGet(id, out var d) ? d.Attribute : null),
                 started ? view.TurnPlayer : (PlayerId?)null, view.Window?.Priority, Name);
-            _hud.SetPlayers(plates.One, plates.Two);
+            _hud.SetPlayers(plates.self, plates.opponent);
 
             _prompt = _table.ComputerToAct
                 ? _content.Text.Get("prompt.computerThinking")
@@ -706,10 +706,10 @@ namespace EltaTia.Client.Unity.Game
                     case PickButton { Kind: ButtonKind.Pass }:
                         list.Add(new HudButton(t.Get("hud.pass"), () => Apply(option), cta: true));
                         break;
-                    case PickButton { Kind: ButtonKind.DoneCascading }:
+                    case PickButton { Kind: ButtonKind.SkipRecruit }:
                         list.Add(new HudButton(t.Get("hud.pass"), () => Apply(option), cta: true));
                         break;
-                    case PickButton { Kind: ButtonKind.DoneSelecting }:
+                    case PickButton { Kind: ButtonKind.Done }:
                         list.Add(new HudButton(t.Get("hud.done"), () => Apply(option), cta: true));
                         break;
                     case PickAction { Kind: ActionKind.UseTrigger } a:
@@ -871,7 +871,7 @@ namespace EltaTia.Client.Unity.Game
             }
             var t = _content.Text;
             var choice = view.PendingChoice;
-            if (_interaction.Step == InteractionStep.Asking && choice?.Options is not null && choice.Player == view.Viewer)
+            if (_interaction.Step == InteractionStep.Option && choice?.Options is not null && choice.Player == view.Viewer)
             {
                 switch (choice.Kind)
                 {
@@ -1050,7 +1050,7 @@ namespace EltaTia.Client.Unity.Game
             {
                 _interaction = outcome.Next;
                 RefreshUi();
-                if (_interaction.Step == InteractionStep.ChoosingAction)
+                if (_interaction.Step == InteractionStep.Action)
                 {
                     ShowActionMenu();
                 }
@@ -1087,8 +1087,8 @@ namespace EltaTia.Client.Unity.Game
                 var label = pa.Kind switch
                 {
                     ActionKind.Attack => t.Get("action.attack"),
-                    ActionKind.ActivateSoul => t.Get("action.activate", CardFormatter.EffectName(pa.EffectKey)),
-                    ActionKind.SetOffAmbush => t.Get("action.setOff"),
+                    ActionKind.Activate => t.Get("action.activate", CardFormatter.EffectName(pa.EffectKey)),
+                    ActionKind.SetOff => t.Get("action.setOff"),
                     ActionKind.Recruit => t.Get("action.recruit"),
                     ActionKind.Cast => t.Get("action.cast"),
                     ActionKind.Equip => t.Get("action.equip"),
@@ -1462,7 +1462,7 @@ namespace EltaTia.Client.Unity.Game
             {
                 return;
             }
-            foreach (var kind in new[] { ButtonKind.DoneSelecting, ButtonKind.Pass, ButtonKind.DoneCascading, ButtonKind.EndPhase })
+            foreach (var kind in new[] { ButtonKind.Done, ButtonKind.Pass, ButtonKind.SkipRecruit, ButtonKind.EndPhase })
             {
                 var button = new PickButton(kind);
                 if (_interaction.Options.Contains(button))

@@ -54,8 +54,8 @@ public sealed class ClientSettings
     /// <summary>Default camera view for all boards.</summary>
     public CameraView StartView
     {
-        get => PlayerPrefs.GetInt(ViewKey, (int)CameraView.Own) == (int)CameraView.Flat ? CameraView.Flat : CameraView.Own;
-        set { PlayerPrefs.SetInt(ViewKey, value == CameraView.Flat ? (int)CameraView.Flat : (int)CameraView.Own); PlayerPrefs.Save(); }
+        get => PlayerPrefs.GetInt(ViewKey, (int)CameraView.Table) == (int)CameraView.TopDown ? CameraView.TopDown : CameraView.Table;
+        set { PlayerPrefs.SetInt(ViewKey, value == CameraView.TopDown ? (int)CameraView.TopDown : (int)CameraView.Table); PlayerPrefs.Save(); }
     }
 
     /// <summary>Layout pick: null = built-in premium, or a data/images set name.</summary>

@@ -74,7 +74,7 @@ namespace EltaTia.Client.Unity.Battlefield
         /// <summary>What a battlefield's stone is drawn with under its description's lighting.</summary>
         public static Material Stone(BattlefieldDefinition battlefield)
         {
-            return battlefield.Lighting == BattlefieldLighting.Lit && Lit != null ? Lit : Unlit;
+            return battlefield.Lighting == BattlefieldLighting.Relief && Lit != null ? Lit : Unlit;
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace EltaTia.Client.Unity.Battlefield
                                     Vector2? pivot = null)
         {
             pivot = pivot ?? new Vector2(0.5f, 0.5f);
-            var lit = battlefield.Lighting == BattlefieldLighting.Lit;
+            var lit = battlefield.Lighting == BattlefieldLighting.Relief;
             var key = $"{battlefield.Id}/{name}/{width}/{pivot.Value.x}/{pivot.Value.y}/{lit}";
             if (Sprites.TryGetValue(key, out var cached) && cached != null) return cached;
             var tex = Texture(battlefield, name);
