@@ -12,10 +12,10 @@ namespace EltaTia.Net.Protocol {
         /// <summary>Bumped whenever a message's meaning changes.</summary>
         public const int Version = 1;
 
-        /// <summary>Largest message a client accepts.</summary>
+        /// <summary>Largest message the server accepts (a client's message).</summary>
         public const int MaxClientMessage = 64 * 1024;
 
-        /// <summary>Largest message the server accepts.</summary>
+        /// <summary>Largest message a client accepts (a server's message).</summary>
         public const int MaxServerMessage = 8 * 1024 * 1024;
     }
 
