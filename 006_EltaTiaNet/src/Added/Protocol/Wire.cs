@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using EltaTia.Core;
+using EltaTia.Core.Data;
 using EltaTia.Core.Decisions;
 using EltaTia.Core.Effects;
 using Newtonsoft.Json.Linq;

@@ -11,7 +11,7 @@ namespace EltaTia.Net.Transport
     /// </summary>
     public sealed class InProcessListener : IListener
     {
-        public event Action<IConnection> Accepted;
+        public event Action<IConnection>? Accepted;
 
         /// <summary>
         /// Raises <see cref="Accepted"/> with the listening end, whose <c>Remote</c> is
@@ -38,8 +38,8 @@ namespace EltaTia.Net.Transport
             public string Remote { get; }
             public bool IsOpen => Volatile.Read(ref _closed) == 0;
 
-            public event Action<byte[]> Received;
-            public event Action<CloseReason> Closed;
+            public event Action<byte[]>? Received;
+            public event Action<CloseReason>? Closed;
 
             public End(string remote, int maxBytes)
             {

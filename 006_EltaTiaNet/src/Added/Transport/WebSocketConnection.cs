@@ -29,7 +29,7 @@ namespace EltaTia.Net.Transport
         public string Remote { get; }
         public bool IsOpen => Volatile.Read(ref _closed) == 0;
 
-        public event Action<byte[]> Received
+        public event Action<byte[]>? Received
         {
             add
             {
@@ -39,7 +39,7 @@ namespace EltaTia.Net.Transport
             remove => _received -= value;
         }
 
-        public event Action<CloseReason> Closed;
+        public event Action<CloseReason>? Closed;
 
         internal WebSocketConnection(WebSocket socket, string remote, int maxBytes, IDisposable underlying = null)
         {

@@ -22,7 +22,7 @@ namespace EltaTia.Net.Transport
 
         private readonly TcpListener _tcp;
 
-        public event Action<IConnection> Accepted;
+        public event Action<IConnection>? Accepted;
 
         /// <summary>The port listened on; the one the system chose when 0 was asked for.</summary>
         public int Port => ((IPEndPoint)_tcp.LocalEndpoint).Port;
