@@ -30,7 +30,7 @@ public sealed class MatchClock
     int _bankTurn = -1;
     EltaTia.Core.Step _step;
 
-    public MatchClock(TimeLimit limit) => Enabled = limit == TimeLimit.Standard;
+    public MatchClock(TimeLimit limit) => Enabled = limit == TimeLimit.Normal;
 
     /// <summary>Arm/re-arm the window for the current decision.</summary>
     public void Update(GameEngine engine, DateTime now)
@@ -76,7 +76,7 @@ public sealed class MatchClock
                 continue;
             }
 
-            if (d.Kind == DecisionKind.MainPhaseAction)
+            if (d.Kind == DecisionKind.MainPhase)
             {
                 // Resume the running bank rather than refilling it.
                 _onBank[i] = true;
@@ -131,9 +131,10 @@ public sealed class MatchClock
     }
 
     static bool IsSetup(PendingDecision? d) => d != null && (
+        d.Kind == DecisionKind.ChooseLeader ||
+        d.Kind == DecisionKind.KeepCards ||
         d.Kind == DecisionKind.Mulligan ||
-        d.Kind == DecisionKind.EvoMulligan ||
-        d.Kind == DecisionKind.SetupMulligan);
+        d.Kind == DecisionKind.SetupRecruit);
 
     static TimeSpan Max(TimeSpan a, TimeSpan b) => a > b ? a : b;
 }
