@@ -86,8 +86,8 @@ public sealed class BlockContext
         switch (ruleId)
         {
             case ContextRules.CardHasStats:
-                return _cardType == CardTypes.Character || _cardType == CardTypes.Armament
-                    || _cardType == CardTypes.Soul;
+                return _cardType == CardTypes.Soul || _cardType == CardTypes.Armament
+                    || _cardType == CardTypes.Realm;
             case ContextRules.CardIsSoul: return _cardType == CardTypes.Soul;
             case ContextRules.CardIsEvent: return _cardType == CardTypes.Event;
             case ContextRules.CardIsAmbush: return _cardType == CardTypes.Ambush;
@@ -103,18 +103,18 @@ public sealed class BlockContext
             case ContextRules.FastSelectable:
                 return _effectKind == EffectKinds.Activated && _cardType != CardTypes.Ambush;
             case ContextRules.OptionalSelectable:
-                return _effectKind == EffectKinds.Optional
-                    && (_trigger != TriggerEvent.OnRevealAttack || _cardType == CardTypes.Ambush);
+                return _effectKind == EffectKinds.Timing
+                    && (_trigger != TriggerEvent.SelfTargetedByEffect || _cardType == CardTypes.Ambush);
             case ContextRules.KindHasTrigger:
-                return _effectKind == EffectKinds.Optional || _effectKind == EffectKinds.Instant;
+                return _effectKind == EffectKinds.Timing || _effectKind == EffectKinds.Instant;
             case ContextRules.KindHasCost:
-                return _effectKind == EffectKinds.Activated || _effectKind == EffectKinds.Optional;
+                return _effectKind == EffectKinds.Activated || _effectKind == EffectKinds.Timing;
             case ContextRules.KindNotStatic: return _effectKind != null && _effectKind != EffectKinds.Static;
             case ContextRules.KindIsStatic: return _effectKind == EffectKinds.Static;
             case ContextRules.HasTrigger: return _trigger != null;
             case ContextRules.CombatTrigger:
-                return _trigger == TriggerEvent.OnAttack || _trigger == TriggerEvent.OnInvade
-                    || _trigger == TriggerEvent.OnCounter;
+                return _trigger == TriggerEvent.SelfAttacked || _trigger == TriggerEvent.SelfBattled
+                    || _trigger == TriggerEvent.SelfCapturedSoulInBattle;
             case ContextRules.InCost: return _inCost;
             case ContextRules.HasTargets: return InScope().Any();
             case ContextRules.HasSoulSpotTarget: return InScope().Any(t => t.Kind == "SoulSpot");

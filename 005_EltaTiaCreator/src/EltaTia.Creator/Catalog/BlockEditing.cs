@@ -172,7 +172,7 @@ public static class BlockEditing
         var token = effect.DeepClone();
         if (oldName == newName) return token;
         var read = BlockReader.ReadSlot(
-            new Slot(token, "", Expect.Of(FieldType.Effect), ctx ?? BlockContext.Root()));
+            new Slot(token, "", Expect.Of(FieldType.Effect), ctx ?? BlockContext.Root(null)));
         var changes = new List<(JToken Node, string Value)>();
         CollectTargetRenames(read, root: true, oldName, newName, changes);
         foreach (var (node, value) in changes)
@@ -250,7 +250,7 @@ public static class BlockEditing
     }
 
     private static bool IsKeyed(BlockSpec b) =>
-        b.Shape == BlockShape.Bool && b.TagField == null && b.Fields.Count == 1 && b.Fields[0].Name == b.Name;
+        b.Shape == BlockShape.Object && b.TagField == null && b.Fields.Count == 1 && b.Fields[0].Name == b.Name;
 
     private readonly struct OldValue
     {
@@ -273,7 +273,7 @@ public static class BlockEditing
             source = BlockCatalog.Find(BlockCategory.Expression, "const");
             values["const"] = new OldValue(FieldType.Integer, existing);
         }
-        else if (it.Status == ReadStatus.Recognized && it.Block != null)
+        else if (it.Status == ReadStatus.Block && it.Block != null)
         {
             source = it.Block;
             if (source.Shape == BlockShape.PrefixedRef)
@@ -340,13 +340,13 @@ public static class BlockEditing
         if (value == null || (kept != null && kept.Contains(value))) return value;
         var slot = new Slot(value, "", expect, ctx);
         var it = CatalogWalker.Interpret(slot);
-        if (it.Status == ReadStatus.Recognized && it.Block != null && !top && !ctx.IsAllowed(it.Block))
+        if (it.Status == ReadStatus.Block && it.Block != null && !top && !ctx.IsAllowed(it.Block))
         {
             var replacement = BlockCatalog.InCategory(it.Block.Category).FirstOrDefault(ctx.IsAllowed);
             if (replacement != null) return Adjust(replacement.CreateDefault(), expect, ctx, true, kept);
         }
 
-        if (it.Status != ReadStatus.Recognized && it.Status != ReadStatus.Value) return value;
+        if (it.Status != ReadStatus.Block && it.Status != ReadStatus.Value) return value;
         if (it.Block != null && it.Block.Shape == BlockShape.PrefixedRef)
         {
             return AdjustPrefixedRef(it, kept);
@@ -403,7 +403,7 @@ public static class BlockEditing
     // A keyword written wrapped: its parameters are conformed like a block's fields.
     private static void AdjustWrappedInner(Interp inner, HashSet<JToken> kept)
     {
-        if (inner.Status != ReadStatus.Recognized || inner.FieldsObject == null
+        if (inner.Status != ReadStatus.Block || inner.FieldsObject == null
             || (kept != null && kept.Contains(inner.Token))) return;
         AdjustFields(inner, kept);
         foreach (var field in inner.Block.Fields)

@@ -73,7 +73,7 @@ namespace EltaTia.Creator.Catalog
             {
                 Required("to", FieldType.Reference, "self"),
                 Optional("while", FieldType.Predicate),
-                Required("modify", FieldType.Modification, J("{ 'stats': { 'atk': 10 } }"))
+                Required("modify", FieldType.ModifyKind, J("{ 'stats': { 'atk': 10 } }"))
             }));
             blocks.AddRange(Modifications());
             blocks.AddRange(Keywords());
@@ -93,13 +93,13 @@ namespace EltaTia.Creator.Catalog
                 Required("type", FieldType.Choice, J("\"Soul\""), CardTypes),
                 Field("rank", FieldType.Integer, true, J("0"), min: 0, max: 3),
                 Required("attribute", FieldType.Choice, J("\"Light\""), Attributes),
-                Field("stats", FieldType.CardStats, true, J(""), StatKeys, step: 5, min: 0,
+                Field("stats", FieldType.CardStats, true, J("{ 'atk': 0, 'def': 0, 'hp': 5 }"), StatKeys, step: 5, min: 0,
                     visibleWhen: "CardHasStats"),
                 Field("labels", FieldType.Labels, false, choices: new[] { LeaderLabel },
                     aliases: new Dictionary<string, string>
                         { { LeaderLabel, "CardIsSoul" } }),
-                Optional("keywords", FieldType.KeywordList),
-                Optional("effects", FieldType.EffectList),
+                Optional("keywords", FieldType.CardKeywords),
+                Optional("effects", FieldType.CardEffects),
                 Optional("designNotes", FieldType.Text),
                 Optional("flavor", FieldType.Text),
                 Optional("artRef", FieldType.Text),
@@ -353,33 +353,33 @@ namespace EltaTia.Creator.Catalog
 
         private static IEnumerable<BlockSpec> Modifications()
         {
-            yield return Keyed(BlockCategory.Modification, "stats", FieldType.Stats,
+            yield return Keyed(BlockCategory.Modify, "stats", FieldType.Stats,
                 J("{ 'atk': 10 }"), StatKeys);
-            yield return new BlockSpec(BlockCategory.Modification, "grantKeyword", BlockShape.Wrapped, null, new[]
+            yield return new BlockSpec(BlockCategory.Modify, "grantKeyword", BlockShape.Wrapped, null, new[]
             {
                 Required("keyword", FieldType.KeywordName, J("\"Range\"")),
                 Optional("params", FieldType.KeywordParams)
             });
-            yield return new BlockSpec(BlockCategory.Modification, "attackRule", BlockShape.Wrapped, null, new[]
+            yield return new BlockSpec(BlockCategory.Modify, "attackRule", BlockShape.Wrapped, null, new[]
             {
                 Field("attacksPerCombat", FieldType.Integer, false, J("2"), min: 1),
                 Optional("ignoreTargetDef", FieldType.Bool),
                 Optional("canAttackFromSecondLine", FieldType.Bool)
             });
-            yield return Keyed(BlockCategory.Modification, "restriction", FieldType.Restriction,
+            yield return Keyed(BlockCategory.Modify, "restriction", FieldType.Restriction,
                 J("{ 'cannotAttack': true }"), RestrictionKeys);
-            yield return new BlockSpec(BlockCategory.Modification, "tauntProtection", BlockShape.Wrapped, null, new[]
+            yield return new BlockSpec(BlockCategory.Modify, "tauntProtection", BlockShape.Wrapped, null, new[]
             {
                 Required("radius", FieldType.Predicate, J("{ 'controller': 'you', 'notRef': 'self' }")),
                 Required("exceptTauntRankAtLeast", FieldType.Expression, RankOfSelf)
             });
-            yield return new BlockSpec(BlockCategory.Modification, "immunity", BlockShape.Wrapped, null, new[]
+            yield return new BlockSpec(BlockCategory.Modify, "immunity", BlockShape.Wrapped, null, new[]
             {
                 Field("from", FieldType.Choice, false, J("\"opponent\""), Players),
-                Required("kinds", FieldType.ChoiceList, J("[ 'Targeting', 'Static', 'Instant' ]"), ImmunityKinds),
+                Required("kinds", FieldType.MultiChoice, J("[ 'Targeting', 'Static', 'Instant' ]"), ImmunityKinds),
                 Required("maxSourceRank", FieldType.Expression, RankOfSelf)
             });
-            yield return new BlockSpec(BlockCategory.Modification, "negate", BlockShape.Wrapped, null, new[]
+            yield return new BlockSpec(BlockCategory.Modify, "negate", BlockShape.Wrapped, null, new[]
             {
                 Required("of", FieldType.Predicate, J("{ 'controller': 'opponent', 'rankAtMost': 1 }"))
             });

@@ -69,7 +69,7 @@ namespace EltaTia.Creator.Operations
                 ["rank"] = 0,
                 ["attribute"] = "Light"
             };
-            if (type == CardType.Unit || type == CardType.Building || type == CardType.Tactic)
+            if (type == CardType.Soul || type == CardType.Armament || type == CardType.Realm)
             {
                 card["stats"] = new JObject { ["atk"] = 0, ["def"] = 0, ["hp"] = 5 };
             }

@@ -9,9 +9,9 @@ namespace EltaTia.Creator.Storage
         IReadOnlyList<string> ListCardSets();
         IReadOnlyList<string> ListDecks();
 
-        StoredFile Read(FileKind kind, string name);
+        StoredFile? Read(FileKind kind, string name);
 
-        string CurrentHash(FileKind kind, string name);
+        string? CurrentHash(FileKind kind, string name);
 
         void WriteAll(IReadOnlyList<FileWrite> writes);
     }

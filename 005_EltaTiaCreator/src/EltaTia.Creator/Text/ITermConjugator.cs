@@ -1,5 +1,3 @@
-using EltaTia.Creator.Domain;
-using EltaTia.Creator.Terms;
 
 namespace EltaTia.Creator.Text
 {

@@ -1,5 +1,4 @@
 using System;
-using EltaTia.Creator.Graph;
 using Newtonsoft.Json.Linq;
 
 namespace EltaTia.Creator.Text

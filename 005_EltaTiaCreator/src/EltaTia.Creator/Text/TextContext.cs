@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EltaTia.Creator.Graph;
 using Newtonsoft.Json.Linq;
 
 namespace EltaTia.Creator.Text
@@ -33,7 +32,7 @@ namespace EltaTia.Creator.Text
         public string SelfNoun { get; }
 
         /// <summary>Stated targets, numbered in the order the card defines them.</summary>
-        public IReadOnlyList<(string Reference, string Noun)> Targets { get; }
+        public IReadOnlyList<(string Name, string Kind)> Targets { get; }
 
         /// <summary>Variables bound in this scope and their referents ("thisCardowner" → "you").</summary>
         public IReadOnlyDictionary<string, string> Pronouns { get; }

@@ -1,5 +1,4 @@
 using EltaTia.Creator.Catalog;
-using EltaTia.Rules;
 using Newtonsoft.Json.Linq;
 
 namespace EltaTia.Creator.Text;

@@ -46,7 +46,7 @@ namespace EltaTia.Creator.Catalog
             Node = node;
             Expected = expected;
             Status = status;
-            Block = status == ReadStatus.Known ? block : null;
+            Block = status == ReadStatus.Block ? block : null;
             Context = context;
             Fields = fields != null && fields.Count > 0 ? fields.AsReadOnly() : NoFields;
             Items = items != null && items.Count > 0 ? items.AsReadOnly() : NoItems;
@@ -65,7 +65,7 @@ namespace EltaTia.Creator.Catalog
 
         public ReadStatus Status { get; }
 
-        /// <summary>The definition this read followed; null when <see cref="Status"/> is not <see cref="ReadStatus.Known"/>.</summary>
+        /// <summary>The definition this read followed; null when <see cref="Status"/> is not <see cref="ReadStatus.Block"/>.</summary>
         public BlockSpec Block { get; }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace EltaTia.Creator.Catalog
             // Reaching no node still names a slot the editor shows: it reads as an absent block.
             if (found == null)
                 found = new Slot(JsonPath.Resolve(documentRoot, path), path, Expect.Of(expected, null), context);
-            else if (found.Expect.Role != ExpectationRole.Field || found.Expect.Type != expected)
+            else if (found.Expect.Role != NodeRole.Value || found.Expect.Type != expected)
                 // A slot reached with another expectation is read as the one asked for.
                 found = new Slot(found.Token, path, Expect.Of(expected, null), found.Context);
 
@@ -166,7 +166,7 @@ namespace EltaTia.Creator.Catalog
             List<FieldRead> fields = null;
             List<string> unrecognized = null;
             List<string> hidden = null;
-            if (interp.Status == ReadStatus.Known && interp.Block != null)
+            if (interp.Status == ReadStatus.Block && interp.Block != null)
             {
                 fields = new List<FieldRead>();
                 if (interp.Block.Shape == BlockShape.PrefixedRef)

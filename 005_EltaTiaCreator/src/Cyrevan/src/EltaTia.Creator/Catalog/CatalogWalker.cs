@@ -403,7 +403,7 @@ namespace EltaTia.Creator.Catalog
                 case FieldType.ModifyKind:
                     return KeyedChild(it, BlockCategory.Modify, name);
             }
-            return it.Schema != null && it.Schema.Shape == BlockShape.Fields ? FieldChild(it, name) : null;
+            return it.Schema != null && it.Schema.Shape == BlockShape.Object ? FieldChild(it, name) : null;
         }
 
         private static FieldType? ItemType(FieldType type)
@@ -426,7 +426,7 @@ namespace EltaTia.Creator.Catalog
         private static Slot KeyedChild(Interp it, BlockCategory category, string key)
         {
             BlockSpec spec = BlockCatalog.Find(category, key);
-            if (spec == null || spec.Shape != BlockShape.Wrapped && spec.Shape != BlockShape.Fields) return null;
+            if (spec == null || spec.Shape != BlockShape.Wrapped && spec.Shape != BlockShape.Object) return null;
             JToken value = PropertyOf(it.Token, key);
             string path = JsonPath.Property(it.Path, key);
             if (spec.Shape == BlockShape.Wrapped)
