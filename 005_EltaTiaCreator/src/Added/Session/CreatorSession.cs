@@ -260,6 +260,15 @@ namespace EltaTia.Creator.Session
                     TextBasis.EnsureOnOpen(Workspace, set, i);
         }
 
+        /// <summary>The search matches the name or the id, ignoring case; each set filter must match exactly.</summary>
+        private bool Passes(CardListItem item) =>
+            (string.IsNullOrEmpty(_filter.Search)
+                || (item.Name ?? "").Contains(_filter.Search, StringComparison.OrdinalIgnoreCase)
+                || (item.Id ?? "").Contains(_filter.Search, StringComparison.OrdinalIgnoreCase))
+            && (_filter.Type == null || item.Type == _filter.Type.ToString())
+            && (_filter.Rank == null || item.Rank == _filter.Rank)
+            && (_filter.Attribute == null || item.Attribute == _filter.Attribute.ToString());
+
         private int IndexOf(string id) => Cards?.Select(c => Str((c as JObject)?["id"])).ToList().IndexOf(id) ?? -1;
 
         /// <summary>Every change is validated; the result lands when the scheduler runs it.</summary>
