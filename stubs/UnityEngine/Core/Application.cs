@@ -37,7 +37,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(message?.ToString(), LogType.Log);
         public static void LogWarning(object message) => Application.Log(message?.ToString(), LogType.Warning);
         public static void LogError(object message) => Application.Log(message?.ToString(), LogType.Error);
         public static void LogException(Exception exception) => Application.Log(exception?.ToString(), LogType.Exception);

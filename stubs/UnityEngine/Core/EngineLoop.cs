@@ -50,6 +50,18 @@ namespace UnityEngine
             Behaviours.RemoveAll(b => b.destroyed);
             InputDevices.EndFrame();
         }
+
+        /// <summary>Ends the scene, as loading another would: every object is destroyed at once
+        /// (OnDisable, OnDestroy), running coroutines end and loaded assets are forgotten.</summary>
+        public static void UnloadScene()
+        {
+            foreach (var go in GameObject.All.ToList())
+                if (go != null && go.transform.parent == null) Object.DestroyImmediate(go);
+            Coroutines.Clear();
+            PendingDestroy.Clear();
+            Behaviours.Clear();
+            Resources.UnloadUnusedAssets();
+        }
     }
 
     public static class Time
@@ -60,7 +72,6 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         /// <summary>Time of the frames run so far (the stand-in's clock moves with the frames).</summary>
         public static double realtimeSinceStartupAsDouble { get; private set; }
 

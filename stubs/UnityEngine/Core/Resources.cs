@@ -58,7 +58,8 @@ namespace UnityEngine
             return (T)found;
         }
 
-        public static void UnloadUnusedAssets() { }
+        /// <summary>Forgets the loaded assets: the next Load reads the files again.</summary>
+        public static void UnloadUnusedAssets() => Loaded.Clear();
 
         private static Object FromFile(string file, Type type)
         {

@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine API (Transform, RectTransform); not the engine.
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform _parent;
@@ -19,10 +18,6 @@ namespace UnityEngine
             get => _parent;
             set => SetParent(value, true);
         }
-
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -84,12 +79,6 @@ namespace UnityEngine
         {
             get => localRotation.eulerAngles;
             set => localRotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 forward => rotation * Vector3.forward;

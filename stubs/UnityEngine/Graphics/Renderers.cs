@@ -142,23 +142,14 @@ namespace UnityEngine
     public sealed class AnimationCurve
     {
         public Keyframe[] keys { get; set; }
-        private readonly bool _ease;
 
-        private AnimationCurve(bool ease, params Keyframe[] keys) { _ease = ease; this.keys = keys; }
+        private AnimationCurve(params Keyframe[] keys) => this.keys = keys;
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(false, new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
 
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(true, new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public float Evaluate(float time)
-        {
-            var a = keys[0];
-            var b = keys[keys.Length - 1];
-            float t = Mathf.InverseLerp(a.time, b.time, time);
-            return _ease ? Mathf.SmoothStep(a.value, b.value, t) : Mathf.Lerp(a.value, b.value, t);
-        }
+            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     }
 
     public struct GradientColorKey

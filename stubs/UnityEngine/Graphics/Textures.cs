@@ -42,8 +42,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, colors.Length);
         }
 
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-
         public void Apply() { }
     }
 
@@ -193,11 +191,9 @@ namespace UnityEngine
             new System.Collections.Generic.Dictionary<string, float>();
 
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; _floats = new(source._floats); }
 
         public Shader shader { get; set; }
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
     }
 
     public sealed class Font : Object { }

@@ -8,7 +8,6 @@ namespace UnityEngine.Rendering
     public class VolumeParameter<T>
     {
         public T value { get; set; }
-        public bool overrideState { get; set; }
         public VolumeParameter(T value) => this.value = value;
     }
 
@@ -16,10 +15,7 @@ namespace UnityEngine.Rendering
     public sealed class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool v) : base(v) { } }
     public sealed class ColorParameter : VolumeParameter<Color> { public ColorParameter(Color v) : base(v) { } }
 
-    public abstract class VolumeComponent : ScriptableObject
-    {
-        public bool active { get; set; } = true;
-    }
+    public abstract class VolumeComponent : ScriptableObject { }
 
     public sealed class VolumeProfile : ScriptableObject
     {

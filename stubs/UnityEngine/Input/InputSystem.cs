@@ -18,7 +18,7 @@ namespace UnityEngine.InputSystem
         public Keyboard()
         {
             _keys = new[] { "space", "escape", "f1", "shift", "ctrl", "s", "v", "y", "z" }
-                .ToDictionary(n => n, n => new KeyControl(n));
+                .ToDictionary(n => n, n => new KeyControl());
         }
 
         internal IEnumerable<KeyControl> keys => _keys.Values;
@@ -91,11 +91,7 @@ namespace UnityEngine.InputSystem.Controls
         public bool wasReleasedThisFrame => !isPressed && pressedLastFrame;
     }
 
-    public sealed class KeyControl : ButtonControl
-    {
-        public KeyControl(string displayName) => this.displayName = displayName;
-        public string displayName { get; }
-    }
+    public sealed class KeyControl : ButtonControl { }
 
     public sealed class Vector2Control
     {

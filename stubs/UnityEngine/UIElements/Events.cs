@@ -12,7 +12,6 @@ namespace UnityEngine.UIElements
     public abstract class EventBase : IDisposable
     {
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
         internal bool stopped;
         internal virtual bool bubbles => true;
         // Pointer, click and key events do not reach a disabled element.

@@ -47,7 +47,11 @@ namespace UnityEngine.UIElements
             if (ReferenceEquals(focusController.focusedElement, e)) focusController.SetFocus(null);
         }
 
-        internal void Dispose() => All.Remove(this);
+        internal void Dispose()
+        {
+            All.Remove(this);
+            visualTree.AttachAsRoot(null);
+        }
 
         /// <summary>Runs due scheduled items, then tells newly attached elements their geometry is set.</summary>
         internal static void UpdateAll()

@@ -33,7 +33,6 @@ namespace UnityEngine.UIElements
 
         internal void Invoke(EventBase evt, TrickleDown phase)
         {
-            evt.currentTarget = this;
             foreach (var c in _callbacks.ToList())
             {
                 if (evt.stopped) return;
@@ -157,7 +156,6 @@ namespace UnityEngine.UIElements
 
         public void RemoveFromClassList(string className) => _classes.Remove(className);
         public bool ClassListContains(string cls) => _classes.Contains(cls);
-        public IEnumerable<string> GetClasses() => _classes.ToList();
 
         public void EnableInClassList(string className, bool enable)
         {
@@ -166,7 +164,6 @@ namespace UnityEngine.UIElements
         }
 
         // --- enabled state ---
-        public bool enabledSelf => _enabledSelf;
         public bool enabledInHierarchy => _enabledSelf && (parent == null || parent.enabledInHierarchy);
         public void SetEnabled(bool value) => _enabledSelf = value;
 
