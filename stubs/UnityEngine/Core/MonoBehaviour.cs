@@ -15,7 +15,7 @@ namespace UnityEngine
         }
 
         private static readonly ConcurrentDictionary<Type, Messages> Cache = new ConcurrentDictionary<Type, Messages>();
-        private Messages _messages;
+        private readonly Messages _messages;
         internal bool started;
 
         public MonoBehaviour()
@@ -44,19 +44,12 @@ namespace UnityEngine
         internal override void OnEnabled() => Call(_messages.OnEnable);
         internal override void OnDisabled() => Call(_messages.OnDisable);
         internal override void OnDeactivated() => StopAllCoroutines();
-
         internal override void OnDestroyed() => Call(_messages.OnDestroy);
 
         internal void RunStart()
         {
             started = true;
-            if (_messages.Start == null) return;
-            if (_messages.Start.ReturnType == typeof(IEnumerator))
-            {
-                try { StartCoroutine((IEnumerator)_messages.Start.Invoke(this, null)); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-            }
-            else Call(_messages.Start);
+            Call(_messages.Start);
         }
 
         internal void RunUpdate() => Call(_messages.Update);

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine API (Resources); loads from a folder on disk, not from a build.
+// Stand-in for the Unity engine API (Resources); not the engine. Loads from a folder on disk.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine API (ParticleSystem and its modules); keeps the values set, draws nothing.
+// Stand-in for the Unity engine API (ParticleSystem and its modules); not the engine; keeps the values set, draws nothing.
 // A played system that does not loop ends after its duration and longest start lifetime.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

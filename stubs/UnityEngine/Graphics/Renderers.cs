@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine API (camera, renderers, 2D physics, curves); holds values, draws nothing.
-using System.Collections.Generic;
+// Stand-in for the Unity engine API (camera, renderers, 2D physics, curves); not the engine; holds values, draws nothing.
 using System.Linq;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine API (textures, sprites, materials, shaders, fonts); holds values, draws nothing.
+// Stand-in for the Unity engine API (textures, sprites, materials, shaders, fonts); not the engine; holds values, draws nothing.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -165,9 +165,7 @@ namespace UnityEngine
             }
         }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit,
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f,
             uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default,
             bool generateFallbackPhysicsShape = false, SecondarySpriteTexture[] secondaryTextures = null)
         {

@@ -1,4 +1,5 @@
-// Stand-in for the Unity render pipeline API (volumes, post effects, 2D lights, camera data); keeps values, draws nothing.
+// Stand-in for the Unity engine API (render pipeline: volumes, post effects, 2D lights, camera data); not the
+// engine. Keeps the values set, draws nothing.
 using System;
 using System.Collections.Generic;
 using System.Linq;

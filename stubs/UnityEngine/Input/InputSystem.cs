@@ -1,5 +1,5 @@
-// Stand-in for the Unity Input System API; the player sets the state of the keys, buttons, pointer
-// position and scroll before each frame (EngineLoop.RunFrame).
+// Stand-in for the Unity engine API (Input System); not the engine. The player sets the state of the
+// keys, buttons, pointer position and scroll before each frame (EngineLoop.RunFrame).
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.InputSystem.Controls;

@@ -1,4 +1,5 @@
-// Stand-in for the TextMesh Pro API; the text keeps its values and is measured plainly, never drawn.
+// Stand-in for the Unity engine API (TextMesh Pro text and fonts); not the engine. The text keeps its
+// values and is measured plainly, never drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

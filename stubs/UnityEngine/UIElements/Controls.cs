@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine API (UIElements controls); they keep their values and send their events.
+// Stand-in for the Unity engine API (UIElements controls); not the engine; they keep their values and send their events.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -62,8 +62,6 @@ namespace UnityEngine.UIElements
         private TValueType _value;
 
         protected BaseField() => focusable = true;
-
-        public string label { get; set; }
 
         public virtual TValueType value
         {
@@ -267,13 +265,6 @@ namespace UnityEngine.UIElements
                 _rows.RemoveAt(_rows.Count - 1);
             }
             for (int i = 0; i < count; i++) bindItem?.Invoke(_rows[i], i);
-        }
-
-        public void Rebuild()
-        {
-            foreach (var row in _rows) row.RemoveFromHierarchy();
-            _rows.Clear();
-            RefreshItems();
         }
 
         public void ScrollToItem(int index) =>

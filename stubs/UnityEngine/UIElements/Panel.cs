@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine API (UIElements panel, focus, scheduler, UIDocument); draws nothing.
+// Stand-in for the Unity engine API (UIElements panel, focus, scheduler, UIDocument); not the engine; draws nothing.
 using System;
 using System.Collections.Generic;
 using System.Linq;

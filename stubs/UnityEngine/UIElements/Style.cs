@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine API (UIElements style values); values are kept as set, nothing is laid out.
+// Stand-in for the Unity engine API (UIElements style values); not the engine; values are kept as set, nothing is laid out.
 using System;
 
 namespace UnityEngine.UIElements
