@@ -41,7 +41,7 @@ public static class CaptureEffects {
     public static IEnumerator Play(CardView card, DeathLook look, float seconds,
         Func<bool> skipped, Action<GameObject> spawned) {
         if (card == null || look == DeathLook.None) yield break;
-        CardAttribute attribute = card.Definition?.Attribute ?? CardAttribute.Ethereal;
+        CardAttribute attribute = card.Definition?.Attribute ?? CardAttribute.Light;
         GameObject burst = Burst(card, look);
         if (burst != null) spawned?.Invoke(burst);
         card.Death.Begin(look, attribute);

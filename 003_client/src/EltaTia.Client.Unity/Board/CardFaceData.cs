@@ -29,16 +29,16 @@ public sealed class CardFaceData {
     /// <summary>The subtitle's type word, e.g. "Leader Equipment – Ethereal": an optional
     /// "Leader " prefix, the card type, then the attribute.</summary>
     public static string TypeLineOf(CardType type, CardAttribute attribute, bool leader)
-        => (leader ? "Leader " : "") + type + " – " + (attribute == CardAttribute.Ethereal ? "Ethereal" : "Nefarious");
+        => (leader ? "Leader " : "") + type + " – " + (attribute == CardAttribute.Light ? "Ethereal" : "Nefarious");
 
     /// <summary>Whether the type shows a stat box; events and field markers don't.</summary>
-    public static bool HasStatTab(CardType type) => type != CardType.Event && type != CardType.FieldMarker;
+    public static bool HasStatTab(CardType type) => type != CardType.Event && type != CardType.Realm;
 
     /// <summary>A face's data off a card's definition and its visible state: the shown stats are
     /// the visible card's stats (else the definition's), and the Hp half follows the visible
     /// CurrentHp when there is one. <paramref name="art"/> is the caller's already-resolved
     /// portrait, or null.</summary>
-    public static CardFaceData From(CardDefinition def, VisibleCard visible, Texture2D art) {
+    public static CardFaceData From(CardDefinition def, VisibleCard visible, Texture2D art = null) {
         StatLine? shown = null, basePair = null;
         bool hurt = false;
         if (def.Stats.HasValue && HasStatTab(def.Type)) {

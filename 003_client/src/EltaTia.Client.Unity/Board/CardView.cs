@@ -168,8 +168,8 @@ namespace EltaTia.Client.Unity.Board
             bool shown = hasData && (visible.FaceUp
                 || visible.Zone == Zone.Hand
                 || visible.Zone == Zone.Deck);
-            bool consumed = hasData && visible.Zone == Zone.Captured && !visible.FaceUp;
-            bool screen = hasData && visible.Zone == Zone.Staging && !visible.FaceUp;
+            bool consumed = hasData && visible.Zone == Zone.SoulSlot && !visible.FaceUp;
+            bool screen = hasData && visible.Zone == Zone.Ambush && !visible.FaceUp;
             bool face = shown || consumed || screen;
 
             _count.text = "";
@@ -179,8 +179,8 @@ namespace EltaTia.Client.Unity.Board
             _back.gameObject.SetActive(!face);
             // Face-down captured and screened cards show their face under a veil.
             _death.Show(consumed ? DeathLook.Captured
-                : screen ? DeathLook.Screen : DeathLook.None,
-                hasData ? definition.Attribute : CardAttribute.Common);
+                : screen ? DeathLook.Shattered : DeathLook.None,
+                hasData ? definition.Attribute : CardAttribute.Light);
             ShowBadges(hasData
                 ? KeywordBadges.For(visible.Status, definition.Keywords)
                 : Array.Empty<KeywordBadge>());
@@ -217,7 +217,7 @@ namespace EltaTia.Client.Unity.Board
         Vector2 ArtCenter()
         {
             var parts = CardParts.Shared;
-            var art = parts.Slot(Definition?.Attribute ?? CardAttribute.Common, "art-window").Mm;
+            var art = parts.Slot(Definition?.Attribute ?? CardAttribute.Light, "art-window").Mm;
             return new Vector2(art.center.x - parts.Trim.x / 2f,
                 parts.Trim.y / 2f - art.center.y) * FaceScale;
         }
@@ -476,7 +476,7 @@ namespace EltaTia.Client.Unity.Board
         }
 
         /// <summary>Your choices come in your colour; everyone else's in theirs.</summary>
-        public void SetFocus(Color? color, string label)
+        public void SetFocus(Color? color, string label = null)
         {
             _focus.gameObject.SetActive(color.HasValue);
             _focusLabel.gameObject.SetActive(color.HasValue && !string.IsNullOrEmpty(label));

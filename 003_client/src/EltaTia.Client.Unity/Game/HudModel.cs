@@ -8,9 +8,9 @@ namespace EltaTia.Client.Unity.Game
         public string Label;
         public Action OnClick;
         public bool Primary;
-        public HudButton(string label, Action onClick, bool primary = false)
+        public HudButton(string label, Action onClick, bool cta = false)
         {
-            Label = label; OnClick = onClick; Primary = primary;
+            Label = label; OnClick = onClick; Primary = cta;
         }
     }
 

@@ -18,10 +18,10 @@ namespace EltaTia.Client.Unity.Game
         readonly Label _name, _sub;
         PlayerPlate _data;
 
-        public HudPlate(VisualElement parent, bool top, TextTable text)
+        public HudPlate(VisualElement parent, bool opponent, TextTable text)
         {
             _t = text;
-            _box = Ui.Deco("plate-box " + (top ? "plate-box--top" : "plate-box--bottom"), parent);
+            _box = Ui.Deco("plate-box " + (opponent ? "plate-box--top" : "plate-box--bottom"), parent);
             _glow = Ui.Deco("plate-glow", _box);
             Ui.Deco("plate", _box);
             var medallion = Ui.Deco("medallion", _box);

@@ -243,7 +243,7 @@ namespace EltaTia.Client.Unity.Game
             }
 
             var status = new List<string>();
-            if (visible != null && visible.Zone == Zone.Emplaced && !visible.FaceUp)
+            if (visible != null && visible.Zone == Zone.SoulSlot && !visible.FaceUp)
             {
                 status.Add(_t.Get("detail.captured"));
             }
@@ -301,7 +301,7 @@ namespace EltaTia.Client.Unity.Game
             return d switch
             {
                 EffectDuration.ThisTurn => _t.Get("duration.thisTurn"),
-                EffectDuration.UntilControllersNextTurn => _t.Get("duration.untilEndOfOpponentsNextTurn"),
+                EffectDuration.UntilEndOfOpponentsNextTurn => _t.Get("duration.untilEndOfOpponentsNextTurn"),
                 EffectDuration.WhileSourceActive => _t.Get("duration.whileSourceActive"),
                 _ => _t.Get("duration.whileOnField"),
             };
@@ -391,7 +391,7 @@ namespace EltaTia.Client.Unity.Game
                 Step.KeepSelection => _t.Get("step.keepSelection"),
                 Step.Mulligan => _t.Get("step.mulligan"),
                 Step.SetupRecruit => _t.Get("step.setupRecruit"),
-                Step.Escalation => _t.Get("step.escalation"),
+                Step.EscalationChoice => _t.Get("step.escalation"),
                 _ => step.ToString(),
             };
         }

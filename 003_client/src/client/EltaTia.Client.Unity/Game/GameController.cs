@@ -548,7 +548,7 @@ namespace EltaTia.Client.Unity.Game
             var game = Game;
             var view = game.View;
             var winner = view?.Winner ?? game.Over?.Winner;
-            var reason = view?.EndReason ?? game.Over?.Reason ?? EndReason.Abort;
+            var reason = view?.EndReason ?? game.Over?.Reason ?? EndReason.Aborted;
             var loser = winner?.Opponent;
             string reasonText = reason switch
             {
@@ -558,7 +558,7 @@ namespace EltaTia.Client.Unity.Game
                 EndReason.Disconnected => _content.Text.Get(
                     game.Over?.Cause == Net.Protocol.GameOverCause.Absent ? "end.absent" : "end.disconnected",
                     Name(loser!.Value)),
-                EndReason.Abort => _content.Text.Get(AbortKey(game.Over?.Cause)),
+                EndReason.Aborted => _content.Text.Get(AbortKey(game.Over?.Cause)),
                 _ => _content.Text.Get("end.leaderCaptured", Name(loser!.Value)),
             };
             var viewer = _table.Viewer;
@@ -585,7 +585,7 @@ namespace EltaTia.Client.Unity.Game
                     }
                 };
             }
-            else if (reason != EndReason.Abort)
+            else if (reason != EndReason.Aborted)
             {
                 restart = () => RematchRequested?.Invoke();
             }
@@ -621,7 +621,7 @@ namespace EltaTia.Client.Unity.Game
             var view = game.View;
             _board.Sync(view, Highlights(view));
 
-            var started = view.TurnNumber > 0 && view.Step != Step.Setup;
+            var started = view.TurnNumber > 0 && view.Step != Step.SetupRecruit;
             _hud.SetHeader(started ? view.TurnNumber : 0, view.Step,
                 Name(view.TurnPlayer), view.TurnPlayer == viewer, view.Window is null ? null : Name(view.Window.Priority));
             var plates = PlayerPlates.For(view, BattlefieldMood.From(view, _content.Layout, id => _content.Cards.TryGet(id, out var d) ? d.Attribute : null),
@@ -875,7 +875,7 @@ namespace EltaTia.Client.Unity.Game
             {
                 switch (choice.Kind)
                 {
-                    case ChoiceKind.Number:
+                    case ChoiceKind.ChooseNumber:
                         _hud.ShowNumberDialog(t.Get("prompt.chooseNumber"), 1, choice.Options.Count,
                             n =>
                             {
@@ -886,8 +886,8 @@ namespace EltaTia.Client.Unity.Game
                                 }
                             });
                         return;
-                    case ChoiceKind.Default:
-                    case ChoiceKind.SomeCards:
+                    case ChoiceKind.OrderEffects:
+                    case ChoiceKind.ChooseCards:
                         var options = new List<HudOption>();
                         for (var i = 0; i < choice.Options.Count; i++)
                         {
@@ -906,7 +906,7 @@ namespace EltaTia.Client.Unity.Game
                         return;
                 }
             }
-            if (view.Step == Step.PlaceLeader && _interaction.Path.Count == 0)
+            if (view.Step == Step.LeaderSelection && _interaction.Path.Count == 0)
             {
                 var options = _interaction.Options.OfType<PickCard>()
                     .Select(pc => new HudOption
@@ -1538,7 +1538,7 @@ namespace EltaTia.Client.Unity.Game
             PlayerId? player = null;
             SlotId? slotId = null;
             if (card?.Visible is { Slot: { } } visible
-                && (visible.Zone == Zone.SoulZone || visible.Zone == Zone.RealmZone))
+                && (visible.Zone == Zone.SoulSlot || visible.Zone == Zone.RealmSlot))
             {
                 player = visible.Controller;
                 slotId = visible.Slot;

@@ -356,7 +356,7 @@ namespace EltaTia.Client.Unity.Board
 
             SetArtSprite(null, 1);
             _art.sprite = SpriteFactory.Square;
-            _art.color = d.Attribute == CardAttribute.Structure
+            _art.color = d.Attribute == CardAttribute.Light
                 ? new Color(0.36f, 0.31f, 0.22f)
                 : new Color(0.11f, 0.09f, 0.13f);
             _art.transform.localScale = new Vector3(size.x, size.y, 1);

@@ -224,7 +224,7 @@ namespace EltaTia.Client.Unity.Game
                     break;
 
                 case StepBannerStep sb:
-                    if (sb.Step is Step.Dawn or Step.Main or Step.Call)
+                    if (sb.Step is Step.Preparation or Step.Combat or Step.Emplacement)
                     {
                         _hud.Banner(_stepName(sb.Step), D(BannerSeconds));
                         yield return Wait(D(0.35f));

@@ -105,7 +105,7 @@ namespace EltaTia.Client.Unity.Board
         }
 
         /// <summary>Relevance colour and its label; no colour hides both.</summary>
-        public void SetFocus(Color? color, string label)
+        public void SetFocus(Color? color, string label = null)
         {
             _focus.gameObject.SetActive(color != null);
             _focusLabel.gameObject.SetActive(color != null && !string.IsNullOrEmpty(label));

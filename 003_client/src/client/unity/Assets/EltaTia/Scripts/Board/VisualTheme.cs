@@ -78,11 +78,11 @@ namespace EltaTia.Client.Unity.Board
         {
             switch (type)
             {
-                case CardType.Familiar: return new Color32(60, 88, 128, 255);
-                case CardType.Portentous: return new Color32(132, 72, 72, 255);
+                case CardType.Soul: return new Color32(60, 88, 128, 255);
+                case CardType.Ambush: return new Color32(132, 72, 72, 255);
                 case CardType.Event: return new Color32(112, 96, 64, 255);
-                case CardType.Item: return new Color32(84, 112, 72, 255);
-                case CardType.Arcane: return new Color32(138, 90, 60, 255);
+                case CardType.Armament: return new Color32(84, 112, 72, 255);
+                case CardType.Realm: return new Color32(138, 90, 60, 255);
             }
             return Slot;
         }
