@@ -74,7 +74,7 @@ internal sealed class EffectsSection : ICreatorSection, IBlockEditorHost
             return;
         }
         string path = JsonPath.Property(_ctx.CardPath, "effects");
-        _editor.Show(path, FieldType.EffectList);
+        _editor.Show(path, FieldType.CardEffects);
         JToken effects = card["effects"];
         Ui.Show(_none, effects == null || effects is JArray effectsArray && effectsArray.Count == 0);
         Ui.Show(_footer, !_ctx.IsReadOnly);

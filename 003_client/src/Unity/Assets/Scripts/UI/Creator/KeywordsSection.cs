@@ -47,7 +47,7 @@ namespace EltaTia.Client.Unity.Creator
         public void Refresh()
         {
             if (_ctx.Card == null) return;
-            _editor.Show(JsonPath.Property(_ctx.CardPath, "keywords"), FieldType.KeywordArray);
+            _editor.Show(JsonPath.Property(_ctx.CardPath, "keywords"), FieldType.CardKeywords);
         }
 
         /// <summary>The keyword's reminder text, for the keyword card task's line: the registry
@@ -55,7 +55,7 @@ namespace EltaTia.Client.Unity.Creator
         /// none - the task then shows just its name.</summary>
         private string Reminder(BlockRead read)
         {
-            if (read.Block?.Category != BlockCategory.Keyword
+            if (read.Block?.Category != BlockCategory.KeywordUse
                 || read.Node is not JObject task) return null;
             var name = task["keyword"] is JValue { Type: JTokenType.String } n ? (string)n : null;
             if (name == null || _ctx.Session.Workspace.Keywords.Root?["keywords"] is not JArray reg) return null;

@@ -299,7 +299,7 @@ namespace EltaTia.Client.Unity.Creator
             _cardTextHint.text = hint + "\n" + _t.Get("creator.kw.cardTextHint");
 
             var effectsPath = JsonPath.Property(scope, "effects");
-            _effects.Show(effectsPath, FieldType.Actions);
+            _effects.Show(effectsPath, FieldType.KeywordEffects);
             var effects = def["effects"];
             Ui.Show(_effectsNone, effects == null || (effects is JArray arr && arr.Count == 0));
             Ui.Show(_effectsFooter, !readOnly);
