@@ -35,6 +35,12 @@ namespace UnityEngine
         }
     }
 
+    public static class GUIUtility
+    {
+        /// <summary>The system clipboard, kept for the process.</summary>
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+
     public static class Debug
     {
         public static void LogWarning(object message) => Application.Log(message?.ToString(), LogType.Warning);

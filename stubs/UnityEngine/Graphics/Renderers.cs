@@ -23,6 +23,10 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool allowHDR { get; set; } = true;
+        public RenderTexture targetTexture { get; set; }
+
+        /// <summary>Renders once on demand; nothing is drawn.</summary>
+        public void Render() { }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect => (float)pixelWidth / pixelHeight;

@@ -190,8 +190,28 @@ namespace UnityEngine
 
         public Material(Shader shader) { this.shader = shader; }
 
+        public Material(Material source)
+        {
+            shader = source.shader;
+            mainTexture = source.mainTexture;
+            _floats = new System.Collections.Generic.Dictionary<string, float>(source._floats);
+        }
+
         public Shader shader { get; set; }
+        public Texture mainTexture { get; set; }
         public void SetFloat(string name, float value) => _floats[name] = value;
+    }
+
+    /// <summary>A camera's target; keeps its size, nothing is drawn into it.</summary>
+    public sealed class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth)
+        {
+            this.width = width;
+            this.height = height;
+        }
+
+        public void Release() { }
     }
 
     public sealed class Font : Object { }

@@ -9,6 +9,7 @@ namespace UnityEngine.UIElements
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
+        VisualElement Pick(Vector2 point);
     }
 
     public sealed class FocusController
@@ -39,6 +40,22 @@ namespace UnityEngine.UIElements
 
         public VisualElement visualTree { get; }
         public FocusController focusController { get; } = new FocusController();
+
+        /// <summary>The topmost shown element that takes the pointer and whose box holds the point (panel space);
+        /// children are above their parent, later siblings above earlier ones.</summary>
+        public VisualElement Pick(Vector2 point) => Pick(visualTree, point);
+
+        private static VisualElement Pick(VisualElement e, Vector2 point)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None) return null;
+            foreach (var child in e.HierarchyChildren.Reverse())
+            {
+                var hit = Pick(child, point);
+                if (hit != null) return hit;
+            }
+            return e.pickingMode == PickingMode.Position && e.resolvedStyle.visibility == Visibility.Visible
+                && e.worldBound.Contains(point) ? e : null;
+        }
 
         internal void Attached(VisualElement e) => _newlyAttached.Add(e);
 
