@@ -13,14 +13,14 @@ namespace EltaTia.Client.Unity.Board
     /// slots (art window, texts, icons) per attribute, the colours per type and attribute, and
     /// the images: frames, symbols, crowns, keyword icons and the back.
     ///
-    /// The built-in layout ("premium") is defined here; further layouts are image sets under
+    /// The built-in layout ("standard") is defined here; further layouts are image sets under
     /// Resources/EltaTia/Cards/Layouts, listed in its index and each described by its layout file.
     /// An image a layout lacks comes from the shared card images, and failing those is drawn here,
     /// so frames, symbols and crowns are never missing.
     /// </summary>
     public sealed class CardParts
     {
-        public const string BuiltIn = "premium";
+        public const string BuiltIn = "standard";
         public const string Root = "EltaTia/Cards/";
         public const string LayoutRoot = Root + "Layouts/";
         public const string MaterialPath = Root + "card-unlit";
