@@ -6,6 +6,7 @@ using EltaTia.Core;
 using EltaTia.Core.Commands;
 using EltaTia.Core.Data;
 using EltaTia.Core.Effects;
+using EltaTia.Creator.Catalog;
 using EltaTia.Creator.Documents;
 using EltaTia.Creator.Operations;
 using EltaTia.Creator.Session;
@@ -166,7 +167,7 @@ namespace EltaTia.Tests
         [Fact]
         public void ValidationPlacesFindingsAndRevealGoesThere()
         {
-            Assert.DoesNotContain(_session.Validation.Findings, f => f.Severity == FindingSeverity.Error);
+            Assert.Empty(_session.Validation.Findings);
 
             int i = IndexOf(Licht, "eltatia.lichtritter");
             _session.Execute(Edits.SetProperty(Licht, JsonPath.Index("cards", i), "rank", 9));
@@ -238,6 +239,47 @@ namespace EltaTia.Tests
             foreach (PlayerId player in new[] { PlayerId.P1, PlayerId.P2 })
                 Assert.True(engine.Submit(player, engine.GetLegalCommands(player).OfType<ChooseLeader>().First()).Accepted);
             Assert.Contains(engine.State.Player(PlayerId.P1).Hand, h => engine.State.Instance(h).CardId == tested);
+        }
+
+        [Fact]
+        public void ABrokenSetIsListedAndReportedWhileTheRestIsChecked()
+        {
+            File.WriteAllText(Path.Combine(_root, "Cards", "kaputt.json"), "{ \"cards\": [");
+            _session.ReloadDiscardingChanges();
+            var kaputt = _session.Sets().Single(s => s.File.Name == "kaputt");
+            Assert.True(kaputt.Broken);
+            Finding broken = Assert.Single(_session.Validation.Findings);
+            Assert.Equal((FindingSeverity.Error, "broken-file", kaputt.File, kaputt.Error), (broken.Severity, broken.Code, broken.File, broken.Message));
+        }
+
+        [Fact]
+        public void ANewSetIsWrittenAndItsDeletionRemovesTheFile()
+        {
+            _session.Execute(Edits.CreateCardSet("neu"));
+            Assert.Throws<ArgumentException>(() => _session.Execute(Edits.CreateCardSet("Neu")));
+            Assert.Equal(SaveStatus.Saved, _session.Save(false).Status);
+            string path = Path.Combine(_root, "Cards", "neu.json");
+            Assert.Equal(new JObject { ["schemaVersion"] = 1, ["cards"] = new JArray() }.ToString(), JObject.Parse(File.ReadAllText(path)).ToString());
+
+            _session.Execute(Edits.DeleteCardSet("neu"));
+            Assert.DoesNotContain(_session.Sets(), s => s.File == Neu);
+            Assert.Equal(new[] { Neu }, _session.Save(false).Files);
+            Assert.False(File.Exists(path));
+            Assert.Equal(SaveStatus.NothingToSave, _session.Save(false).Status);
+        }
+
+        [Fact]
+        public void TheCatalogKeepsWhatTheEngineRequiresOfATimingEffect()
+        {
+            JObject schatten = W.Get(FileRef.CardSet("schatten")).Root;
+            BlockContext inEffect = ContextScope.At(schatten, FileKind.CardSet, "cards[0].effects[0].resolve", W.Keywords.Root);
+            Assert.True(new[] { ContextRules.CardHasStats, ContextRules.KindHasTrigger, ContextRules.KindHasCost,
+                ContextRules.CombatTrigger, ContextRules.OptionalSelectable }.All(inEffect.Holds));
+            Assert.False(ContextScope.At(schatten, FileKind.CardSet, "cards[7].effects", W.Keywords.Root).Holds(ContextRules.CardHasStats));
+
+            BlockContext card = ContextScope.At(schatten, FileKind.CardSet, "cards[0].effects", W.Keywords.Root);
+            JToken created = BlockEditing.CreateFor(BlockCatalog.Find(BlockCategory.Effect, "Effect"), schatten["cards"][0]["effects"][0], card);
+            Assert.True(JToken.DeepEquals(schatten["cards"][0]["effects"][0], created));
         }
     }
 }

@@ -71,7 +71,7 @@ namespace EltaTia.Creator.Catalog
             blocks.AddRange(References());
             blocks.Add(new BlockSpec(BlockCategory.Continuous, "Continuous", BlockShape.Object, null, new[]
             {
-                Required("to", FieldType.Reference, "self"),
+                Required("to", FieldType.Selector, "self"),
                 Optional("while", FieldType.Predicate),
                 Required("modify", FieldType.ModifyKind, J("{ 'stats': { 'atk': 10 } }"))
             }));
