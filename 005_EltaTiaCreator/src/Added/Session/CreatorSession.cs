@@ -222,16 +222,12 @@ namespace EltaTia.Creator.Session
         {
             if (target == null) throw new ArgumentNullException(nameof(target));
             _mode = target.Mode;
-            if (target.Mode == WorkshopMode.Keywords)
-            {
-                if (target.KeywordName != null) SelectedKeyword = target.KeywordName;
-            }
-            else
-            {
-                if (target.Set != null && target.Set != CurrentSet) OpenSet(target.Set, 0);
-                if (target.CardId != null) _cardIndex = IndexOf(target.CardId);
-            }
-            Workspace.NotifyChanged();
+            bool opened = target.Mode == WorkshopMode.Cards && target.Set != null && target.Set != CurrentSet;
+            if (opened) OpenSet(target.Set, 0);
+            if (target.Mode == WorkshopMode.Keywords && target.KeywordName != null) SelectedKeyword = target.KeywordName;
+            if (target.Mode == WorkshopMode.Cards && target.CardId != null) _cardIndex = IndexOf(target.CardId);
+            if (opened) Workspace.NotifyChanged();
+            else Changed?.Invoke();
         }
 
         // ---- Internals ----------------------------------------------------------
