@@ -229,7 +229,7 @@ namespace EltaTia.Tests
 
             TestGamePlan plan = TestGameBuilder.Plan(snapshot, layout, rules, TestGameBuilder.DefaultOptions(cards, decks, tested));
             Assert.Empty(plan.Problems);
-            Assert.Equal("lichtorden", plan.Deck1.Cards.Count > 0 ? decks.First(d => plan.Deck1.Id.EndsWith(d.Id)).Id : null);
+            Assert.Equal(TestGameBuilder.TestIdPrefix + "lichtorden", plan.Deck1.Id);
             Assert.Equal(3, plan.Deck1.Cards.Count(c => c == tested));
             Assert.Empty(DeckValidator.Validate(plan.Deck1.Cards, cards, rules));
             Assert.Empty(DeckValidator.Validate(plan.Deck2.Cards, cards, rules));
