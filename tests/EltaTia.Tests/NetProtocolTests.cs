@@ -10,6 +10,7 @@ using EltaTia.Core.Determinism;
 using EltaTia.Core.Effects;
 using EltaTia.Core.Events;
 using EltaTia.Net.Protocol;
+using EltaTia.Server;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -128,33 +129,23 @@ namespace EltaTia.Tests
             Assert.Equal(new byte[] { Frames.Plain, Frames.Deflated }, kinds.OrderBy(k => k));
         }
 
-        /// <summary>Numbers a seat is given: 1000 and up, never the engine's own.</summary>
-        private sealed class SeatIds : IIdWriter, IIdReader
-        {
-            public int Write(InstanceId id) => 1000 + id.Value;
-            public bool MayKnow(InstanceId id) => true;
-            public InstanceId Read(int wire) => new InstanceId(wire - 1000);
-        }
-
         [Fact]
-        public void CardsCrossTheWireOnlyAsTheSeatsNumbers()
+        public void CardsCrossTheWireOnlyAsTheSeatsMaskNumbers()
         {
             Update update = PlayedUpdate(DataPackage.FromFolder(DataFolder, 1).Load(out _), out _);
-            var seat = new SeatIds();
-            JObject sent = MessageJson.ToJson(update, seat);
+            var visible = update.View.AllVisibleCards().Select(c => c.Id).ToList();
+            var mask = new IdMask();
+            mask.Begin(visible, Reveals.In(update.Events, update.View.Viewer));
+            JObject sent = MessageJson.ToJson(update, mask);
+            mask.End(visible);
 
             var client = (Update)MessageJson.FromJson(sent);
+            Assert.Equal(visible, client.View.AllVisibleCards().Select(c => mask.Issued[c.Id.Value]));
             Assert.NotEmpty(client.Known);
-            Assert.All(client.Known.Keys, k => Assert.True(k >= 1000));
-            Assert.All(client.View.AllVisibleCards(), c => Assert.True(c.Id.Value >= 1000));
-            var named = client.Legal.Select(CommandJson.ToJson)
-                .SelectMany(o => new[] { o["card"], o["ambush"], o["source"] }.Concat(o["cards"] ?? new JArray()))
-                .Where(t => t != null).Select(t => (int)t).ToList();
-            Assert.NotEmpty(named);
-            Assert.All(named, n => Assert.True(n >= 1000));
-
-            var server = (Update)MessageJson.FromJson(sent, seat);
-            Assert.True(JToken.DeepEquals(MessageJson.ToJson(update), MessageJson.ToJson(server)));
+            Assert.All(client.Known, k => Assert.Equal(update.Known[mask.Issued[k.Key].Value], k.Value));
+            Assert.Contains(client.Legal, c => c is RecruitSoul);
+            Assert.Equal(update.Legal.Select(c => CommandJson.ToJson(c).ToString()),
+                client.Legal.Select(c => CommandJson.ToJson(CommandWire.FromJson(CommandJson.ToJson(c), mask)).ToString()));
         }
 
         [Fact]
