@@ -344,7 +344,7 @@ namespace EltaTia.Client.Unity.Creator
 
         private static string FileLabel(FileRef file) => file.Kind switch
         {
-            FileKind.Keyword => "Keywords/" + file.Name + ".json",
+            FileKind.Keywords => "Keywords/" + file.Name + ".json",
             FileKind.Deck => "Decks/" + file.Name + ".json",
             _ => "Cards/" + file.Name + ".json"
         };
@@ -467,7 +467,7 @@ namespace EltaTia.Client.Unity.Creator
             // Keywords workshop is open, its better destination is their named editor slot;
             // otherwise the more specific "chip in this card" target is kept.
             if (_session.Mode == WorkshopMode.Keywords &&
-                finding.File.Kind == FileKind.Card &&
+                finding.File.Kind == FileKind.CardSet &&
                 finding.KeywordName != null && finding.KeywordPath != null)
             {
                 target = new RevealTarget
@@ -588,7 +588,7 @@ namespace EltaTia.Client.Unity.Creator
                     else
                         onSaved?.Invoke();
                     break;
-                case SaveStatus.NoChanges:
+                case SaveStatus.NothingToSave:
                     onSaved?.Invoke();
                     break;
                 case SaveStatus.Invalid:
@@ -605,10 +605,13 @@ namespace EltaTia.Client.Unity.Creator
                             new(_t.Get("creator.cancel"), null, false, true)
                         });
                     break;
-                case SaveStatus.Failed:
+                case SaveStatus.WriteError:
                     string failedFile = outcome.Files.Count > 0 ? FileLabel(outcome.Files[0]) : "?";
                     _dialogs.Message(_t.Get("creator.saveFailed"),
                         new[] { _t.Get("creator.writeError", failedFile, outcome.Error) });
+                    break;
+                case SaveStatus.ReadOnly:
+                    _dialogs.Message(_t.Get("creator.saveFailed"), new[] { _t.Get("creator.status.readOnly") });
                     break;
             }
             _needsRefresh = true;

@@ -30,7 +30,7 @@ internal sealed class BasicDataSection : ICreatorSection
     /// <summary>The selectable ranks; the picker index is the stored rank.</summary>
     private static readonly string[] Ranks = { "0", "1", "2", "3" };
 
-    private static readonly string[] Attributes = { CardAttribute.Attack.ToString(), CardAttribute.Heroic.ToString() };
+    private static readonly string[] Attributes = { CardAttribute.Light.ToString(), CardAttribute.Dark.ToString() };
 
     private CreatorScreenContext _ctx = null!;
     private TextTable _t = null!;
@@ -172,7 +172,7 @@ internal sealed class BasicDataSection : ICreatorSection
             CreatorInputs.SetQuietly(_stats[i], StatValue(stats, StatKeys[i]));
         }
 
-        Ui.Show(_leaderRow, type == CardType.Leader.ToString());
+        Ui.Show(_leaderRow, type == CardType.Soul.ToString());
         CreatorInputs.SetQuietly(_leader, HasLeader(card));
         CreatorInputs.SetQuietly(_flavor, Str(card, "flavor") ?? "");
         CreatorInputs.SetQuietly(_notes, Str(card, "designNotes") ?? "");
@@ -243,7 +243,7 @@ internal sealed class BasicDataSection : ICreatorSection
             edits.Add(Edits.SetProperty(set, path, "stats", null!, null!));
         }
 
-        if (type != CardType.Leader.ToString() && HasLeader(card))
+        if (type != CardType.Soul.ToString() && HasLeader(card))
         {
             edits.Add(LabelsCommand(card, false));
         }
@@ -334,7 +334,7 @@ internal sealed class BasicDataSection : ICreatorSection
 
     /// <summary>Whether a card of this type carries stats.</summary>
     public static bool NeedsStats(string type) =>
-        type == CardType.Leader.ToString() || type == CardType.Unit.ToString() || type == CardType.Summon.ToString();
+        type == CardType.Soul.ToString() || type == CardType.Armament.ToString() || type == CardType.Realm.ToString();
 
     private static JObject DefaultStats() => new JObject
     {

@@ -114,7 +114,7 @@ namespace EltaTia.Client.Unity.Creator
                 T.Get("creator.art.replaceTitle"),
                 new[] { T.Get("creator.art.replaceText", names) },
                 null,
-                new DialogButton(T.Get("creator.art.replace"), () => Copy(bytes, target, existing, set, cardPath, name), isPrimary: true),
+                new DialogButton(T.Get("creator.art.replace"), () => Copy(bytes, target, existing, set, cardPath, name), primary: true),
                 new DialogButton(T.Get("creator.cancel"), null, isCancel: true));
         }
 

@@ -21,8 +21,8 @@ namespace EltaTia.Client.Unity.Creator
         // The card types offered when creating one.
         public static readonly CardType[] Types =
         {
-            CardType.Player, CardType.Enemy, CardType.Equipment,
-            CardType.Passive, CardType.Crowd,
+            CardType.Soul, CardType.Event, CardType.Realm,
+            CardType.Armament, CardType.Ambush,
         };
 
         private readonly CreatorSession _session;
@@ -146,7 +146,7 @@ namespace EltaTia.Client.Unity.Creator
             string id = _session.SelectedCardId;
             if (!Run(_t.Get("creator.moveToSet"), CardOperations.MoveToSet(W, from, _session.SelectedCardIndex, target))) return;
             // Follow the card to its new home.
-            _session.GoTo(new RevealTarget { Mode = WorkshopMode.Card, Set = target, CardId = id });
+            _session.GoTo(new RevealTarget { Mode = WorkshopMode.Cards, Set = target, CardId = id });
         }
 
         public void ChangeId()

@@ -1,4 +1,3 @@
-using EltaTia.Creator.Localization;
 using UnityEngine.InputSystem;
 
 namespace EltaTia.Client.Unity.Creator;

@@ -20,7 +20,7 @@ internal static class CreatorStores
         List<StoredFile> files = new List<StoredFile>();
         foreach (UnityEngine.TextAsset card in asset.cardFiles)
         {
-            files.Add(new StoredFile(FileKind.Card, card.name, card.text));
+            files.Add(new StoredFile(FileKind.CardSet, card.name, card.text));
         }
 
         files.Add(new StoredFile(FileKind.Keywords, FileRef.Keywords.Name, asset.keywords.text));
@@ -29,6 +29,6 @@ internal static class CreatorStores
             files.Add(new StoredFile(FileKind.Deck, deck.name, deck.text));
         }
 
-        return new MemoryCardStore(files, ownsFiles: false);
+        return new MemoryCardStore(files, isWritable: false);
     }
 }

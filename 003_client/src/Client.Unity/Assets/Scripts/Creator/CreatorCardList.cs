@@ -62,7 +62,7 @@ namespace EltaTia.Client.Unity.Creator
             _rank = Filter(filters, _t.Get("creator.field.rank"),
                 new[] { all }.Concat(Enumerable.Range(0, 4).Select(r => r.ToString())));
             _attribute = Filter(filters, _t.Get("creator.field.attribute"),
-                new[] { all, CardAttribute.Attack.ToString(), CardAttribute.Defense.ToString() });
+                new[] { all, CardAttribute.Light.ToString(), CardAttribute.Dark.ToString() });
             foreach (var filter in new[] { _type, _rank, _attribute })
                 filter.RegisterValueChangedCallback(_ => ApplyFilter());
 
@@ -105,8 +105,8 @@ namespace EltaTia.Client.Unity.Creator
                 Search = _search.value,
                 Type = _type.index > 0 ? CreatorCardActions.Types[_type.index - 1] : (CardType?)null,
                 Rank = _rank.index > 0 ? _rank.index - 1 : (int?)null,
-                Attribute = _attribute.index == 1 ? CardAttribute.Attack
-                    : _attribute.index == 2 ? CardAttribute.Defense : (CardAttribute?)null,
+                Attribute = _attribute.index == 1 ? CardAttribute.Light
+                    : _attribute.index == 2 ? CardAttribute.Dark : (CardAttribute?)null,
             };
         }
 

@@ -33,7 +33,7 @@ namespace EltaTia.Client.Unity.Creator
 
         /// <summary>A modal with the given title, body lines, an optional content element and buttons (first one gets Enter).
         /// Returns the dialog box for further additions.</summary>
-        public VisualElement Show(string title, IEnumerable<string> lines, VisualElement content, params DialogButton[] buttons)
+        public VisualElement Show(string title, IEnumerable<string> lines, VisualElement content = null, params DialogButton[] buttons)
         {
             Close();
             HideTooltip();

@@ -25,7 +25,7 @@ namespace EltaTia.Client.Unity.Creator
 				Name = Str(card, "name") ?? "",
 				TypeLine = CardFormatter.TypeLine(type, rank, attribute, BasicDataSection.HasLeader(card)),
 				ArtRef = Str(card, "artRef"),
-				Attribute = attribute == nameof(CardAttribute.Black) ? CardAttribute.Black : CardAttribute.White,
+				Attribute = attribute == nameof(CardAttribute.Dark) ? CardAttribute.Dark : CardAttribute.Light,
 				Flavor = Str(card, "flavor"),
 			};
 			if (card["stats"] is JObject stats)
@@ -42,11 +42,11 @@ namespace EltaTia.Client.Unity.Creator
 			return data;
 		}
 
-		public static CardFaceData Face(JObject card, string rules, bool rulesIsSuggestion)
+		public static CardFaceData Face(JObject card, string rules, bool rulesIsSuggestion = false)
 		{
 			if (!Enum.TryParse(Str(card, "type") ?? "", out CardType type) || !Enum.IsDefined(typeof(CardType), type))
 				return null;
-			var attribute = Str(card, "attribute") == nameof(CardAttribute.Black) ? CardAttribute.Black : CardAttribute.White;
+			var attribute = Str(card, "attribute") == nameof(CardAttribute.Dark) ? CardAttribute.Dark : CardAttribute.Light;
 			StatLine? stats = null;
 			if (card["stats"] is JObject s && CardFaceData.HasStatTab(type))
 				stats = new StatLine(Int(s, "atk"), Int(s, "def"), Int(s, "hp"));
@@ -56,11 +56,11 @@ namespace EltaTia.Client.Unity.Creator
 				Attribute = attribute,
 				Rank = (card["rank"] as JValue)?.Type == JTokenType.Integer ? card["rank"].ToString() : "?",
 				Name = Str(card, "name") ?? "",
-				TypeLine = CardFaceData.TypeLineOf(type, attribute, type == CardType.Unit && BasicDataSection.HasLeader(card)),
+				TypeLine = CardFaceData.TypeLineOf(type, attribute, type == CardType.Soul && BasicDataSection.HasLeader(card)),
 				Rules = rules ?? "",
 				RulesIsSuggestion = rulesIsSuggestion,
 				Flavor = Str(card, "flavor"),
-				Leader = type == CardType.Unit && BasicDataSection.HasLeader(card),
+				Leader = type == CardType.Soul && BasicDataSection.HasLeader(card),
 				Stats = stats,
 			};
 		}

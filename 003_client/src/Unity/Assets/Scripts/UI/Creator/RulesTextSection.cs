@@ -121,7 +121,7 @@ namespace EltaTia.Client.Unity.Creator
             //  On an own base the line says whether the text is the accepted suggestion or the
             //  creator's own.
             string state = null;
-            if (!empty && st == TextState.Own)
+            if (!empty && st == TextState.Current)
                 state = _t.Get(SameText(text, suggestion) ? "creator.rules.stateAccepted" : "creator.rules.stateOwn");
             _state.text = state ?? "";
             Ui.Show(_state, state != null);
