@@ -35,7 +35,7 @@ namespace EltaTia.Client.Unity.Board
             return Mathf.Max(1, Mathf.RoundToInt(width * Screen.height / ReferenceHeight));
         }
 
-        public static CardPortrait Create(int width)
+        public static CardPortrait Create(int width = 504) // 504: the built-in 63 mm trim at 8 px/mm
         {
             var go = new GameObject("Card Portrait");
             go.transform.position = Origin + new Vector3(Spacing * _count++, 0f, 0f);
