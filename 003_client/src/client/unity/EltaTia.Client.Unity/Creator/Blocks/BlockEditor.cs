@@ -25,6 +25,7 @@ internal sealed class BlockEditor
         public VisualElement Box;
         public VisualElement Head;
         public VisualElement Body;
+        public Label Error;
     }
 
     private sealed class JsonView
@@ -198,13 +199,21 @@ internal sealed class BlockEditor
 
     private void ApplyErrors()
     {
+        foreach ((_, VisualElement box, Label error) in _slots)
+        {
+            Ui.Show(error, false);
+            box.EnableInClassList("cr-be-slot--error", false);
+        }
+        // A place may answer for more than one path (a block for its name field too): any finding shows.
         foreach ((string path, VisualElement box, Label error) in _slots)
         {
             string relative = CreatorFieldRegistry.Relative(path, Env.Scope);
             string message = relative == null ? null : _errors?.Invoke(relative);
-            error.text = message ?? "";
-            Ui.Show(error, message != null);
-            box.EnableInClassList("cr-be-slot--error", message != null);
+            if (message == null)
+                continue;
+            error.text = message;
+            Ui.Show(error, true);
+            box.EnableInClassList("cr-be-slot--error", true);
         }
     }
 
@@ -215,10 +224,10 @@ internal sealed class BlockEditor
         slot.Head = Ui.Box("cr-row cr-be-head", slot.Box);
         if (label != null)
             Ui.Label(label, "cr-field-label", slot.Head);
-        Label error = Ui.Label("", "cr-be-error", slot.Box);
-        Ui.Show(error, false);
+        slot.Error = Ui.Label("", "cr-be-error", slot.Box);
+        Ui.Show(slot.Error, false);
         slot.Body = Ui.Box("cr-be-body", slot.Box);
-        _slots.Add((path, slot.Box, error));
+        _slots.Add((path, slot.Box, slot.Error));
         string relative = CreatorFieldRegistry.Relative(path, Env.Scope);
         if (!string.IsNullOrEmpty(relative))
             Env.Context.Fields.Register(relative, slot.Box);
@@ -288,9 +297,11 @@ internal sealed class BlockEditor
             Json(read.Path, false, slot.Body);
             return;
         }
+        if (current.TagField != null)
+            _slots.Add((JsonPath.Property(read.Path, current.TagField), slot.Box, slot.Error)); // its name is the block
         if (BlockCatalog.InCategory(current.Category).Count > 1)
         {
-            DropdownField kinds = Kinds(slot.Head, current, read.Context,
+            DropdownField kinds = Kinds(slot.Head, read.Path, current, read.Context,
                 b => Set(read.Path, Converted(read.Node, b, read.Context), T.Get("creator.edit.kind")));
             if (current.Category == BlockCategory.Expression)
                 Env.Context.Dialogs.Tooltip(kinds, () => T.Get("creator.be.expressionTip"));
@@ -305,13 +316,13 @@ internal sealed class BlockEditor
     }
 
     /// <summary>The menu of the blocks the context allows in the current block's category.</summary>
-    private DropdownField Kinds(VisualElement parent, BlockSpec current, BlockContext ctx, Action<BlockSpec> change)
+    private DropdownField Kinds(VisualElement parent, string path, BlockSpec current, BlockContext ctx, Action<BlockSpec> change)
     {
         List<BlockSpec> kinds = BlockCatalog.InCategory(current.Category)
             .Where(b => b == current || (ctx.IsAllowed(b) && !IsGroupBlock(b)))
             .ToList();
         return Dropdown(parent, kinds, b => BlockTexts.Block(T, b), kinds.IndexOf(current), null,
-            b => { if (b != current) change(b); }, "cr-be-kind");
+            b => { if (b != current) change(b); }, "cr-be-kind", "kind:" + path);
     }
 
     /// <summary>The block turned into another kind, keeping what fits (a constant is written as its number).</summary>
@@ -550,7 +561,7 @@ internal sealed class BlockEditor
     {
         if (!IsGroup(read))
         {
-            Kinds(slot.Head, read.Block, read.Context,
+            Kinds(slot.Head, read.Path, read.Block, read.Context,
                 b => Set(read.Path, Converted(read.Node, b, read.Context), T.Get("creator.edit.kind")));
             Fields(read, slot.Body);
             if (!ReadOnly && read.Node is JObject)
@@ -563,7 +574,7 @@ internal sealed class BlockEditor
         PredicateGroup group = PredicateGroup.Read(read.Node);
         var modes = new[] { PredicateGroupMode.All, PredicateGroupMode.Any };
         Dropdown(slot.Head, modes, m => T.Get(m == PredicateGroupMode.All ? "creator.be.modeAll" : "creator.be.modeAny"),
-            Array.IndexOf(modes, group.Mode), null, m => WriteGroup(read, m, group.Conditions), "cr-be-mode");
+            Array.IndexOf(modes, group.Mode), null, m => WriteGroup(read, m, group.Conditions), "cr-be-mode", "mode:" + read.Path);
         IReadOnlyList<BlockRead> members = read.Block == null ? read.Items : read.Fields[0].Value.Items;
         for (int i = 0; i < members.Count; i++)
         {
@@ -573,7 +584,7 @@ internal sealed class BlockEditor
             memberSlot.Box.AddToClassList("cr-be-condition");
             if (member.Status == ReadStatus.Block && member.Block != null && (member.Node is JProperty || !IsGroup(member)))
             {
-                Kinds(memberSlot.Head, member.Block, member.Context, b => WriteGroup(read, group.Mode,
+                Kinds(memberSlot.Head, member.Path, member.Block, member.Context, b => WriteGroup(read, group.Mode,
                     group.Conditions.Select((c, j) => j == at ? Converted(c, b, member.Context) : c).ToList()));
                 Fields(member, memberSlot.Body);
             }
@@ -621,7 +632,8 @@ internal sealed class BlockEditor
         Dropdown(slot.Head, modes, m => T.Get(m ? "creator.be.selectorRef" : "creator.be.selectorFilter"),
             byReference ? 0 : 1, null, m => Set(read.Path,
                 m ? new JValue(read.Context.ReferenceOptions().FirstOrDefault() ?? "self")
-                  : BlockValues.ForType(FieldType.Predicate, read.Context), T.Get("creator.edit.kind")), "cr-be-mode");
+                  : BlockValues.ForType(FieldType.Predicate, read.Context), T.Get("creator.edit.kind")), "cr-be-mode",
+            "mode:" + read.Path);
         if (byReference)
             Reference(read, slot);
         else
@@ -800,6 +812,9 @@ internal sealed class BlockEditor
     {
         Ui.Label(T.Get("creator.be.unknown") + (read.Problem == null ? "" : ": " + read.Problem), "cr-be-problem-text", slot.Head);
         Json(read.Path, false, slot.Body);
+        // Edited as a whole: a finding on one of its keys shows here.
+        foreach (JProperty key in (read.Node as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+            _slots.Add((JsonPath.Property(read.Path, key.Name), slot.Box, slot.Error));
     }
 
     /// <summary>The value as text; what is typed stays a draft until it is applied.</summary>
