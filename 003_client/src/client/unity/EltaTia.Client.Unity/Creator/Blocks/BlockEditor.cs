@@ -148,7 +148,7 @@ internal sealed class BlockEditor
         }
         if (commands.Count == 0)
             return null;
-        if (!Env.Execute(T.Get("creator.edit.json"), commands.Where(c => c != null).ToArray()))
+        if (!Env.Execute(T.Get("creator.edit.json"), commands.ToArray()))
             return first;
         _drafts.Clear();
         return null;
