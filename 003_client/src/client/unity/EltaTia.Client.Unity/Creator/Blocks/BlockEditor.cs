@@ -633,7 +633,7 @@ internal sealed class BlockEditor
             byReference ? 0 : 1, null, m => Set(read.Path,
                 m ? new JValue(read.Context.ReferenceOptions().FirstOrDefault() ?? "self")
                   : BlockValues.ForType(FieldType.Predicate, read.Context), T.Get("creator.edit.kind")), "cr-be-mode",
-            "mode:" + read.Path);
+            "selector:" + read.Path);
         if (byReference)
             Reference(read, slot);
         else
