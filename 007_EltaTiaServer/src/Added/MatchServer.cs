@@ -492,16 +492,18 @@ namespace EltaTia.Server
         {
             var engine = match.Engine;
             var view = engine.GetView(seat.Player);
-            var visible = view.AllVisibleCards().Select(c => c.Id).ToList();
+            var legal = engine.State.IsGameOver ? new List<Command>() : engine.GetLegalCommands(seat.Player).ToList();
+            // The seat may name what it sees and what it may act on (a leader is chosen from the deck).
+            var offered = legal.SelectMany(CommandCards.Of).ToList();
+            var visible = view.AllVisibleCards().Select(c => c.Id).Concat(offered).ToList();
             var revealed = Reveals.In(events, seat.Player).ToList();
             seat.Mask.Begin(visible, revealed);
-            // The cards the events showed, by the numbers the seat knows them under, for when they are out of sight again.
+            // The cards the events showed or the commands offer, by the seat's numbers, for when they are out of sight.
             var known = new Dictionary<int, CardId>();
-            foreach (var id in revealed) known[seat.Mask.Write(id)] = engine.State.Instance(id).CardId;
+            foreach (var id in revealed.Concat(offered)) known[seat.Mask.Write(id)] = engine.State.Instance(id).CardId;
             var update = new Update
             {
-                Seq = ++seat.Seq, Answers = answers, View = view, Events = events.ToList(), Known = known,
-                Legal = engine.State.IsGameOver ? new List<Command>() : engine.GetLegalCommands(seat.Player).ToList(),
+                Seq = ++seat.Seq, Answers = answers, View = view, Events = events.ToList(), Known = known, Legal = legal,
                 Clock = match.Clock.StateFor(seat.Player, _now),
             };
             var json = MessageJson.ToJson(update, seat.Mask);
