@@ -40,6 +40,8 @@ namespace EltaTia.Tests
                 _listener.Start();
             }
 
+            public int Port => _listener.Port;
+
             public MatchConnection Connect(string name, string hash = null, Func<DataPackage, bool> accept = null) =>
                 Join(ServerTests.Connect(_listener.Port, name, hash ?? Data.Package.Hash, accept));
 
@@ -130,6 +132,12 @@ namespace EltaTia.Tests
             foreach (var arg in new[] { FindProgram(), "--port", "0", "--data", CoreData.Folder, "--catalog", Path.Combine(dir, "catalog"), "--store", Path.Combine(dir, "store") })
                 start.ArgumentList.Add(arg);
             using var program = Process.Start(start);
+            try { RunAgainst(program, lines); }
+            finally { if (!program.HasExited) program.Kill(); }
+        }
+
+        private void RunAgainst(Process program, List<string> lines)
+        {
             program.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             program.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             program.BeginOutputReadLine();
@@ -185,10 +193,8 @@ namespace EltaTia.Tests
                 Assert.Empty(c.Game.View.Opponent.Hand);
                 Assert.True(c.Game.View.Opponent.HandCount > 0);
             }
-            host.Until(() => a.Game.View.Pending.Players.Count == 1 && !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer,
+            host.Until(() => a.Game.View.Pending.Players.Count == 1 && !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer && a.Game.Seq == b.Game.Seq,
                 () => { Move(a, rng); Move(b, rng); });
-            int rounds = 0;
-            host.Until(() => ++rounds > 50);
             var idle = a.Game.MustDecide ? b : a;
             Changes(idle);
             idle.Submit(new EndPhase());
@@ -243,7 +249,7 @@ namespace EltaTia.Tests
             var (a, b) = Pair(host);
             var rng = new Random(11);
             Play(host, rng, 12, a, b);
-            host.Until(() => !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer);
+            host.Until(() => !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer && a.Game.Seq == b.Game.Seq);
             var (turn, seen) = (a.Game.View.TurnNumber, a.Game.Seq);
             a.Close();
             host.Until(() => !b.Game.OpponentConnected);
@@ -283,7 +289,7 @@ namespace EltaTia.Tests
             var host = new Host(Data, new FileMatchStore(store));
             var (a, b) = Pair(host);
             Play(host, new Random(13), 20, a, b);
-            host.Until(() => !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer);
+            host.Until(() => !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer && a.Game.Seq == b.Game.Seq);
             var before = (a.Game.View.TurnNumber, a.Game.View.Step, a.Game.View.Self.Hand.Count, b.Game.View.Self.Hand.Count);
             var tokens = new[] { a.Seat.Token, b.Seat.Token };
             host.Dispose();
@@ -310,6 +316,54 @@ namespace EltaTia.Tests
             Assert.Equal(Data.Package.Hash, received.Hash);
             Assert.Equal(Data.Package.Hash, a.Welcome.DataHash);
             Assert.Equal(ConnectionStage.Ready, a.Stage);
+        }
+        [Fact]
+        public void AnAbsentPlayerLosesWhenTheReconnectWindowCloses()
+        {
+            var clock = new ManualClock();
+            var listener = new InProcessListener();
+            var server = new MatchServer(new ServerOptions { EnforceLimits = false }, DataCatalog.Single(Data), null, null, clock);
+            server.Listen(listener);
+            MatchConnection Open(string name) => new MatchConnection(listener.Connect("10.0.0.1:5000"),
+                new ClientIdentity { Name = name, DataVersion = 1, DataHash = Data.Package.Hash }, _ => true, false, clock.UtcNow);
+            var a = Open("Ada");
+            var b = Open("Bo");
+            void Pump() { for (int i = 0; i < 3; i++) { server.Tick(); a.Tick(clock.UtcNow); b.Tick(clock.UtcNow); } }
+            Pump();
+            a.CreateMatch(Deck(0));
+            Pump();
+            b.JoinMatch(a.Seat.Code, Deck(1));
+            Pump();
+            a.SetReady(true);
+            b.SetReady(true);
+            Pump();
+            a.Close();
+            Pump();
+            Assert.False(b.Game.OpponentConnected);
+            clock.Advance(TimeSpan.FromSeconds(100));
+            Pump();
+            Assert.Null(b.Game.Over);
+            clock.Advance(TimeSpan.FromSeconds(21));
+            Pump();
+            Assert.Equal(GameOverCause.Absent, b.Game.Over.Cause);
+            Assert.Equal(b.Game.Seat, b.Game.Over.Winner);
+        }
+
+        [Fact]
+        public void AClientOfAnotherProtocolOrEngineIsRejected()
+        {
+            using var host = new Host(Data);
+            foreach (var (hello, serverNewer) in new[] { (new Hello { Protocol = 0, Name = "Alt" }, true), (new Hello { EngineVersion = "9.0.0", Name = "Neu" }, false) })
+            {
+                var link = WebSocketConnection.ConnectAsync(new Uri($"ws://127.0.0.1:{host.Port}/ws"), ProtocolInfo.MaxServerMessage, TimeSpan.FromSeconds(10)).Result;
+                var replies = new System.Collections.Concurrent.ConcurrentQueue<Message>();
+                link.Received += f => replies.Enqueue(Frames.DecodeMessage(f, ProtocolInfo.MaxServerMessage));
+                link.Send(Frames.Encode(hello));
+                host.Until(() => !replies.IsEmpty && !link.IsOpen);
+                var rejected = Assert.IsType<Rejected>(Assert.Single(replies));
+                Assert.Equal(RejectReason.VersionMismatch, rejected.Reason);
+                Assert.Equal(serverNewer, rejected.ServerNewer);
+            }
         }
     }
 }
