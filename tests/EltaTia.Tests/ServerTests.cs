@@ -193,8 +193,8 @@ namespace EltaTia.Tests
                 Assert.Empty(c.Game.View.Opponent.Hand);
                 Assert.True(c.Game.View.Opponent.HandCount > 0);
             }
-            host.Until(() => a.Game.View.Pending.Players.Count == 1 && !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer && a.Game.Seq == b.Game.Seq,
-                () => { Move(a, rng); Move(b, rng); });
+            bool Settled() => a.Game.View.Pending.Players.Count == 1 && !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer && a.Game.Seq == b.Game.Seq;
+            host.Until(Settled, () => { if (!Settled()) { Move(a, rng); Move(b, rng); } });
             var idle = a.Game.MustDecide ? b : a;
             Changes(idle);
             idle.Submit(new EndPhase());
