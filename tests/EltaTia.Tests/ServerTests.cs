@@ -133,7 +133,11 @@ namespace EltaTia.Tests
                 start.ArgumentList.Add(arg);
             using var program = Process.Start(start);
             try { RunAgainst(program, lines); }
-            finally { if (!program.HasExited) program.Kill(); }
+            finally
+            {
+                if (!program.HasExited) program.Kill();
+                Directory.Delete(dir, true);
+            }
         }
 
         private void RunAgainst(Process program, List<string> lines)
@@ -304,6 +308,7 @@ namespace EltaTia.Tests
             int seq = a2.Game.Seq;
             Play(again, new Random(17), 6, a2, b2);
             Assert.True(a2.Game.Seq > seq);
+            Directory.Delete(store, true);
         }
 
         [Fact]
