@@ -261,6 +261,46 @@ namespace EltaTia.Tests
         }
 
         [Fact]
+        public void AnIllegalRulesDocumentIsRefused()
+        {
+            var texts = GameDataLoader.FromPackage(Content.Package, File.ReadAllText(Path.Combine(Resources, "positions.json")),
+                File.ReadAllText(Path.Combine(Resources, "german.json")));
+            texts.Rules = "{ \"Section2_3DrawCount\": 4, \"Section2_3KeepCount\": 6 }";
+            Assert.Null(GameDataLoader.Load(texts, out var errors));
+            Assert.Contains(errors, e => e.StartsWith("rules: Section2_3KeepCount"));
+        }
+
+        [Fact]
+        public void TheDataCacheKeepsTheNewestThreeVersions()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "eltatia-cache-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var cache = new OfficialDataCache(root);
+                var server = OfficialDataCache.ServerKey(new Uri("ws://127.0.0.1:7777/ws"));
+                for (var v = 1; v <= 4; v++) cache.Store(server, Content.Package.WithVersion(v));
+                Assert.Equal(4, cache.Newest(server).Version);
+                Assert.NotNull(cache.Get(server, 2, Content.Package.Hash));
+                Assert.Null(cache.Get(server, 1));
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void AnUnreachableServerFailsTheSession()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var session = Session("Anna", new MemoryOnlineMemory(), new List<IConnection>());
+            session.Connect(new Uri($"ws://127.0.0.1:{port}/ws"));
+            Until(() => { }, new[] { session }, () => session.State != OnlineState.Connecting);
+            Assert.Equal(OnlineState.Failed, session.State);
+            Assert.Null(session.Table.Game);
+        }
+
+        [Fact]
         public void GameLogWritesGermanAndThePlannerHidesTheOpponentsCards()
         {
             using var table = HotseatTable.Start(Data, new[] { "Anna", "Ben" }, Data.Decks[0].Id, Data.Decks[1].Id,
