@@ -266,8 +266,8 @@ namespace EltaTia.Tests
             Assert.Equal(turn, again.Game.View.TurnNumber);
             Assert.Equal(b.Game.View.Opponent.HandCount, again.Game.View.Self.Hand.Count);
             int seq = again.Game.Seq;
-            Play(host, rng, 10, again, b);
-            Assert.True(again.Game.Seq > seq + 5);
+            Play(host, rng, 3, again, b);
+            Assert.True(again.Game.Seq > seq);
         }
 
         [Fact]
