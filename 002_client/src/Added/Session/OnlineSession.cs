@@ -111,7 +111,7 @@ namespace EltaTia.Client.Session
         }
 
         /// <summary>Whether this server handed us a seat we may take back.</summary>
-        private bool HoldsSeat => !string.IsNullOrEmpty(_memory.Token) && _memory.Server == Server?.ToString();
+        public bool HoldsSeat => !string.IsNullOrEmpty(_memory.Token) && _memory.Server == Server?.ToString();
 
         public void CreateMatch(string deckId, MatchSettings settings) => Connection?.CreateMatch(deckId, settings);
 
