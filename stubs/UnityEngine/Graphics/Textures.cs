@@ -42,6 +42,9 @@ namespace UnityEngine
             Array.Copy(colors, pixels, colors.Length);
         }
 
+        /// <summary>Reads from the active render texture, which holds nothing drawn: the pixels stay as they are.</summary>
+        public void ReadPixels(Rect source, int destX, int destY) { }
+
         public void Apply() { }
     }
 
@@ -210,6 +213,9 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
         }
+
+        /// <summary>The render texture pixels are read from.</summary>
+        public static RenderTexture active { get; set; }
 
         public void Release() { }
     }

@@ -83,6 +83,30 @@ namespace EltaTia.Client.Unity.Board
             }
         }
 
+        /// <summary>
+        /// The face as a PNG image: at this portrait's width, or for print at 300 dpi of the card's
+        /// trim.
+        /// </summary>
+        public byte[] Png(CardFaceData face, bool print)
+        {
+            int width = _texture.width;
+            if (print)
+            {
+                EnsureWidth(Mathf.RoundToInt(CardParts.Shared.Trim.x * 300f / 25.4f));
+            }
+            Show(face);
+            var previous = RenderTexture.active;
+            RenderTexture.active = _texture;
+            var image = new Texture2D(_texture.width, _texture.height, TextureFormat.RGBA32, false);
+            image.ReadPixels(new Rect(0, 0, _texture.width, _texture.height), 0, 0);
+            image.Apply();
+            RenderTexture.active = previous;
+            EnsureWidth(width);
+            var png = image.EncodeToPNG();
+            Destroy(image);
+            return png;
+        }
+
         /// <summary>Draws the face into the texture.</summary>
         public void Show(CardFaceData face)
         {
