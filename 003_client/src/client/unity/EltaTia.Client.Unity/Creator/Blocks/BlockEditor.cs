@@ -278,7 +278,7 @@ internal sealed class BlockEditor
             case FieldType.Restriction: Keyed(read, spec, slot); break;
             case FieldType.KeywordParams: Params(read, false, slot.Body); break;
             case FieldType.RawJson:
-            case FieldType.KeywordParamSpecs: Json(read.Path, false, slot.Body); break;
+            case FieldType.KeywordParamSpecs: Json(read.Path, false, slot); break;
             default: Block(read, slot); break;
         }
         OfferParameter(read, slot);
@@ -294,7 +294,7 @@ internal sealed class BlockEditor
             : read.Block;
         if (current == null)
         {
-            Json(read.Path, false, slot.Body);
+            Json(read.Path, false, slot);
             return;
         }
         if (current.TagField != null)
@@ -507,7 +507,7 @@ internal sealed class BlockEditor
             Ui.Label((i + 1) + ".", "cr-be-index", itemSlot.Head);
             bool asJson = _jsonOpen.Contains(item.Path);
             if (asJson)
-                Json(item.Path, true, itemSlot.Body);
+                Json(item.Path, true, itemSlot);
             else
                 Value(item, null, itemSlot);
             if (itemType == FieldType.Effect)
@@ -672,7 +672,7 @@ internal sealed class BlockEditor
     {
         if (spec == null)
         {
-            Json(read.Path, false, slot.Body);
+            Json(read.Path, false, slot);
             return;
         }
         string current = Str(read.Node);
@@ -690,7 +690,7 @@ internal sealed class BlockEditor
     {
         if (spec == null)
         {
-            Json(read.Path, false, slot.Body);
+            Json(read.Path, false, slot);
             return;
         }
         List<string> current = (read.Node as JArray)?.Select(Str).Where(s => s != null).ToList() ?? new List<string>();
@@ -811,20 +811,22 @@ internal sealed class BlockEditor
     private void Unknown(BlockRead read, Slot slot)
     {
         Ui.Label(T.Get("creator.be.unknown") + (read.Problem == null ? "" : ": " + read.Problem), "cr-be-problem-text", slot.Head);
-        Json(read.Path, false, slot.Body);
-        // Edited as a whole: a finding on one of its keys shows here.
-        foreach (JProperty key in (read.Node as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
-            _slots.Add((JsonPath.Property(read.Path, key.Name), slot.Box, slot.Error));
+        Json(read.Path, false, slot);
     }
 
-    /// <summary>The value as text; what is typed stays a draft until it is applied.</summary>
-    private void Json(string path, bool objectOnly, VisualElement parent)
+    /// <summary>
+    /// The value as text; what is typed stays a draft until it is applied. Edited as a whole, the
+    /// place shows the findings on anything inside it.
+    /// </summary>
+    private void Json(string path, bool objectOnly, Slot slot)
     {
+        VisualElement parent = slot.Body;
         var field = new TextField { multiline = true, isDelayed = true, name = "json:" + path };
         field.AddToClassList("cr-input");
         field.AddToClassList("cr-input--multiline");
         field.AddToClassList("cr-be-json");
         JToken node = JsonPath.Resolve(Env.Document, path);
+        Inside(path, node, slot);
         field.SetValueWithoutNotify(_drafts.TryGetValue(path, out string draft) ? draft
             : node == null ? "" : node.ToString(Formatting.Indented));
         field.SetEnabled(!ReadOnly);
@@ -833,6 +835,22 @@ internal sealed class BlockEditor
         _json[path] = view;
         if (!ReadOnly)
             Ui.Button(T.Get("creator.be.apply"), () => ApplyJson(view), "btn btn-small cr-be-apply", parent);
+    }
+
+    private void Inside(string path, JToken node, Slot slot)
+    {
+        if (node is JObject o)
+            foreach (JProperty p in o.Properties())
+                Inside(JsonPath.Property(path, p.Name), p.Value, AddPath(JsonPath.Property(path, p.Name), slot));
+        else if (node is JArray a)
+            for (int i = 0; i < a.Count; i++)
+                Inside(JsonPath.Index(path, i), a[i], AddPath(JsonPath.Index(path, i), slot));
+    }
+
+    private Slot AddPath(string path, Slot slot)
+    {
+        _slots.Add((path, slot.Box, slot.Error));
+        return slot;
     }
 
     private void JsonToggle(string path, bool open, VisualElement head)
