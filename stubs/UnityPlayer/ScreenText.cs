@@ -40,7 +40,22 @@ namespace UnityPlayer
             {
                 text.AppendLine("board:");
                 foreach (var group in objects.GroupBy(c => c.transform.parent != null ? c.transform.parent.name : ""))
-                    text.AppendLine($"  {group.Key}: {string.Join(" | ", group.Select(ObjectName))}");
+                {
+                    // One line per place (the parent), wrapped.
+                    var names = group.Select(ObjectName).ToList();
+                    string line = $"  {group.Key}: ";
+                    for (int i = 0; i < names.Count; i++)
+                    {
+                        string item = names[i] + (i < names.Count - 1 ? " |" : "");
+                        if (line.Length + item.Length > 110 && !line.EndsWith(": "))
+                        {
+                            text.AppendLine(line.TrimEnd());
+                            line = "    ";
+                        }
+                        line += item + " ";
+                    }
+                    text.AppendLine(line.TrimEnd());
+                }
             }
             text.Append("------------------------------------------------------------");
             return text.ToString();
@@ -123,9 +138,10 @@ namespace UnityPlayer
             }
             if (e is Toggle t && !string.IsNullOrEmpty(t.text)) return t.text;
             if (e is TextElement text) return text.text;
-            var siblings = e.parent?.Children().ToList();
-            int at = siblings?.IndexOf(e) ?? -1;
-            if (at > 0 && siblings[at - 1] is Label label && !string.IsNullOrWhiteSpace(label.text)) return label.text.Trim();
+            // The nearest text before it in its row, as long as no other field is between.
+            var siblings = e.parent?.Children().ToList() ?? new List<VisualElement>();
+            for (int i = siblings.IndexOf(e) - 1; i >= 0 && !IsField(siblings[i]); i--)
+                if (siblings[i] is Label label && !string.IsNullOrWhiteSpace(label.text)) return label.text.Trim();
             if (e is TextField tf && !string.IsNullOrEmpty(tf.textEdition.placeholder)) return tf.textEdition.placeholder;
             return !string.IsNullOrEmpty(e.name) ? e.name : e.GetType().Name;
         }
