@@ -18,10 +18,10 @@ namespace EltaTia.Client.Unity.Game
         readonly Label _name, _sub;
         PlayerPlate _data;
 
-        public HudPlate(VisualElement parent, bool top, TextTable text)
+        public HudPlate(VisualElement parent, bool opponent, TextTable text)
         {
             _t = text;
-            _box = Ui.Deco("plate-box " + (top ? "plate-box--top" : "plate-box--bottom"), parent);
+            _box = Ui.Deco("plate-box " + (opponent ? "plate-box--top" : "plate-box--bottom"), parent);
             _glow = Ui.Deco("plate-glow", _box);
             Ui.Deco("plate", _box);
             var medallion = Ui.Deco("medallion", _box);
@@ -47,14 +47,14 @@ namespace EltaTia.Client.Unity.Game
             var hand = data.HandCount == 1 ? _t.Get("hud.handCountOne") : _t.Get("hud.handCount", data.HandCount);
             _sub.text = data.AtTurn ? _t.Get("hud.atTurn") + "  ·  " + hand : hand;
             _box.EnableInClassList("plate-box--turn", data.AtTurn || data.HasPriority);   // AtTurn = their phase to act; HasPriority = may respond
-            _glow.EnableInClassList("plate-glow--light", data.Light == HalfLight.Ethereal);
-            _glow.EnableInClassList("plate-glow--dark", data.Light == HalfLight.Nefarious);
+            _glow.EnableInClassList("plate-glow--light", data.Light == HalfLight.Morning);
+            _glow.EnableInClassList("plate-glow--dark", data.Light == HalfLight.Night);
             _glow.EnableInClassList("plate-glow--twilight", data.Light == HalfLight.Twilight);
             var sig = data.Light == HalfLight.Twilight ? null
                 : Resources.Load<Texture2D>("EltaTia/Cards/symbols/"
-                    + (data.Light == HalfLight.Ethereal ? "sigil-ethereal" : "sigil-nefarious"));
+                    + (data.Light == HalfLight.Morning ? "sigil-ethereal" : "sigil-nefarious"));
             _sigil.style.backgroundImage = sig;                       // null clears it
-            _sigil.style.unityBackgroundImageTintColor = data.Light == HalfLight.Ethereal
+            _sigil.style.unityBackgroundImageTintColor = data.Light == HalfLight.Morning
                 ? new Color(0.92f, 0.80f, 0.50f) : new Color(0.73f, 0.54f, 0.94f);
             Ui.Show(_sigil, sig != null);
         }

@@ -548,7 +548,7 @@ namespace EltaTia.Client.Unity.Game
             var game = Game;
             var view = game.View;
             var winner = view?.Winner ?? game.Over?.Winner;
-            var reason = view?.EndReason ?? game.Over?.Reason ?? EndReason.Abort;
+            var reason = view?.EndReason ?? game.Over?.Reason ?? EndReason.Aborted;
             var loser = winner?.Opponent;
             string reasonText = reason switch
             {
@@ -558,7 +558,7 @@ namespace EltaTia.Client.Unity.Game
                 EndReason.Disconnected => _content.Text.Get(
                     game.Over?.Cause == Net.Protocol.GameOverCause.Absent ? "end.absent" : "end.disconnected",
                     Name(loser!.Value)),
-                EndReason.Abort => _content.Text.Get(AbortKey(game.Over?.Cause)),
+                EndReason.Aborted => _content.Text.Get(AbortKey(game.Over?.Cause)),
                 _ => _content.Text.Get("end.leaderCaptured", Name(loser!.Value)),
             };
             var viewer = _table.Viewer;
@@ -585,7 +585,7 @@ namespace EltaTia.Client.Unity.Game
                     }
                 };
             }
-            else if (reason != EndReason.Abort)
+            else if (reason != EndReason.Aborted)
             {
                 restart = () => RematchRequested?.Invoke();
             }
@@ -621,12 +621,12 @@ namespace EltaTia.Client.Unity.Game
             var view = game.View;
             _board.Sync(view, Highlights(view));
 
-            var started = view.TurnNumber > 0 && view.Step != Step.Setup;
+            var started = view.TurnNumber > 0 && view.Step != Step.SetupRecruit;
             _hud.SetHeader(started ? view.TurnNumber : 0, view.Step,
                 Name(view.TurnPlayer), view.TurnPlayer == viewer, view.Window is null ? null : Name(view.Window.Priority));
             var plates = PlayerPlates.For(view, BattlefieldMood.From(view, _content.Layout, id => _content.Cards.TryGet(id, out var d) ? d.Attribute : null),
                 started ? view.TurnPlayer : (PlayerId?)null, view.Window?.Priority, Name);
-            _hud.SetPlayers(plates.One, plates.Two);
+            _hud.SetPlayers(plates.self, plates.opponent);
 
             _prompt = _table.ComputerToAct
                 ? _content.Text.Get("prompt.computerThinking")
@@ -706,10 +706,10 @@ namespace EltaTia.Client.Unity.Game
                     case PickButton { Kind: ButtonKind.Pass }:
                         list.Add(new HudButton(t.Get("hud.pass"), () => Apply(option), cta: true));
                         break;
-                    case PickButton { Kind: ButtonKind.DoneCascading }:
+                    case PickButton { Kind: ButtonKind.SkipRecruit }:
                         list.Add(new HudButton(t.Get("hud.pass"), () => Apply(option), cta: true));
                         break;
-                    case PickButton { Kind: ButtonKind.DoneSelecting }:
+                    case PickButton { Kind: ButtonKind.Done }:
                         list.Add(new HudButton(t.Get("hud.done"), () => Apply(option), cta: true));
                         break;
                     case PickAction { Kind: ActionKind.UseTrigger } a:
@@ -871,11 +871,11 @@ namespace EltaTia.Client.Unity.Game
             }
             var t = _content.Text;
             var choice = view.PendingChoice;
-            if (_interaction.Step == InteractionStep.Asking && choice?.Options is not null && choice.Player == view.Viewer)
+            if (_interaction.Step == InteractionStep.Option && choice?.Options is not null && choice.Player == view.Viewer)
             {
                 switch (choice.Kind)
                 {
-                    case ChoiceKind.Number:
+                    case ChoiceKind.ChooseNumber:
                         _hud.ShowNumberDialog(t.Get("prompt.chooseNumber"), 1, choice.Options.Count,
                             n =>
                             {
@@ -886,8 +886,8 @@ namespace EltaTia.Client.Unity.Game
                                 }
                             });
                         return;
-                    case ChoiceKind.Default:
-                    case ChoiceKind.SomeCards:
+                    case ChoiceKind.OrderEffects:
+                    case ChoiceKind.ChooseCards:
                         var options = new List<HudOption>();
                         for (var i = 0; i < choice.Options.Count; i++)
                         {
@@ -906,7 +906,7 @@ namespace EltaTia.Client.Unity.Game
                         return;
                 }
             }
-            if (view.Step == Step.PlaceLeader && _interaction.Path.Count == 0)
+            if (view.Step == Step.LeaderSelection && _interaction.Path.Count == 0)
             {
                 var options = _interaction.Options.OfType<PickCard>()
                     .Select(pc => new HudOption
@@ -1050,7 +1050,7 @@ namespace EltaTia.Client.Unity.Game
             {
                 _interaction = outcome.Next;
                 RefreshUi();
-                if (_interaction.Step == InteractionStep.ChoosingAction)
+                if (_interaction.Step == InteractionStep.Action)
                 {
                     ShowActionMenu();
                 }
@@ -1087,8 +1087,8 @@ namespace EltaTia.Client.Unity.Game
                 var label = pa.Kind switch
                 {
                     ActionKind.Attack => t.Get("action.attack"),
-                    ActionKind.ActivateSoul => t.Get("action.activate", CardFormatter.EffectName(pa.EffectKey)),
-                    ActionKind.SetOffAmbush => t.Get("action.setOff"),
+                    ActionKind.Activate => t.Get("action.activate", CardFormatter.EffectName(pa.EffectKey)),
+                    ActionKind.SetOff => t.Get("action.setOff"),
                     ActionKind.Recruit => t.Get("action.recruit"),
                     ActionKind.Cast => t.Get("action.cast"),
                     ActionKind.Equip => t.Get("action.equip"),
@@ -1462,7 +1462,7 @@ namespace EltaTia.Client.Unity.Game
             {
                 return;
             }
-            foreach (var kind in new[] { ButtonKind.DoneSelecting, ButtonKind.Pass, ButtonKind.DoneCascading, ButtonKind.EndPhase })
+            foreach (var kind in new[] { ButtonKind.Done, ButtonKind.Pass, ButtonKind.SkipRecruit, ButtonKind.EndPhase })
             {
                 var button = new PickButton(kind);
                 if (_interaction.Options.Contains(button))
@@ -1538,7 +1538,7 @@ namespace EltaTia.Client.Unity.Game
             PlayerId? player = null;
             SlotId? slotId = null;
             if (card?.Visible is { Slot: { } } visible
-                && (visible.Zone == Zone.SoulZone || visible.Zone == Zone.RealmZone))
+                && (visible.Zone == Zone.SoulSlot || visible.Zone == Zone.RealmSlot))
             {
                 player = visible.Controller;
                 slotId = visible.Slot;
