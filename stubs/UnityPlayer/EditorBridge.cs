@@ -1,5 +1,5 @@
-// Stand-in for the Unity editor's side of the workshop (the bridge the editor registers), as the player's
-// editor mode has it; not the editor. Its dialogs ask on the console.
+// Stand-in for the Unity player in editor mode: the workshop's bridge the Unity editor registers; not the editor.
+// Its file dialog asks on the console.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -65,6 +65,13 @@ namespace UnityPlayer
             Application.persistentDataPath = data;
             Application.dataPath = Path.Combine(data, "Assets");
             Application.streamingAssetsPath = Path.Combine(Application.dataPath, "StreamingAssets");
+            // The build's device config names the online server: the server program on this machine, by default.
+            string online = Path.Combine(Application.streamingAssetsPath, "online.json");
+            if (!File.Exists(online))
+            {
+                Directory.CreateDirectory(Application.streamingAssetsPath);
+                File.WriteAllText(online, "{ \"server\": \"ws://127.0.0.1:7777/ws\" }\n");
+            }
             UnityEngine.Screen.width = 1920;
             UnityEngine.Screen.height = 1080;
             Application.logMessageReceived += (message, stack, type) =>

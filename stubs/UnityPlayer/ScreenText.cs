@@ -1,4 +1,4 @@
-// Stand-in for the Unity player's screen: what it would draw, written as text; not the engine.
+// Stand-in for the Unity player (its screen): what the player would draw, written as text; not the engine.
 // Shows every visible heading, text, button and control of the UI documents, and the clickable board objects.
 using System;
 using System.Collections.Generic;
