@@ -193,14 +193,15 @@ namespace UnityPlayer
         private static IEnumerable<UIDocument> Documents() =>
             _root == null ? Enumerable.Empty<UIDocument>() : _root.GetComponentsInChildren<UIDocument>();
 
-        /// <summary>The clickable board objects: active, with an enabled box collider (hand cards sit under the camera).</summary>
+        /// <summary>The clickable board objects: active ones with a box collider (hand cards sit under the camera, and
+        /// are hit by their footprint, their collider off).</summary>
         private static IEnumerable<BoxCollider2D> Board()
         {
             var found = new List<BoxCollider2D>();
             if (_root != null) found.AddRange(_root.GetComponentsInChildren<BoxCollider2D>());
             var camera = Camera.main;
             if (camera != null) found.AddRange(camera.GetComponentsInChildren<BoxCollider2D>());
-            return found.Where(c => c.enabled).Distinct();
+            return found.Distinct();
         }
 
         // --- UI --------------------------------------------------------------------------------
@@ -288,8 +289,7 @@ namespace UnityPlayer
                 Console.WriteLine($"no board object: {name}");
                 return false;
             }
-            var centre = collider.transform.TransformPoint(new Vector3(collider.offset.x, collider.offset.y, 0f));
-            var screen = camera.WorldToScreenPoint(centre);
+            var screen = camera.WorldToScreenPoint(collider.transform.position);
             Mouse.current.position.value = new Vector2(screen.x, screen.y);
             Frames(2);
             return true;
