@@ -38,11 +38,11 @@ namespace UnityPlayer
             var objects = board.ToList();
             if (objects.Count > 0)
             {
-                text.AppendLine("board:");
+                text.AppendLine("board (* = marked to choose):");
                 foreach (var group in objects.GroupBy(c => c.transform.parent != null ? c.transform.parent.name : ""))
                 {
                     // One line per place (the parent), wrapped.
-                    var names = group.Select(ObjectName).ToList();
+                    var names = group.Select(Shown).ToList();
                     string line = $"  {group.Key}: ";
                     for (int i = 0; i < names.Count; i++)
                     {
@@ -152,6 +152,23 @@ namespace UnityPlayer
         {
             var card = c.GetComponent<CardView>();
             return card != null && !card.IsBack && card.Definition != null ? $"{c.gameObject.name} ({card.Definition.Name})" : c.gameObject.name;
+        }
+
+        /// <summary>The name, with a star when the object is marked as one to choose.</summary>
+        private static string Shown(BoxCollider2D c)
+        {
+            var card = c.GetComponent<CardView>();
+            var slot = c.GetComponent<SlotView>();
+            var mark = card != null ? card.HighlightRenderer : slot != null ? slot.HighlightFrame : null;
+            string place = "";
+            if (card != null && c.transform.parent != null)
+            {
+                // A card on the table names the slot it stands on.
+                var on = c.transform.parent.GetComponentsInChildren<SlotView>().FirstOrDefault(s =>
+                    Vector2.Distance(s.transform.position, c.transform.position) < 0.5f);
+                if (on != null) place = " @ " + on.name;
+            }
+            return ObjectName(c) + place + (mark != null && mark.gameObject.activeSelf ? " *" : "");
         }
 
         /// <summary>A board object by its name or, for a card, the name it shows.</summary>
