@@ -32,7 +32,8 @@ namespace UnityPlayer
             "  pick <object>               click a board object\n" +
             "  wait [n]                    let n frames pass (default 30), then wait for the animations\n" +
             "  show                        print the screen\n" +
-            "  quit                        end the player (so does the end of the input)";
+            "  quit                        end the player (so does the end of the input)\n" +
+            "  // ...                      a comment (in a file of commands)";
 
         private static bool _quit;
         private static bool _echo;
