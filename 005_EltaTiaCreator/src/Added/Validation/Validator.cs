@@ -162,7 +162,7 @@ namespace EltaTia.Creator.Validation
         private static string Str(JToken token) => token is JValue v && v.Type == JTokenType.String ? (string)v : null;
     }
 
-    /// <summary>A card whose rules text was accepted for other keywords or effects than it has now.</summary>
+    /// <summary>A card whose rules text was accepted for other keywords or effects than it has now (a card without text has none to be stale).</summary>
     internal sealed class StaleTextRule : IWarningRule
     {
         public IEnumerable<Finding> Check(WorkspaceSnapshot snapshot, ValidationContext ctx)
@@ -172,7 +172,7 @@ namespace EltaTia.Creator.Validation
                 JArray cards = set.Root["cards"] as JArray ?? new JArray();
                 for (int i = 0; i < cards.Count; i++)
                 {
-                    if (!(cards[i] is JObject card)
+                    if (!(cards[i] is JObject card) || !(card[TextBasis.TextField] is JValue { Value: string { Length: > 0 } })
                         || TextBasis.Evaluate(card, () => RulesTextGenerator.Generate(card, snapshot.Keywords.Root)) != TextState.Stale)
                         continue;
                     yield return Validator.Make(set, FindingSeverity.Warning, "stale-text",
