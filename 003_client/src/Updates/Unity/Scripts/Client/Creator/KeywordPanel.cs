@@ -749,7 +749,9 @@ namespace EltaTia.Client.Unity.Creator
             newName = (newName ?? "").Trim();
             var old = Keyword;
             if (old == null || newName == old) { return false; }
-            return Run("creator.edit.kwRename", () => KeywordOperations.Rename(W, old, newName));
+            if (!Run("creator.edit.kwRename", () => KeywordOperations.Rename(W, old, newName))) { return false; }
+            _ctx.Session.SelectKeyword(newName);
+            return true;
         }
 
         internal void Delete()
