@@ -25,25 +25,7 @@ namespace EltaTia.Tests
             _root = Path.Combine(Path.GetTempPath(), "eltatia-screen-" + Guid.NewGuid().ToString("N"));
             string data = Path.Combine(_root, "Data");
             Copy(Path.Combine(repo, "004_EltaTiaCore", "Data"), data);
-            // The client's resources, with the content asset of a build over this data and blank card fonts.
-            string resources = Path.Combine(_root, "Resources");
-            Copy(Path.Combine(repo, "003_client", "src", "Runtime", "Unity", "Resources"), resources);
-            File.WriteAllText(Path.Combine(resources, "EltaTia", "GameContent.asset.json"), new JObject
-            {
-                ["positions"] = "positions.json",
-                ["german"] = "german.json",
-                ["keywords"] = Path.Combine(data, "Keywords", "keywords.json"),
-                ["cardFiles"] = new JArray(Path.Combine(data, "Cards", "*.json")),
-                ["decks"] = new JArray(Path.Combine(data, "Decks", "*.json")),
-                ["board"] = Path.Combine(data, "board.json"),
-            }.ToString());
-            Directory.CreateDirectory(Path.Combine(resources, "EltaTia", "Fonts"));
-            foreach (string font in new[] { "AlegreyaSansSC-Bold", "CrimsonPro-Medium", "CrimsonPro-MediumItalic", "Cinzel" })
-            {
-                string file = Path.Combine(resources, "EltaTia", "Fonts", font + ".ttf");
-                if (!File.Exists(file)) File.WriteAllBytes(file, Array.Empty<byte>());
-            }
-            Resources.Folder = resources;
+            Resources.Folder = Path.Combine(repo, "003_client", "src", "Runtime", "Unity", "Resources");
             AppRoot.CoreDataRootOverride = data;
             AppRoot.AutosaveDirectoryOverride = Path.Combine(_root, "save");
             AppRoot.OfficialDataDirectoryOverride = Path.Combine(_root, "official");
