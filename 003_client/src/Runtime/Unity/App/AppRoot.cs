@@ -183,7 +183,7 @@ namespace EltaTia.Client.Unity.App
             _game.Failed += ShowEngineError;
 
             _menus.Configure(_content.Decks, _settings);
-            _menus.StartRequested += setup => { _menus.HideAll(); _game.StartNew(setup); };
+            _menus.StartRequested += StartNew;
             _menus.ContinueRequested += Continue;
             _menus.CreatorRequested += OpenCreator;
             _creator = gameObject.AddComponent<CreatorScreen>();
@@ -618,6 +618,20 @@ namespace EltaTia.Client.Unity.App
             if (CoreDataRootOverride == null && paths.Count > 0)
             {
                 CreatorEditorBridge.Instance?.ImportDataFiles(paths);
+            }
+        }
+
+        private void StartNew(GameSetup setup)
+        {
+            _menus.HideAll();
+            try
+            {
+                _game.StartNew(setup);
+            }
+            catch (InvalidOperationException e)
+            {
+                Debug.LogWarning("EltaTia: the game could not start: " + e.Message);
+                _menus.ShowMessage(_text.Get("error.title"), new[] { e.Message }, _text.Get("error.back"), ShowMenu);
             }
         }
 
