@@ -1,23 +1,40 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using EltaTia.Client.Unity.App;
 using EltaTia.Client.Unity.Creator;
+using EltaTia.Core;
+using EltaTia.Creator.Documents;
 using EltaTia.Creator.Session;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
 
 namespace EltaTia.Tests
 {
-    /// <summary>The workshop screens as the client opens them: AppRoot on the engine stand-in, over a copy of the core data.</summary>
+    /// <summary>The workshop screens as the client opens them: AppRoot on the engine stand-in, in the editor's way
+    /// (over a copy of the core data, with the editor's bridge), opened from the main menu.</summary>
     [Collection("UnityEngine")]
     public sealed class CreatorScreenTests : IDisposable
     {
+        /// <summary>The Unity editor's part: its file picker answers with <see cref="Image"/>.</summary>
+        private sealed class Editor : ICreatorEditorBridge
+        {
+            public string Image;
+            public void ImportDataFiles(IReadOnlyList<string> absolutePaths) { }
+            public string PickImageFile(string title) => Image;
+            public void ImportArtFile(string absolutePath) { }
+            public void DeleteArtFile(string absolutePath) => File.Delete(absolutePath);
+            public void UploadCardData() { }
+        }
+
         private readonly string _root;
         private readonly GameObject _app;
         private readonly CreatorScreen _screen;
+        private readonly Editor _editor = new Editor();
 
         public CreatorScreenTests()
         {
@@ -29,16 +46,22 @@ namespace EltaTia.Tests
             AppRoot.CoreDataRootOverride = data;
             AppRoot.AutosaveDirectoryOverride = Path.Combine(_root, "save");
             AppRoot.OfficialDataDirectoryOverride = Path.Combine(_root, "official");
+            AppRoot.ArtRootOverride = Path.Combine(_root, "Art");
+            CreatorExport.DirectoryOverride = Path.Combine(_root, "Exports");
+            CreatorEditorBridge.Instance = _editor;
             _app = new GameObject("App");
-            _app.AddComponent<AppRoot>().OpenCreator();
-            _screen = _app.GetComponent<CreatorScreen>();
+            _app.AddComponent<AppRoot>();
             Frames();
+            Click(Document, "Kartenwerkstatt");
+            _screen = _app.GetComponent<CreatorScreen>();
         }
 
         public void Dispose()
         {
             EngineLoop.UnloadScene();
             AppRoot.CoreDataRootOverride = AppRoot.AutosaveDirectoryOverride = AppRoot.OfficialDataDirectoryOverride = null;
+            AppRoot.ArtRootOverride = CreatorExport.DirectoryOverride = null;
+            CreatorEditorBridge.Instance = null;
             Resources.Folder = null;
             Directory.Delete(_root, true);
         }
@@ -65,6 +88,9 @@ namespace EltaTia.Tests
             for (int i = 0; i < count; i++) EngineLoop.RunFrame(0.1f);
         }
 
+        private AppRoot App => _app.GetComponent<AppRoot>();
+        private VisualElement Document => _app.GetComponentsInChildren<UIDocument>()[0].rootVisualElement;
+        private VisualElement Dialog => _screen.Dialogs.Current;
         private CreatorSession Session => _screen.Session;
         private JObject Card => _screen.Context.Card;
         private EffectsSection Effects => _screen.Sections.OfType<EffectsSection>().Single();
@@ -77,9 +103,35 @@ namespace EltaTia.Tests
             Frames();
         }
 
-        private static void Click(VisualElement within, string text)
+        private static void Click(VisualElement within, string text) => Press(within.Query<Button>().ToList().First(b => b.text == text));
+
+        private static void Press(VisualElement button)
         {
-            within.Query<Button>().ToList().First(b => b.text == text).SendEvent(new ClickEvent());
+            button.SendEvent(new ClickEvent());
+            Frames();
+        }
+
+        /// <summary>Clicks the text (a row of a list) that shows <paramref name="text"/>.</summary>
+        private static void Tap(VisualElement within, string text) => Press(within.Query<Label>().ToList().First(l => l.text == text));
+
+        /// <summary>Holds the keys for a frame, as a user presses them together (e.g. "ctrl+shift+z").</summary>
+        private static void Keys(string combo)
+        {
+            var keys = combo.Split('+').Select(k => Keyboard.current.FindKeyOnCurrentKeyboardLayout(k)).ToList();
+            keys.ForEach(k => k.isPressed = true);
+            Frames(1);
+            keys.ForEach(k => k.isPressed = false);
+            Frames();
+        }
+
+        /// <summary>Lets the background validation of the workspace as it is land.</summary>
+        private void Validated()
+        {
+            for (int i = 0; i < 500 && !Session.ValidationIsCurrent; i++)
+            {
+                System.Threading.Thread.Sleep(20);
+                Frames(1);
+            }
             Frames();
         }
 
@@ -97,14 +149,86 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Editing_a_cards_name_leaves_unsaved_changes()
+        public void A_set_is_chosen_its_list_searched_and_filtered_and_the_clicked_card_shown()
         {
-            Select("eltatia.torwaechter");
-            Field("name").Q<TextField>().value = "Torhüter";
-            Frames();
+            Press(_screen.List.SetButton);
+            Click(_screen.List.SetPopup, "schatten");
+            _screen.List.SearchField.value = "schatten";
+            Pick(_screen.List.TypeFilter, "Soul");
+            Assert.Equal(new[] { "eltatia.schattenfuerst", "eltatia.schattenklinge", "eltatia.schattenspaeher" },
+                _screen.List.Items.Select(i => i.Id));
 
-            Assert.Equal("Torhüter", (string)Card["name"]);
-            Assert.True(Session.HasUnsavedChanges);
+            Tap(_screen.Root, "Schattenspäher");
+            Assert.Equal("Schattenspäher", Field("name").Q<TextField>().value);
+            Assert.Equal("dolch", Effects.Editor.Root.Q<TextField>("cards[4].effects[0].key").value);
+            Assert.Equal("Schattenspäher", _screen.Preview.CardImage.tooltip);
+        }
+
+        [Fact]
+        public void Cards_are_made_copied_moved_and_renamed_and_one_in_a_deck_is_not_deleted()
+        {
+            Press(_screen.List.NewSetButton);
+            Dialog.Q<TextField>().value = "sturm";
+            Click(Dialog, "OK");
+            Press(_screen.List.NewCardButton);
+            Dialog.Q<DropdownField>().value = "Event";
+            Dialog.Q<TextField>().value = "Sturmruf";
+            Click(Dialog, "OK");
+            Assert.Equal(("sturm", "eltatia.sturmruf", "Event"), (Session.CurrentSet.Name, Session.SelectedCardId, (string)Card["type"]));
+
+            Press(_screen.List.SetButton);
+            Click(_screen.List.SetPopup, "licht");
+            Select("eltatia.gebet");
+            Press(_screen.List.DuplicateButton);
+            Assert.Equal("eltatia.gebet-copy", Session.SelectedCardId);
+            Press(_screen.List.DeleteButton);
+            Click(Dialog, "Löschen");
+            Assert.DoesNotContain(_screen.List.Items, i => i.Id == "eltatia.gebet-copy");
+
+            Select("eltatia.gebet");
+            Press(_screen.List.DeleteButton);
+            Assert.Contains(Dialog.Query<Label>().ToList(), l => l.text == "Die Karte steht in einem Deck: lichtorden.");
+            Click(Dialog, "OK");
+            Press(_screen.List.MoveButton);
+            Dialog.Q<DropdownField>().value = "sturm";
+            Click(Dialog, "In anderes Set verschieben");
+            Assert.Equal(("sturm", "eltatia.gebet"), (Session.CurrentSet.Name, Session.SelectedCardId));
+            Press(_screen.List.ChangeIdButton);
+            Dialog.Q<TextField>().value = "eltatia.sturmgebet";
+            Click(Dialog, "Kennung ändern");
+            Assert.Equal("eltatia.sturmgebet", Session.SelectedCardId);
+            Assert.Contains("eltatia.sturmgebet", Session.Workspace.Get(FileRef.Deck("lichtorden")).Root["cards"].Select(c => (string)c["id"]));
+        }
+
+        [Fact]
+        public void Each_basic_data_edit_is_one_step_undone_and_redone_by_buttons_and_keys()
+        {
+            Select("eltatia.novize");
+            Field("name").Q<TextField>().value = "Novizin";
+            Pick(Field("rank").Q<DropdownField>(), "1");
+            Pick(Field("attribute").Q<DropdownField>(), "Dark");
+            Click(Field("stats.atk"), "−");
+            Click(Field("stats.atk"), "−"); // 5, 0, and no lower
+            Field("stats.hp").Q<IntegerField>().value = 22;
+            Frames();
+            Field("labels").Q<Toggle>().value = true;
+            Frames();
+            Assert.Equal(("Novizin", 1, "Dark"), ((string)Card["name"], (int)Card["rank"], (string)Card["attribute"]));
+            Assert.Equal(JObject.Parse("{ atk: 0, def: 0, hp: 20 }"), Card["stats"]);
+            Assert.True(BasicDataSection.HasLeader(Card));
+
+            Press(_screen.UndoButton);
+            Assert.False(BasicDataSection.HasLeader(Card));
+            Keys("ctrl+z");
+            Assert.Equal(15, (int)Card["stats"]["hp"]);
+            Keys("ctrl+z");
+            Assert.Equal(5, (int)Card["stats"]["atk"]);
+            Press(_screen.RedoButton);
+            Assert.Equal(0, (int)Card["stats"]["atk"]);
+            Keys("ctrl+shift+z");
+            Assert.Equal(20, (int)Card["stats"]["hp"]);
+            Keys("ctrl+y");
+            Assert.True(BasicDataSection.HasLeader(Card));
         }
 
         [Fact]
@@ -180,12 +304,7 @@ namespace EltaTia.Tests
             Assert.Equal("Zaubern", (string)Card["effects"][0]["resolve"][0]["action"]);
             Assert.False(_screen.HasJsonDrafts);
 
-            for (int i = 0; i < 500 && !Session.ValidationIsCurrent; i++)
-            {
-                System.Threading.Thread.Sleep(20);
-                Frames(1);
-            }
-            Frames();
+            Validated();
             Label inline = Field("effects[0].resolve[0]").Q<Label>(null, "cr-be-error");
             Assert.Contains("Zaubern", inline.text);
         }
@@ -202,6 +321,75 @@ namespace EltaTia.Tests
         }
 
         [Fact]
+        public void The_rules_text_follows_the_effects_and_a_stale_text_is_accepted_anew_or_kept()
+        {
+            Select("eltatia.novize");
+            var rules = _screen.Sections.OfType<RulesTextSection>().Single();
+            IntegerField Count() => Effects.Editor.Root.Q<IntegerField>("cards[5].effects[0].resolve[0].count");
+            Press(rules.AcceptButton);
+            Assert.Contains("Draw 1 Card.", (string)Card["text"]);
+
+            Count().value = 2;
+            Frames();
+            Assert.Contains("Draw 2 Cards.", rules.SuggestionLabel.text);
+            Assert.Equal(DisplayStyle.Flex, rules.StaleBanner.style.display.value);
+            Press(rules.StaleAcceptButton);
+            Assert.Equal(rules.SuggestionLabel.text, (string)Card["text"]);
+
+            rules.TextInput.value = "Ziehe zwei Karten.";
+            Frames();
+            Count().value = 3;
+            Frames();
+            Assert.Equal(DisplayStyle.Flex, rules.StaleBanner.style.display.value);
+            Press(rules.MarkCurrentButton);
+            Assert.Equal("Ziehe zwei Karten.", (string)Card["text"]);
+            Assert.Equal(DisplayStyle.None, rules.StaleBanner.style.display.value);
+        }
+
+        [Fact]
+        public void A_finding_on_an_unknown_keyword_reveals_its_card_and_field_and_goes_when_fixed()
+        {
+            Select("eltatia.novize");
+            AddEffect("empty");
+            Click(Field("effects[1]").Q(null, "cr-be-head"), "Als JSON");
+            Effects.Editor.JsonText("cards[5].effects[1]").value =
+                "{ \"key\": \"aura\", \"kind\": \"Static\", \"continuous\": { \"to\": \"self\", \"modify\": { \"grantKeyword\": { \"keyword\": \"Gibtsnicht\" } } } }";
+            Click(Field("effects[1]"), "Übernehmen");
+            Select("eltatia.lichtkoenigin");
+            Validated();
+
+            Tap(_screen.Root, "unknown keyword 'Gibtsnicht'.");
+            string path = "effects[1].continuous.modify.grantKeyword.keyword";
+            Assert.Equal("eltatia.novize", Session.SelectedCardId);
+            Assert.True(Field(path).ClassListContains("cr-field--highlight"));
+            Pick(Effects.Editor.Root.Q<DropdownField>("cards[5]." + path), "Fernkampf");
+            Validated();
+            Assert.Empty(Session.Validation.Findings);
+        }
+
+        [Fact]
+        public void Saving_writes_the_card_file_reloads_the_game_and_a_file_changed_on_disk_asks_first()
+        {
+            string file = Path.Combine(_root, "Data", "Cards", "licht.json");
+            Select("eltatia.novize");
+            Field("name").Q<TextField>().value = "Novizin";
+            Frames();
+            Keys("ctrl+s");
+            Assert.Contains("      \"name\": \"Novizin\",\n      \"type\": \"Soul\",", File.ReadAllText(file));
+            Assert.Equal("Novizin", App.Game.ContentForTests.Cards.Get(new CardId("eltatia.novize")).Name);
+
+            Field("name").Q<TextField>().value = "Novizinnen";
+            Frames();
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\"Knappe\"", "\"Knappin\""));
+            Keys("ctrl+s");
+            Assert.Equal(new[] { "Neu laden", "Überschreiben", "Abbrechen" }, Dialog.Query<Button>().ToList().Select(b => b.text));
+            Click(Dialog, "Neu laden");
+            Assert.False(Session.HasUnsavedChanges);
+            Assert.Equal("Novizin", (string)Card["name"]);
+            Assert.Contains("\"Knappin\"", File.ReadAllText(file));
+        }
+
+        [Fact]
         public void A_built_game_shows_the_workshop_read_only()
         {
             AppRoot.CreatorReadOnlyForTests = true;
@@ -213,9 +401,111 @@ namespace EltaTia.Tests
             VisualElement editor = Effects.Editor.Root;
             Assert.DoesNotContain(editor.Query<Button>().ToList(), b => b.text == "✕" || b.text == "Schritt hinzufügen");
             Assert.All(editor.Query<DropdownField>().ToList(), d => Assert.False(d.enabledInHierarchy));
+            Keys("ctrl+s");
+            Assert.Equal(("Nur lesen", DisplayStyle.None), (_screen.StatusLabel.text, _screen.SaveButton.style.display.value));
             _screen.Save();
             Assert.True(_screen.Dialogs.IsOpen);
-            Assert.False(Session.HasUnsavedChanges);
+        }
+
+        [Fact]
+        public void The_keyword_dictionary_makes_and_renames_keywords_and_keeps_a_used_one()
+        {
+            Press(_screen.ModeKeywordsButton);
+            var panel = (KeywordPanel)_screen.KeywordPanel;
+            Press(panel.NewButton);
+            Press(panel.RenameButton);
+            Dialog.Q<TextField>().value = "Wachsam";
+            Click(Dialog, "Umbenennen");
+            Press(panel.AddParamButton);
+            Click(panel.Root, "Standardwert hinzufügen");
+            panel.ReminderInput.value = "Erhält +{param} DEF.";
+            Frames();
+            Pick(panel.NewEffectMenu, "Dauerhafte Aura");
+            JObject wachsam = (JObject)Session.Workspace.Keywords.Root["keywords"][2];
+            Assert.Equal(("Wachsam", "Erhält +{param} DEF.", 1), ((string)wachsam["keyword"], (string)wachsam["reminder"], ((JArray)wachsam["effects"]).Count));
+            Assert.Equal(10, (int)wachsam["params"]["param"]["default"]);
+
+            Tap(panel.Root, "Verstärkt");
+            Assert.Equal("Verstärkt", Session.SelectedKeyword);
+            Press(panel.RenameButton);
+            Dialog.Q<TextField>().value = "Robust";
+            Click(Dialog, "Umbenennen");
+            Assert.Equal("Robust", (string)Session.Workspace.Get(FileRef.CardSet("licht")).Root["cards"][1]["keywords"][0]["keyword"]);
+            Press(panel.DeleteButton);
+            Assert.Contains(Dialog.Query<Label>().ToList(), l => l.text == "Das Schlüsselwort wird noch benutzt: eltatia.torwaechter.");
+            Click(Dialog, "OK");
+            Tap(panel.Root, "Karte Torwächter (eltatia.torwaechter)");
+            Assert.Equal((WorkshopMode.Cards, "eltatia.torwaechter"), (Session.Mode, Session.SelectedCardId));
+        }
+
+        [Fact]
+        public void A_test_game_deals_the_card_to_the_first_player_and_its_menu_leads_back_to_the_workshop()
+        {
+            Select("eltatia.novize");
+            Press(_screen.TestButton);
+            Click(Dialog, "Starten");
+            var engine = App.Game.Session.Engine;
+            void Play(Func<bool> until)
+            {
+                for (int i = 0; i < 300 && !until(); i++)
+                {
+                    App.Game.AutoStep(3);
+                    Frames(1);
+                }
+            }
+            Play(() => engine.State.Step != EltaTia.Core.Step.LeaderSelection);
+            Assert.Contains(engine.State.Player(PlayerId.P1).Hand, c => engine.State.Instance(c).CardId.Value == "eltatia.novize");
+            Play(() => engine.State.TurnNumber == 2);
+            Play(() => !App.Game.WaitingForHandover && !App.Game.Animating);
+            Assert.Equal(2, engine.State.TurnNumber);
+            App.Game.OpenPause();
+            Click(Document, "Zurück zur Werkstatt");
+            Assert.True(_screen.IsOpen && !App.Game.Running);
+        }
+
+        [Fact]
+        public void Art_is_picked_by_path_and_removed_and_the_card_exports_as_pictures_of_its_size()
+        {
+            Select("eltatia.novize");
+            _editor.Image = Path.Combine(_root, "bild.png");
+            File.WriteAllBytes(_editor.Image, ImageConversion.EncodeToPNG(new Texture2D(4, 4)));
+            Click(Field("artRef"), "Bild wählen …");
+            Assert.Equal("novize", (string)Card["artRef"]);
+            Assert.True(File.Exists(Path.Combine(_root, "Art", "novize.png")));
+            Click(Field("artRef"), "Bild entfernen");
+            Assert.Null(Card["artRef"]);
+
+            Press(_screen.ExportCardButton);
+            var picture = new Texture2D(1, 1);
+            Assert.True(ImageConversion.LoadImage(picture, File.ReadAllBytes(Path.Combine(_root, "Exports", "novize.png"))));
+            Assert.Equal((504, 704), (picture.width, picture.height));
+            Assert.True(File.Exists(Path.Combine(_root, "Exports", "novize-print.png")));
+        }
+
+        [Fact]
+        public void Leaving_with_unsaved_changes_asks_to_save_discard_or_cancel()
+        {
+            string file = Path.Combine(_root, "Data", "Cards", "licht.json");
+            Select("eltatia.novize");
+            Field("name").Q<TextField>().value = "Novizin";
+            Frames();
+            Press(_screen.BackButton);
+            Assert.Equal(new[] { "Speichern", "Verwerfen", "Abbrechen" }, Dialog.Query<Button>().ToList().Select(b => b.text));
+            Click(Dialog, "Abbrechen");
+            Assert.True(_screen.IsOpen);
+            Keys("escape");
+            Click(Dialog, "Verwerfen");
+            Assert.False(_screen.IsOpen);
+            Assert.DoesNotContain("Novizin", File.ReadAllText(file));
+
+            Click(Document, "Kartenwerkstatt");
+            Select("eltatia.novize");
+            Field("name").Q<TextField>().value = "Novizin";
+            Frames();
+            Press(_screen.BackButton);
+            Click(Dialog, "Speichern");
+            Assert.False(_screen.IsOpen);
+            Assert.Contains("Novizin", File.ReadAllText(file));
         }
     }
 }
