@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using EltaTia.Client.Input;
+using EltaTia.Client.Unity.App;
+using EltaTia.Client.Unity.Game;
+using EltaTia.Core;
+using EltaTia.Core.Commands;
+using EltaTia.Core.Views;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace EltaTia.Tests
+{
+    /// <summary>The client as the player starts it: AppRoot on the engine stand-in, with the shipped resources.</summary>
+    [Collection("UnityEngine")]
+    public sealed class ClientAppTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "eltatia-app-" + Guid.NewGuid().ToString("N"));
+        private readonly string _persistent = Application.persistentDataPath;
+        private AppRoot _app;
+
+        public ClientAppTests()
+        {
+            Resources.Folder = Path.Combine(Repo(), "003_client", "src", "Runtime", "Unity", "Resources");
+            Application.persistentDataPath = Path.Combine(_root, "persistent");
+            AppRoot.AutosaveDirectoryOverride = Path.Combine(_root, "persistent");
+            AppRoot.OfficialDataDirectoryOverride = Path.Combine(_root, "persistent");
+            Directory.CreateDirectory(AppRoot.AutosaveDirectoryOverride);
+        }
+
+        public void Dispose()
+        {
+            EngineLoop.UnloadScene();
+            AppRoot.CoreDataRootOverride = AppRoot.AutosaveDirectoryOverride = AppRoot.OfficialDataDirectoryOverride = null;
+            Application.persistentDataPath = _persistent;
+            Resources.Folder = null;
+            Directory.Delete(_root, true);
+        }
+
+        private static string Repo()
+        {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                if (File.Exists(Path.Combine(dir.FullName, "EltaTia.sln"))) return dir.FullName;
+            throw new DirectoryNotFoundException("EltaTia.sln");
+        }
+
+        // --- the player's part: start, look, click, type ---------------------------------------
+
+        /// <summary>Starts the client as the first scene does, after the previous run (if any) has ended.</summary>
+        private void Boot()
+        {
+            EngineLoop.UnloadScene();
+            _app = new GameObject("AppRoot").AddComponent<AppRoot>();
+            Frames();
+        }
+
+        private static void Frames(int count = 3)
+        {
+            for (int i = 0; i < count; i++) EngineLoop.RunFrame(1f / 60f);
+        }
+
+        private GameController Game => _app.Game;
+        private Hud Hud => Game.HudForTests;
+        private VisualElement Screen => _app.GetComponentsInChildren<UIDocument>().Single().rootVisualElement;
+
+        private static bool Visible(VisualElement e)
+        {
+            for (; e != null; e = e.parent)
+                if (e.style.display == DisplayStyle.None) return false;
+            return true;
+        }
+
+        private List<string> Texts<T>() where T : TextElement =>
+            Screen.Query<T>().Where(Visible).ToList().Select(b => b.text).ToList();
+
+        private void Click(string text)
+        {
+            var button = Screen.Query<Button>().Where(Visible).ToList().FirstOrDefault(b => b.text.StartsWith(text));
+            Assert.True(button != null, $"no button '{text}' among: {string.Join(" | ", Texts<Button>())}");
+            using var click = ClickEvent.GetPooled();
+            click.target = button;
+            button.SendEvent(click);
+            Frames();
+        }
+
+        /// <summary>The control on the settings or setup row with this label.</summary>
+        private T Field<T>(string label) where T : VisualElement =>
+            Screen.Query<VisualElement>(className: "setting-row").Where(Visible).ToList()
+                .First(r => r.Q<Label>().text == label).Query<T>().ToList().Last();
+
+        private void Choose(string label, string choice)
+        {
+            var menu = Field<DropdownField>(label);
+            Assert.Contains(choice, menu.choices);
+            menu.value = choice;
+            Frames();
+        }
+
+        private static void Key(KeyControl key)
+        {
+            key.isPressed = true;
+            Frames(1);
+            key.isPressed = false;
+            Frames(1);
+        }
+
+        private static void PointAt(Transform target)
+        {
+            var p = Camera.main.WorldToScreenPoint(target.position);
+            Mouse.current.position.value = new Vector2(p.x, p.y);
+            Frames(2);
+        }
+
+        private static void ClickAt(Transform target)
+        {
+            PointAt(target);
+            Mouse.current.leftButton.isPressed = true;
+            Frames(2);
+            Mouse.current.leftButton.isPressed = false;
+            Frames(2);
+        }
+
+        /// <summary>Frames pass until the player has something to decide, a handover waits or the game is over.</summary>
+        private void Settle()
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(30) && Game.Running)
+            {
+                if (Game.Animating) Game.PlayerForTests.Skip();
+                else if (Game.WaitingForHandover || Game.Session.Game.IsOver
+                    || Game.CurrentInteraction != null && !Game.Session.ComputerToAct) return;
+                Frames(1);
+                System.Threading.Thread.Sleep(1);
+            }
+        }
+
+        /// <summary>Plays on with random legal choices until the game is over.</summary>
+        private void PlayToEnd()
+        {
+            var watch = Stopwatch.StartNew();
+            while (!Game.Session.Game.IsOver && watch.Elapsed < TimeSpan.FromMinutes(2))
+            {
+                Settle();
+                Game.AutoStep(7);
+                Frames(1);
+            }
+            Assert.True(Game.Session.Game.IsOver);
+            Frames();
+        }
+
+        /// <summary>Picks the way to a legal command, one pick after another, as the player builds it.</summary>
+        private void Walk(Command command)
+        {
+            var game = Game.Session.Game;
+            foreach (var pick in Interaction.PathOf(game.View, game.Seat, command))
+                if (Game.CurrentInteraction?.Options.Contains(pick) == true) Game.ApplyForTests(pick);
+            Settle();
+        }
+
+        private PlayerView View => Game.Session.Game.View;
+
+        // --- jobs ------------------------------------------------------------------------------
+
+        [Fact]
+        public void The_client_starts_to_the_main_menu_and_a_broken_card_file_lists_its_error()
+        {
+            Boot();
+            Assert.Equal(new[] { "Gegen den Computer", "Online spielen", "Zu zweit an einem Gerät", "Kartenwerkstatt",
+                "Einstellungen", "Beenden" }, Texts<Button>());
+
+            string data = Path.Combine(_root, "Data");
+            foreach (string file in Directory.GetFiles(Path.Combine(Repo(), "004_EltaTiaCore", "Data"), "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(data, Path.GetRelativePath(Path.Combine(Repo(), "004_EltaTiaCore", "Data"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            string cards = Path.Combine(data, "Cards", "licht.json");
+            File.WriteAllText(cards, File.ReadAllText(cards).Replace("\"rank\": 3,", "\"rank\": \"drei\","));
+            AppRoot.CoreDataRootOverride = data;
+            Boot();
+
+            Assert.Null(Game);
+            var message = Texts<Label>();
+            Assert.Equal("Die Spieldaten enthalten Fehler", message[0]);
+            Assert.Contains(message, line => line.Contains("eltatia.lichtkoenigin") && line.Contains("rank"));
+            Assert.Equal(new[] { "Beenden" }, Texts<Button>());
+        }
+
+        [Fact]
+        public void Settings_are_kept_from_one_start_to_the_next()
+        {
+            Boot();
+            Click("Einstellungen");
+            Choose("Animationstempo", "Schnell");
+            Choose("Startansicht", "Von oben");
+            Choose("Effekte", "Dezent");
+            Field<TextField>("Name").value = "Alma";
+            Click("Zurück");
+
+            Boot();
+            Click("Einstellungen");
+            Assert.Equal("Schnell", Field<DropdownField>("Animationstempo").value);
+            Assert.Equal("Von oben", Field<DropdownField>("Startansicht").value);
+            Assert.Equal("Dezent", Field<DropdownField>("Effekte").value);
+            Assert.Equal("Alma", Field<TextField>("Name").value);
+        }
+    }
+}
