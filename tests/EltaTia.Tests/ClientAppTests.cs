@@ -81,8 +81,13 @@ namespace EltaTia.Tests
 
         private void Click(string text)
         {
-            var button = Screen.Query<Button>().Where(Visible).ToList().FirstOrDefault(b => b.text.StartsWith(text));
+            var button = Screen.Query<Button>().Where(Visible).ToList().FirstOrDefault(b => b.text == text);
             Assert.True(button != null, $"no button '{text}' among: {string.Join(" | ", Texts<Button>())}");
+            Click(button);
+        }
+
+        private static void Click(Button button)
+        {
             using var click = ClickEvent.GetPooled();
             click.target = button;
             button.SendEvent(click);
@@ -133,6 +138,7 @@ namespace EltaTia.Tests
             while (watch.Elapsed < TimeSpan.FromSeconds(30) && Game.Running)
             {
                 if (Game.Animating) Game.PlayerForTests.Skip();
+                else if (Game.Session.Game.PendingChanges > 0) { }
                 else if (Game.WaitingForHandover || Game.Session.Game.IsOver
                     || Game.CurrentInteraction != null && !Game.Session.ComputerToAct) return;
                 Frames(1);
@@ -210,6 +216,73 @@ namespace EltaTia.Tests
             Assert.Equal("Von oben", Field<DropdownField>("Startansicht").value);
             Assert.Equal("Dezent", Field<DropdownField>("Effekte").value);
             Assert.Equal("Alma", Field<TextField>("Name").value);
+        }
+
+        [Fact]
+        public void A_game_against_the_computer_is_played_from_the_menu_to_game_over_and_back()
+        {
+            PlayerPrefs.SetInt("eltatia.speed", 2);
+            Boot();
+            Click("Gegen den Computer");
+            Choose("Dein Deck", "Lichtorden");
+            Choose("Deck des Computers", "Schattenheer");
+            Choose("Stärke", "Leicht");
+            Click("Spiel starten");
+            Settle();
+            Assert.Equal("Wähle deinen Anführer.", Hud.PromptText);
+            Click(Hud.DialogButtonsForTests.Single());
+            Settle();
+
+            // The card detail shows while the pointer rests on a card.
+            var board = Game.BoardForTests;
+            PointAt(board.Find(View.Self.SoulSlots.Single(s => s.Soul != null).Soul.Id).transform);
+            Assert.True(Hud.DetailShown);
+
+            // Setup: a soul recruited by clicking it and its slot, then the recruiting is skipped.
+            Assert.Equal(Step.SetupRecruit, View.Step);
+            var recruit = Game.Session.Game.Legal.OfType<RecruitSoul>().First();
+            ClickAt(board.Find(recruit.Card).transform);
+            Assert.Equal("Wähle einen Platz.", Hud.PromptText);
+            ClickAt(board.FindSlot(View.Viewer, recruit.Slot).transform);
+            Settle();
+            Assert.Equal(recruit.Card, View.Self.SoulSlots.Single(s => s.Slot == recruit.Slot).Soul.Id);
+            while (View.Step == Step.SetupRecruit)
+            {
+                if (Texts<Button>().Contains("Passen")) Click("Passen");
+                else Game.AutoStep(3);   // a choice one of the recruits asks for
+                Settle();
+            }
+            Assert.Equal(Step.Mulligan, View.Step);
+            Click("Fertig");
+            Settle();
+
+            // The turns: a soul recruited, an attack and an event, the phases ended and priority passed.
+            var played = new HashSet<Type>();
+            int logLines = Hud.LogForTests.childCount;
+            for (int i = 0; i < 400 && played.Count < 3 && !Game.Session.Game.IsOver; i++)
+            {
+                var wanted = Game.Session.Game.Legal.FirstOrDefault(c =>
+                    (c is RecruitSoul || c is DeclareAttack || c is CastEvent) && !played.Contains(c.GetType()));
+                string prompt = Hud.PromptText;
+                if (wanted != null)
+                {
+                    Walk(wanted);
+                    played.Add(wanted.GetType());
+                }
+                else if (Texts<Button>().Contains("Phase beenden") || Texts<Button>().Contains("Passen"))
+                    Click(Texts<Button>().Contains("Passen") ? "Passen" : "Phase beenden");
+                else
+                    Game.AutoStep(3);
+                Settle();
+            }
+            Assert.Equal(3, played.Count);
+            Assert.True(Hud.LogForTests.childCount > logLines);
+
+            PlayToEnd();
+            Assert.Contains(Texts<Label>(), t => t.EndsWith("gewinnt!"));
+            Click("Zum Hauptmenü");
+            Assert.False(Game.Running);
+            Assert.Contains("Gegen den Computer", Texts<Button>());
         }
     }
 }
