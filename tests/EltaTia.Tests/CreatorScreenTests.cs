@@ -425,8 +425,8 @@ namespace EltaTia.Tests
             Assert.Equal(("Wachsam", "Erhält +{param} DEF.", 1), ((string)wachsam["keyword"], (string)wachsam["reminder"], ((JArray)wachsam["effects"]).Count));
             Assert.Equal(10, (int)wachsam["params"]["param"]["default"]);
 
-            Tap(panel.Root, "Verstärkt");
-            Assert.Equal("Verstärkt", Session.SelectedKeyword);
+            Tap(panel.Root, "Verstaerkt");
+            Assert.Equal("Verstaerkt", Session.SelectedKeyword);
             Press(panel.RenameButton);
             Dialog.Q<TextField>().value = "Robust";
             Click(Dialog, "Umbenennen");

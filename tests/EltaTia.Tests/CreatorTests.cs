@@ -138,7 +138,7 @@ namespace EltaTia.Tests
             _session.Execute(Edits.SetProperty(FileRef.Keywords, JsonPath.Property(verstaerkt, "params"), "m",
                 new JObject { ["type"] = "expr", ["default"] = 5 }));
             Assert.NotNull(W.Keywords.Root["keywords"][1]["params"]["m"]);
-            Run(KeywordOperations.DeleteParam(W, "Verstärkt", "n"));
+            Run(KeywordOperations.DeleteParam(W, "Verstaerkt", "n"));
             JObject definition = (JObject)W.Keywords.Root["keywords"][1];
             Assert.Null(definition["params"]["n"]);
             Assert.Equal(5, (int)definition["effects"][0]["continuous"]["modify"]["stats"]["atk"]);
