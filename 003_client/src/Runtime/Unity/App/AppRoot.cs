@@ -47,6 +47,7 @@ namespace EltaTia.Client.Unity.App
         internal static bool CreatorReadOnlyForTests;
         internal static string OfficialDataDirectoryOverride;
         internal static string ArtRootOverride;
+        internal static int? PcHostPortOverride;
 
         // The game data of the connection that is open. The online table is built only from this data, while the
         // player's own data stays in _content.
@@ -291,7 +292,7 @@ namespace EltaTia.Client.Unity.App
             try
             {
                 _pcHost = new PcHost(new GameData(_content.Package, _content.Cards, _content.Layout,
-                    _content.Rules, _content.Decks, _content.DataVersion), 7777);
+                    _content.Rules, _content.Decks, _content.DataVersion), PcHostPortOverride ?? PcHost.DefaultPort);
             }
             catch (Exception e) when (e is System.Net.Sockets.SocketException || e is InvalidOperationException || e is ArgumentException)
             {
