@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using EltaTia.Client.Data;
 using EltaTia.Client.Input;
 using EltaTia.Client.Session;
 using EltaTia.Client.Unity.App;
@@ -86,18 +87,36 @@ namespace EltaTia.Tests
         // --- the server and the second player ---------------------------------------------------
 
         /// <summary>A match server over the data in <paramref name="folder"/>, on a free loopback port.</summary>
-        private (GameData data, Uri uri) Serve(string folder = null)
+        private (GameData data, Uri uri) Serve(string folder = null, int port = 0)
         {
             var data = DataPackage.FromFolder(folder ?? CoreData.Folder, 1).Load(out var errors);
             Assert.True(data != null, string.Join("; ", errors));
             var server = new MatchServer(new ServerOptions(), DataCatalog.Single(data));
-            var listener = new WebSocketListener(IPAddress.Loopback, 0);
+            var listener = new WebSocketListener(IPAddress.Loopback, port);
             server.Listen(listener);
             listener.Start();
             _owned.Add(listener);
             _tickers.Add(server.Tick);
             return (data, new Uri($"ws://127.0.0.1:{listener.Port}/ws"));
         }
+
+        /// <summary>The core data with the light queen renamed and given more life.</summary>
+        private string OtherData()
+        {
+            string folder = Path.Combine(_root, "server-data");
+            Copy(CoreData.Folder, folder);
+            string licht = Path.Combine(folder, "Cards", "licht.json");
+            var cards = JObject.Parse(File.ReadAllText(licht));
+            var queen = cards["cards"].First(c => (string)c["id"] == "eltatia.lichtkoenigin");
+            queen["name"] = "Sonnenkönigin";
+            queen["stats"]["hp"] = 70;
+            File.WriteAllText(licht, cards.ToString());
+            return folder;
+        }
+
+        /// <summary>The newest data the client keeps for the server.</summary>
+        private DataPackage Cached(Uri server) =>
+            new OfficialDataCache(Path.Combine(_persistent, "data")).Newest(OfficialDataCache.ServerKey(server));
 
         private OnlineSession Opponent(GameData data, string name = "Ben")
         {
@@ -161,7 +180,7 @@ namespace EltaTia.Tests
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!done())
             {
-                Assert.True(DateTime.UtcNow < end, "timed out");
+                Assert.True(DateTime.UtcNow < end, "timed out; the screen shows: " + (_app == null ? "" : string.Join(" | ", Texts)));
                 Frames(1);
                 // Moves at a pace the server's message limit allows.
                 if (each != null && _clock.ElapsedMilliseconds - _lastMove >= 40)
@@ -264,6 +283,135 @@ namespace EltaTia.Tests
 
             Play(ben, () => Game.IsOver && ben.Table.Game.IsOver);
             Until(() => App.Game.HudForTests.OverlayButtonsForTests.Any(b => b.text == "Revanche"));
+        }
+
+        [Fact]
+        public void A_wrong_code_is_refused_and_an_unreachable_server_offers_retry_and_back()
+        {
+            var (_, uri) = Serve();
+            Boot(uri);
+            Connect();
+            Online.Q<TextField>().value = "ZZZZZZ";
+            Click("Beitreten");
+            Until(() => Texts.Contains("Zu diesem Code gibt es kein Spiel."));
+            Assert.Contains("Spiel eröffnen", Texts);
+
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            new ClientSettings().Server = $"ws://127.0.0.1:{port}/ws";
+            Click("Zurück");
+            Click("Online spielen");
+            Until(() => Texts.Contains("Der Server ist nicht erreichbar."));
+            Assert.Contains("Zurück", Texts);
+
+            // Once the server is there, trying again reaches it; going back leads to the main menu.
+            Serve(port: port);
+            Click("Erneut versuchen");
+            Until(() => Texts.Contains("Spiel eröffnen"));
+            Click("Zurück");
+            Assert.Contains("Online spielen", Texts);
+            Assert.Equal(OnlineState.Closed, App.Online.State);
+        }
+
+        /// <summary>Anna through the client opens a match on the server, Ben joins it; both are ready.</summary>
+        private OnlineSession Meet(GameData data, Uri uri, Uri benTo = null)
+        {
+            string code = CreateMatch();
+            var ben = Opponent(data);
+            ben.Connect(benTo ?? uri);
+            Until(() => ben.State == OnlineState.Live);
+            ben.JoinMatch(code, data.Decks[1].Id);
+            Ready(ben);
+            return ben;
+        }
+
+        [Fact]
+        public void A_player_stopped_mid_game_resumes_its_seat_with_the_stored_token()
+        {
+            var (data, uri) = Serve();
+            Boot(uri);
+            Connect();
+            var ben = Meet(data, uri);
+            Play(ben, () => Game.View.TurnNumber >= 2);
+            var (seat, turn) = (Game.Seat, Game.View.TurnNumber);
+
+            Quit();
+            Until(() => !ben.Table.Game.OpponentConnected);
+            Boot(uri);
+            Click("Online spielen");
+            Until(() => Texts.Contains("Online-Spiel fortsetzen"));
+            Click("Online-Spiel fortsetzen");
+            Until(() => App.Game.Running && Game?.View != null);
+            Assert.Equal(seat, Game.Seat);
+            Play(ben, () => Game.View.TurnNumber > turn + 1);
+            Assert.True(ben.Table.Game.OpponentConnected);
+        }
+
+        [Fact]
+        public void A_rematch_after_the_game_over_starts_a_new_game_for_both()
+        {
+            var (data, uri) = Serve();
+            Boot(uri);
+            Connect();
+            var ben = Meet(data, uri);
+            ben.Table.Submit(new Concede());
+            Until(() => App.Game.HudForTests.OverlayButtonsForTests.Any(b => b.text == "Revanche"));
+            Assert.Contains("Anna gewinnt!", Texts);
+
+            Click("Revanche");
+            ben.Rematch(true);
+            Until(() => !Game.IsOver && Game.View != null && ben.Table.Game.View != null && !ben.Table.Game.IsOver);
+            Until(() => Texts.Contains("Wähle deinen Anführer."));
+            Play(ben, () => Game.View.TurnNumber >= 2);
+        }
+
+        [Fact]
+        public void A_game_hosted_on_this_pc_is_reached_at_its_loopback_address()
+        {
+            var (data, uri) = Serve();
+            AppRoot.PcHostPortOverride = 0;
+            Boot(uri);
+            Connect();
+            Click("Auf diesem PC hosten");
+            var host = App.PcHostForTests;
+            Until(() => Texts.Contains("Spiel eröffnen"));
+            Assert.Contains("Server: " + host.Local, Texts);
+            Assert.Contains("Andere Geräte im Netz erreichen dich unter:", Texts);
+            Assert.All(host.Addresses(), a => Assert.Contains(a, Texts));
+
+            var ben = Meet(data, uri, new Uri($"ws://127.0.0.1:{host.Port}/ws"));
+            Play(ben, () => Game.View.TurnNumber >= 2 && ben.Table.Game.View.TurnNumber >= 2);
+        }
+
+        [Fact]
+        public void A_server_with_other_card_data_sends_it_and_the_match_plays_with_it()
+        {
+            var (data, uri) = Serve(OtherData());
+            Boot(uri);
+            Assert.DoesNotContain(App.Game.ContentForTests.Cards.All, c => c.Name == "Sonnenkönigin");
+
+            Connect();
+            Assert.Equal(data.Package.Hash, Cached(uri)?.Hash);
+            var ben = Meet(data, uri);
+            // The leader to choose is the server's card, with its life.
+            Until(() => Texts.Contains("Sonnenkönigin"));
+            var leader = Screen.Query<Button>().ToList().First(b => b.Q<Label>()?.text == "Sonnenkönigin");
+            Assert.Contains("70", leader.Query<Label>().ToList().Select(l => l.text));
+            Play(ben, () => Game.View.TurnNumber >= 2);
+            Assert.Contains(App.Game.ContentForTests.Cards.All, c => c.Name == "Sonnenkönigin");
+        }
+
+        [Fact]
+        public void The_menu_fetches_the_servers_data_ahead_and_plays_with_it()
+        {
+            var (data, uri) = Serve(OtherData());
+            AppRoot.AutosaveDirectoryOverride = null;
+            Boot(uri);
+            Until(() => App.Game.ContentForTests.Package.Hash == data.Package.Hash);
+            Assert.Equal(data.Package.Hash, Cached(uri)?.Hash);
+            Assert.Contains(App.Game.ContentForTests.Cards.All, c => c.Name == "Sonnenkönigin");
         }
     }
 }
