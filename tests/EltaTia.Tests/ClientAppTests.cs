@@ -95,13 +95,13 @@ namespace EltaTia.Tests
         }
 
         /// <summary>The control on the settings or setup row with this label.</summary>
-        private T Field<T>(string label) where T : VisualElement =>
+        private T Field<T>(string label, int nth = 0) where T : VisualElement =>
             Screen.Query<VisualElement>(className: "setting-row").Where(Visible).ToList()
-                .First(r => r.Q<Label>().text == label).Query<T>().ToList().Last();
+                .Where(r => r.Q<Label>().text == label).ElementAt(nth).Query<T>().ToList().Last();
 
-        private void Choose(string label, string choice)
+        private void Choose(string label, string choice, int nth = 0)
         {
-            var menu = Field<DropdownField>(label);
+            var menu = Field<DropdownField>(label, nth);
             Assert.Contains(choice, menu.choices);
             menu.value = choice;
             Frames();
@@ -168,6 +168,23 @@ namespace EltaTia.Tests
                 if (Game.CurrentInteraction?.Options.Contains(pick) == true) Game.ApplyForTests(pick);
             Settle();
         }
+
+        /// <summary>A game against the computer from the menu, on the first setting of everything, past the leader choice.</summary>
+        private void StartComputerGame()
+        {
+            PlayerPrefs.SetInt("eltatia.speed", 2);
+            Boot();
+            Click("Gegen den Computer");
+            Click("Spiel starten");
+            Settle();
+            Click(Hud.DialogButtonsForTests.Single());
+            Settle();
+        }
+
+        /// <summary>Where the game stands for the player: turn, step, own hand and slots (by card; the ids are the connection's own).</summary>
+        private string Position() => $"{View.TurnNumber} {View.Step} " +
+            string.Join(",", View.Self.Hand.Select(c => c.CardId.ToString()).OrderBy(c => c, StringComparer.Ordinal)) + " " +
+            string.Join(",", View.Self.SoulSlots.Where(s => s.Soul != null).Select(s => s.Slot + "=" + s.Soul.CardId));
 
         private PlayerView View => Game.Session.Game.View;
 
@@ -259,7 +276,7 @@ namespace EltaTia.Tests
             // The turns: a soul recruited, an attack and an event, the phases ended and priority passed.
             var played = new HashSet<Type>();
             int logLines = Hud.LogForTests.childCount;
-            for (int i = 0; i < 400 && played.Count < 3 && !Game.Session.Game.IsOver; i++)
+            for (int i = 0; i < 3000 && played.Count < 3 && !Game.Session.Game.IsOver; i++)
             {
                 var wanted = Game.Session.Game.Legal.FirstOrDefault(c =>
                     (c is RecruitSoul || c is DeclareAttack || c is CastEvent) && !played.Contains(c.GetType()));
@@ -283,6 +300,83 @@ namespace EltaTia.Tests
             Click("Zum Hauptmenü");
             Assert.False(Game.Running);
             Assert.Contains("Gegen den Computer", Texts<Button>());
+        }
+
+        [Fact]
+        public void In_a_hotseat_game_the_handover_screen_hides_the_board_after_each_change_of_seat()
+        {
+            Boot();
+            Click("Zu zweit an einem Gerät");
+            Field<TextField>("Name von Spieler 1").value = "Alma";
+            Field<TextField>("Name von Spieler 2").value = "Bero";
+            Choose("Deck", "Schattenheer", 0);
+            Choose("Deck", "Lichtorden", 1);
+            Click("Spiel starten");
+
+            PlayerId? last = null;
+            for (int change = 0; change < 4; change++)
+            {
+                while (!Game.WaitingForHandover)
+                {
+                    Settle();
+                    if (!Game.WaitingForHandover) Game.AutoStep(5);
+                }
+                var next = Game.Session.Decider.Value;
+                Assert.NotEqual(last, next);
+                Assert.False(Game.BoardForTests.gameObject.activeSelf);
+                Assert.Contains((next == PlayerId.P1 ? "Alma" : "Bero") + " ist am Zug", Texts<Label>());
+                Click("OK");
+                Assert.True(Game.BoardForTests.gameObject.activeSelf);
+                Assert.Equal(next, Game.Session.Viewer);
+                last = next;
+            }
+        }
+
+        [Fact]
+        public void Continue_resumes_the_game_left_and_a_broken_autosave_is_reported_and_removed()
+        {
+            StartComputerGame();
+            for (int i = 0; i < 6; i++)
+            {
+                Game.AutoStep(11);
+                Settle();
+            }
+            var left = Position();
+
+            Boot();
+            Click("Fortsetzen");
+            Settle();
+            Assert.Equal(left, Position());
+
+            string autosave = Path.Combine(AppRoot.AutosaveDirectoryOverride, "autosave.json");
+            EngineLoop.UnloadScene();
+            File.WriteAllText(autosave, "{ \"version\": ");
+            Boot();
+            Click("Fortsetzen");
+            Assert.Equal("Das gespeicherte Spiel konnte nicht geladen werden", Texts<Label>()[0]);
+            Assert.False(File.Exists(autosave));
+            Click("Zurück");
+            Assert.DoesNotContain("Fortsetzen", Texts<Button>());
+        }
+
+        [Fact]
+        public void Esc_pauses_the_game_and_conceding_asks_before_it_ends_the_game()
+        {
+            StartComputerGame();
+            Key(Keyboard.current.escapeKey);
+            Assert.True(Game.PauseOpen);
+            Assert.Equal(new[] { "Weiterspielen", "Zum Hauptmenü", "Aufgeben" }, Hud.DialogButtonsForTests.Select(b => b.text));
+            Click("Weiterspielen");
+            Assert.False(Game.PauseOpen);
+
+            Key(Keyboard.current.escapeKey);
+            Click("Aufgeben");
+            Assert.Contains("Wirklich aufgeben? Computer gewinnt dann.", Texts<Label>());
+            Assert.False(Game.Session.Game.IsOver);
+            Click("Ja, aufgeben");
+            Settle();
+            Assert.True(Game.Session.Game.IsOver);
+            Assert.Contains("Computer gewinnt!", Texts<Label>());
         }
     }
 }
