@@ -32,6 +32,7 @@ namespace EltaTia.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "eltatia-online-" + Guid.NewGuid().ToString("N"));
         private readonly string _persistent;
+        private readonly string _persistentBefore = Application.persistentDataPath;
         private readonly List<Action> _tickers = new List<Action>();
         private readonly List<IDisposable> _owned = new List<IDisposable>();
         private GameObject _app;
@@ -40,23 +41,7 @@ namespace EltaTia.Tests
 
         public OnlineAppTests()
         {
-            string data = CoreData.Folder;
-            // The client's resources, with the content asset of a build over the core data and blank card fonts.
-            string resources = Path.Combine(_root, "Resources");
-            Copy(Path.Combine(data, "..", "..", "003_client", "src", "Runtime", "Unity", "Resources"), resources);
-            File.WriteAllText(Path.Combine(resources, "EltaTia", "GameContent.asset.json"), new JObject
-            {
-                ["positions"] = "positions.json",
-                ["german"] = "german.json",
-                ["keywords"] = Path.Combine(data, "Keywords", "keywords.json"),
-                ["cardFiles"] = new JArray(Path.Combine(data, "Cards", "*.json")),
-                ["decks"] = new JArray(Path.Combine(data, "Decks", "*.json")),
-                ["board"] = Path.Combine(data, "board.json"),
-            }.ToString());
-            Directory.CreateDirectory(Path.Combine(resources, "EltaTia", "Fonts"));
-            foreach (string font in new[] { "AlegreyaSansSC-Bold", "CrimsonPro-Medium", "CrimsonPro-MediumItalic", "Cinzel" })
-                File.WriteAllBytes(Path.Combine(resources, "EltaTia", "Fonts", font + ".ttf"), Array.Empty<byte>());
-            Resources.Folder = resources;
+            Resources.Folder = Path.Combine(CoreData.Folder, "..", "..", "003_client", "src", "Runtime", "Unity", "Resources");
             _persistent = Path.Combine(_root, "player");
             Application.persistentDataPath = _persistent;
             // The autosave beside the player's data; any such override also keeps the menu's data prefetch off.
@@ -70,7 +55,7 @@ namespace EltaTia.Tests
             AppRoot.AutosaveDirectoryOverride = null;
             AppRoot.PcHostPortOverride = null;
             Resources.Folder = null;
-            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "UnityStandIn", "Persistent");
+            Application.persistentDataPath = _persistentBefore;
             Directory.Delete(_root, true);
         }
 
