@@ -8,6 +8,7 @@ using EltaTia.Client.Unity.App;
 using EltaTia.Client.Unity.Game;
 using EltaTia.Core;
 using EltaTia.Core.Commands;
+using EltaTia.Core.Data;
 using EltaTia.Core.Views;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -217,6 +218,19 @@ namespace EltaTia.Tests
         }
 
         [Fact]
+        public void A_new_game_that_cannot_start_is_shown_as_a_message()
+        {
+            Boot();
+            _app.Menus.Configure(new[] { new DeckList("klein", "Klein", new[] { new CardId("eltatia.novize") }) }, new ClientSettings());
+            Click("Zu zweit an einem Gerät");
+            Click("Spiel starten");
+            Assert.Equal("Ein Fehler ist aufgetreten", Texts<Label>()[0]);
+            Assert.Contains(Texts<Label>(), line => line.Contains("InvalidDeck"));
+            Click("Zurück");
+            Assert.Contains("Gegen den Computer", Texts<Button>());
+        }
+
+        [Fact]
         public void Settings_are_kept_from_one_start_to_the_next()
         {
             Boot();
@@ -258,11 +272,13 @@ namespace EltaTia.Tests
             // Setup: a soul recruited by clicking it and its slot, then the recruiting is skipped.
             Assert.Equal(Step.SetupRecruit, View.Step);
             var recruit = Game.Session.Game.Legal.OfType<RecruitSoul>().First();
+            int logLines = Hud.LogForTests.childCount;
             ClickAt(board.Find(recruit.Card).transform);
             Assert.Equal("Wähle einen Platz.", Hud.PromptText);
             ClickAt(board.FindSlot(View.Viewer, recruit.Slot).transform);
             Settle();
             Assert.Equal(recruit.Card, View.Self.SoulSlots.Single(s => s.Slot == recruit.Slot).Soul.Id);
+            Assert.True(Hud.LogForTests.childCount > logLines);
             while (View.Step == Step.SetupRecruit)
             {
                 if (Texts<Button>().Contains("Passen")) Click("Passen");
@@ -275,12 +291,16 @@ namespace EltaTia.Tests
 
             // The turns: a soul recruited, an attack and an event, the phases ended and priority passed.
             var played = new HashSet<Type>();
-            int logLines = Hud.LogForTests.childCount;
-            for (int i = 0; i < 3000 && played.Count < 3 && !Game.Session.Game.IsOver; i++)
+            for (int i = 0; i < 3000 && played.Count < 3; i++)
             {
-                var wanted = Game.Session.Game.Legal.FirstOrDefault(c =>
-                    (c is RecruitSoul || c is DeclareAttack || c is CastEvent) && !played.Contains(c.GetType()));
-                string prompt = Hud.PromptText;
+                if (Game.Session.Game.IsOver)
+                {
+                    Click("Revanche");   // lost before all was done: once more
+                    Settle();
+                }
+                var legal = Game.Session.Game.Legal;
+                var wanted = legal.FirstOrDefault(c => (c is DeclareAttack || c is CastEvent) && !played.Contains(c.GetType()))
+                    ?? legal.FirstOrDefault(c => c is RecruitSoul);   // every soul that can come helps to last
                 if (wanted != null)
                 {
                     Walk(wanted);
@@ -292,8 +312,7 @@ namespace EltaTia.Tests
                     Game.AutoStep(3);
                 Settle();
             }
-            Assert.Equal(3, played.Count);
-            Assert.True(Hud.LogForTests.childCount > logLines);
+            Assert.True(played.Count == 3, $"played {string.Join(",", played.Select(t => t.Name))}; over {Game.Session.Game.IsOver}, turn {View.TurnNumber}, {View.Step}: {Hud.PromptText}");
 
             PlayToEnd();
             Assert.Contains(Texts<Label>(), t => t.EndsWith("gewinnt!"));
@@ -370,7 +389,7 @@ namespace EltaTia.Tests
             Assert.False(Game.PauseOpen);
 
             Key(Keyboard.current.escapeKey);
-            Click("Aufgeben");
+            Click(Hud.DialogButtonsForTests.Single(b => b.text == "Aufgeben"));
             Assert.Contains("Wirklich aufgeben? Computer gewinnt dann.", Texts<Label>());
             Assert.False(Game.Session.Game.IsOver);
             Click("Ja, aufgeben");
