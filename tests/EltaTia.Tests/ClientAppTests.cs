@@ -198,10 +198,10 @@ namespace EltaTia.Tests
             Assert.Equal(new[] { "Gegen den Computer", "Online spielen", "Zu zweit an einem Gerät", "Kartenwerkstatt",
                 "Einstellungen", "Beenden" }, Texts<Button>());
 
-            string data = Path.Combine(_root, "Data");
-            foreach (string file in Directory.GetFiles(Path.Combine(Repo(), "004_EltaTiaCore", "Data"), "*", SearchOption.AllDirectories))
+            string source = Path.Combine(Repo(), "004_EltaTiaCore", "Data"), data = Path.Combine(_root, "Data");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
-                string target = Path.Combine(data, Path.GetRelativePath(Path.Combine(Repo(), "004_EltaTiaCore", "Data"), file));
+                string target = Path.Combine(data, Path.GetRelativePath(source, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
