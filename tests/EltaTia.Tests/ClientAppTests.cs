@@ -192,7 +192,7 @@ namespace EltaTia.Tests
         // --- jobs ------------------------------------------------------------------------------
 
         [Fact]
-        public void The_client_starts_to_the_main_menu_and_a_broken_card_file_lists_its_error()
+        public void TheClientStartsToTheMainMenuAndABrokenCardFileListsItsError()
         {
             Boot();
             Assert.Equal(new[] { "Gegen den Computer", "Online spielen", "Zu zweit an einem Gerät", "Kartenwerkstatt",
@@ -218,7 +218,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_new_game_that_cannot_start_is_shown_as_a_message()
+        public void ANewGameThatCannotStartIsShownAsAMessage()
         {
             Boot();
             _app.Menus.Configure(new[] { new DeckList("klein", "Klein", new[] { new CardId("eltatia.novize") }) }, new ClientSettings());
@@ -231,7 +231,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Settings_are_kept_from_one_start_to_the_next()
+        public void SettingsAreKeptFromOneStartToTheNext()
         {
             Boot();
             Click("Einstellungen");
@@ -250,7 +250,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_game_against_the_computer_is_played_from_the_menu_to_game_over_and_back()
+        public void AGameAgainstTheComputerIsPlayedFromTheMenuToGameOverAndBack()
         {
             PlayerPrefs.SetInt("eltatia.speed", 2);
             Boot();
@@ -322,7 +322,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void In_a_hotseat_game_the_handover_screen_hides_the_board_after_each_change_of_seat()
+        public void InAHotseatGameTheHandoverScreenHidesTheBoardAfterEachChangeOfSeat()
         {
             Boot();
             Click("Zu zweit an einem Gerät");
@@ -352,7 +352,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Continue_resumes_the_game_left_and_a_broken_autosave_is_reported_and_removed()
+        public void ContinueResumesTheGameLeftAndABrokenAutosaveIsReportedAndRemoved()
         {
             StartComputerGame();
             for (int i = 0; i < 6; i++)
@@ -379,7 +379,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Esc_pauses_the_game_and_conceding_asks_before_it_ends_the_game()
+        public void EscPausesTheGameAndConcedingAsksBeforeItEndsTheGame()
         {
             StartComputerGame();
             Key(Keyboard.current.escapeKey);

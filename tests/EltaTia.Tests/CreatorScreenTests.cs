@@ -149,7 +149,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_set_is_chosen_its_list_searched_and_filtered_and_the_clicked_card_shown()
+        public void ASetIsChosenItsListSearchedAndFilteredAndTheClickedCardShown()
         {
             Press(_screen.List.SetButton);
             Click(_screen.List.SetPopup, "schatten");
@@ -165,7 +165,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Cards_are_made_copied_moved_and_renamed_and_one_in_a_deck_is_not_deleted()
+        public void CardsAreMadeCopiedMovedAndRenamedAndOneInADeckIsNotDeleted()
         {
             Press(_screen.List.NewSetButton);
             Dialog.Q<TextField>().value = "sturm";
@@ -201,7 +201,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Each_basic_data_edit_is_one_step_undone_and_redone_by_buttons_and_keys()
+        public void EachBasicDataEditIsOneStepUndoneAndRedoneByButtonsAndKeys()
         {
             Select("eltatia.novize");
             Field("name").Q<TextField>().value = "Novizin";
@@ -232,7 +232,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void An_effect_is_added_from_a_template_changed_in_kind_and_removed()
+        public void AnEffectIsAddedFromATemplateChangedInKindAndRemoved()
         {
             Select("eltatia.torwaechter");
             AddEffect("timingTrigger");
@@ -254,7 +254,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Renaming_a_target_renames_its_references_and_a_taken_name_is_refused()
+        public void RenamingATargetRenamesItsReferencesAndATakenNameIsRefused()
         {
             Select("eltatia.torwaechter");
             AddEffect("activatedTarget");
@@ -270,7 +270,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_second_condition_makes_a_group_and_removing_it_leaves_one()
+        public void ASecondConditionMakesAGroupAndRemovingItLeavesOne()
         {
             Select("eltatia.lichtritter");
             string path = "effects[0].resolve[0].target";
@@ -287,7 +287,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_json_draft_applies_only_when_it_reads_and_its_finding_shows_inline()
+        public void AJsonDraftAppliesOnlyWhenItReadsAndItsFindingShowsInline()
         {
             Select("eltatia.torwaechter");
             AddEffect("empty");
@@ -310,7 +310,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Another_keyword_starts_its_use_over_and_its_reminder_shows()
+        public void AnotherKeywordStartsItsUseOverAndItsReminderShows()
         {
             Select("eltatia.torwaechter");
             var keywords = _screen.Sections.OfType<KeywordsSection>().Single();
@@ -321,7 +321,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void The_rules_text_follows_the_effects_and_a_stale_text_is_accepted_anew_or_kept()
+        public void TheRulesTextFollowsTheEffectsAndAStaleTextIsAcceptedAnewOrKept()
         {
             Select("eltatia.novize");
             var rules = _screen.Sections.OfType<RulesTextSection>().Single();
@@ -347,7 +347,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_finding_on_an_unknown_keyword_reveals_its_card_and_field_and_goes_when_fixed()
+        public void AFindingOnAnUnknownKeywordRevealsItsCardAndFieldAndGoesWhenFixed()
         {
             Select("eltatia.novize");
             AddEffect("empty");
@@ -368,7 +368,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Saving_writes_the_card_file_reloads_the_game_and_a_file_changed_on_disk_asks_first()
+        public void SavingWritesTheCardFileReloadsTheGameAndAFileChangedOnDiskAsksFirst()
         {
             string file = Path.Combine(_root, "Data", "Cards", "licht.json");
             Select("eltatia.novize");
@@ -390,7 +390,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_built_game_shows_the_workshop_read_only()
+        public void ABuiltGameShowsTheWorkshopReadOnly()
         {
             AppRoot.CreatorReadOnlyForTests = true;
             try { _app.GetComponent<AppRoot>().OpenCreator(); }
@@ -408,7 +408,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void The_keyword_dictionary_makes_and_renames_keywords_and_keeps_a_used_one()
+        public void TheKeywordDictionaryMakesAndRenamesKeywordsAndKeepsAUsedOne()
         {
             Press(_screen.ModeKeywordsButton);
             var panel = (KeywordPanel)_screen.KeywordPanel;
@@ -439,7 +439,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_test_game_deals_the_card_to_the_first_player_and_its_menu_leads_back_to_the_workshop()
+        public void ATestGameDealsTheCardToTheFirstPlayerAndItsMenuLeadsBackToTheWorkshop()
         {
             Select("eltatia.novize");
             Press(_screen.TestButton);
@@ -464,7 +464,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Art_is_picked_by_path_and_removed_and_the_card_exports_as_pictures_of_its_size()
+        public void ArtIsPickedByPathAndRemovedAndTheCardExportsAsPicturesOfItsSize()
         {
             Select("eltatia.novize");
             _editor.Image = Path.Combine(_root, "bild.png");
@@ -483,7 +483,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Leaving_with_unsaved_changes_asks_to_save_discard_or_cancel()
+        public void LeavingWithUnsavedChangesAsksToSaveDiscardOrCancel()
         {
             string file = Path.Combine(_root, "Data", "Cards", "licht.json");
             Select("eltatia.novize");
