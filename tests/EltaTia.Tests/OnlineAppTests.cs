@@ -398,5 +398,50 @@ namespace EltaTia.Tests
             Assert.Equal(data.Package.Hash, Cached(uri)?.Hash);
             Assert.Contains(App.Game.ContentForTests.Cards.All, c => c.Name == "Sonnenkönigin");
         }
+
+        [Fact]
+        public void A_link_lost_mid_game_is_waited_for_and_may_be_given_up()
+        {
+            var (data, uri) = Serve();
+            Boot(uri);
+            Connect();
+            var ben = Meet(data, uri);
+            Play(ben, () => Game.View.TurnNumber >= 2);
+
+            App.Online.Connection.Close(CloseReason.Lost);
+            Until(() => App.Game.ConnectionLostForTests);
+            Assert.Contains("Verbindung wird wiederhergestellt …", Texts);
+            Until(() => !App.Game.ConnectionLostForTests && Game?.View != null);
+            int turn = Game.View.TurnNumber;
+            Play(ben, () => Game.View.TurnNumber > turn);
+
+            App.Online.Connection.Close(CloseReason.Lost);
+            Until(() => App.Game.ConnectionLostForTests);
+            App.Game.HudForTests.DialogButtonsForTests.Single(b => b.text == "Aufgeben").SendEvent(new ClickEvent());
+            Frames(2);
+            Assert.Contains("Online spielen", Texts);
+            Assert.False(App.Game.Running);
+            Assert.False(App.Online.HoldsSeat);
+        }
+
+        [Fact]
+        public void Hosting_on_a_port_in_use_says_why_and_keeps_the_server_page()
+        {
+            var (_, uri) = Serve();
+            var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                AppRoot.PcHostPortOverride = ((IPEndPoint)taken.LocalEndpoint).Port;
+                Boot(uri);
+                Connect();
+                Click("Auf diesem PC hosten");
+                Until(() => Texts.Any(t => t.StartsWith("Das Spiel konnte auf diesem PC nicht gehostet werden.")));
+                Assert.Null(App.PcHostForTests);
+                Assert.Contains("Server: " + uri, Texts);
+                Assert.Contains("Spiel eröffnen", Texts);
+            }
+            finally { taken.Stop(); }
+        }
     }
 }
