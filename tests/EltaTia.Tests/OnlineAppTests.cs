@@ -168,7 +168,7 @@ namespace EltaTia.Tests
                 Assert.True(DateTime.UtcNow < end, "timed out; the screen shows: " + (_app == null ? "" : string.Join(" | ", Texts)));
                 Frames(1);
                 // Moves at a pace the server's message limit allows.
-                if (each != null && _clock.ElapsedMilliseconds - _lastMove >= 40)
+                if (each != null && _clock.ElapsedMilliseconds - _lastMove >= 60)
                 {
                     _lastMove = _clock.ElapsedMilliseconds;
                     each();
