@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using EltaTia.Client.Unity.App;
 using EltaTia.Client.Unity.Creator;
 using UnityEngine;
@@ -98,7 +99,7 @@ namespace UnityPlayer
             Print(true);
 
             string line;
-            while (!_quit && (line = ReadLine()) != null)
+            while (!_quit && (line = ReadLine(runFrames: true)) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("//")) continue;
@@ -119,9 +120,12 @@ namespace UnityPlayer
             return 0;
         }
 
-        private static string ReadLine()
+        private static string ReadLine(bool runFrames = false)
         {
-            string line = Console.In.ReadLine();
+            // Between commands the engine keeps running its frames, as the real player does.
+            var read = Task.Run(() => Console.In.ReadLine());
+            while (runFrames && !read.IsCompleted && !_quit) Frames(1);
+            string line = read.Result;
             if (line != null && _echo) Console.WriteLine("> " + line);
             return line;
         }
