@@ -231,7 +231,7 @@ namespace EltaTia.Tests
         // --- the jobs ----------------------------------------------------------------------------
 
         [Fact]
-        public void Two_players_meet_by_code_and_play_to_the_end_each_seeing_only_its_hand()
+        public void TwoPlayersMeetByCodeAndPlayToTheEndEachSeeingOnlyItsHand()
         {
             var (data, uri) = Serve();
             Boot(uri);
@@ -271,7 +271,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_wrong_code_is_refused_and_an_unreachable_server_offers_retry_and_back()
+        public void AWrongCodeIsRefusedAndAnUnreachableServerOffersRetryAndBack()
         {
             var (_, uri) = Serve();
             Boot(uri);
@@ -313,7 +313,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_player_stopped_mid_game_resumes_its_seat_with_the_stored_token()
+        public void APlayerStoppedMidGameResumesItsSeatWithTheStoredToken()
         {
             var (data, uri) = Serve();
             Boot(uri);
@@ -335,7 +335,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_rematch_after_the_game_over_starts_a_new_game_for_both()
+        public void ARematchAfterTheGameOverStartsANewGameForBoth()
         {
             var (data, uri) = Serve();
             Boot(uri);
@@ -353,7 +353,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_game_hosted_on_this_pc_is_reached_at_its_loopback_address()
+        public void AGameHostedOnThisPcIsReachedAtItsLoopbackAddress()
         {
             var (data, uri) = Serve();
             AppRoot.PcHostPortOverride = 0;
@@ -371,7 +371,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_server_with_other_card_data_sends_it_and_the_match_plays_with_it()
+        public void AServerWithOtherCardDataSendsItAndTheMatchPlaysWithIt()
         {
             var (data, uri) = Serve(OtherData());
             Boot(uri);
@@ -389,7 +389,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void The_menu_fetches_the_servers_data_ahead_and_plays_with_it()
+        public void TheMenuFetchesTheServersDataAheadAndPlaysWithIt()
         {
             var (data, uri) = Serve(OtherData());
             AppRoot.AutosaveDirectoryOverride = null;
@@ -400,7 +400,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void A_link_lost_mid_game_is_waited_for_and_may_be_given_up()
+        public void ALinkLostMidGameIsWaitedForAndMayBeGivenUp()
         {
             var (data, uri) = Serve();
             Boot(uri);
@@ -425,7 +425,7 @@ namespace EltaTia.Tests
         }
 
         [Fact]
-        public void Hosting_on_a_port_in_use_says_why_and_keeps_the_server_page()
+        public void HostingOnAPortInUseSaysWhyAndKeepsTheServerPage()
         {
             var (_, uri) = Serve();
             var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
