@@ -28,7 +28,7 @@ namespace EltaTia.Tests
 
         public ClientAppTests()
         {
-            Resources.Folder = Path.Combine(Repo(), "003_client", "src", "Runtime", "Unity", "Resources");
+            Resources.Folder = Path.Combine(CoreData.Repo, "003_client", "src", "Runtime", "Unity", "Resources");
             Application.persistentDataPath = Path.Combine(_root, "persistent");
             AppRoot.AutosaveDirectoryOverride = Path.Combine(_root, "persistent");
             AppRoot.OfficialDataDirectoryOverride = Path.Combine(_root, "persistent");
@@ -42,13 +42,6 @@ namespace EltaTia.Tests
             Application.persistentDataPath = _persistent;
             Resources.Folder = null;
             Directory.Delete(_root, true);
-        }
-
-        private static string Repo()
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                if (File.Exists(Path.Combine(dir.FullName, "EltaTia.sln"))) return dir.FullName;
-            throw new DirectoryNotFoundException("EltaTia.sln");
         }
 
         // --- the player's part: start, look, click, type ---------------------------------------
@@ -198,13 +191,8 @@ namespace EltaTia.Tests
             Assert.Equal(new[] { "Gegen den Computer", "Online spielen", "Zu zweit an einem Gerät", "Kartenwerkstatt",
                 "Einstellungen", "Beenden" }, Texts<Button>());
 
-            string source = Path.Combine(Repo(), "004_EltaTiaCore", "Data"), data = Path.Combine(_root, "Data");
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(data, Path.GetRelativePath(source, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
+            string data = Path.Combine(_root, "Data");
+            CoreData.CopyFolder(CoreData.Folder, data);
             string cards = Path.Combine(data, "Cards", "licht.json");
             File.WriteAllText(cards, File.ReadAllText(cards).Replace("\"rank\": 3,", "\"rank\": \"drei\","));
             AppRoot.CoreDataRootOverride = data;

@@ -26,8 +26,8 @@ namespace EltaTia.Tests
     /// <summary>The client logic as the Unity client drives it: its loaders, its tables, its online session.</summary>
     public class ClientTests
     {
-        private static readonly string Resources = Path.GetFullPath(Path.Combine(CoreData.Folder, "..", "..",
-            "003_client", "src", "Runtime", "Unity", "Resources", "EltaTia"));
+        private static readonly string Resources = Path.Combine(CoreData.Repo,
+            "003_client", "src", "Runtime", "Unity", "Resources", "EltaTia");
 
         private static readonly LoadedContent Content = LoadShipped(File.ReadAllText(Path.Combine(Resources, "german.json")), out _);
 

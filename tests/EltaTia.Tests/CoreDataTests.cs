@@ -17,14 +17,28 @@ namespace EltaTia.Tests
         public IReadOnlyList<DeckList> Decks { get; private set; }
         public List<string> Warnings { get; } = new List<string>();
 
-        public static string Folder
+        /// <summary>The repository root: the folder above the tests that holds EltaTia.sln.</summary>
+        public static string Repo
         {
             get
             {
                 var dir = new DirectoryInfo(AppContext.BaseDirectory);
                 while (dir != null && !File.Exists(Path.Combine(dir.FullName, "EltaTia.sln"))) dir = dir.Parent;
                 if (dir == null) throw new DirectoryNotFoundException("EltaTia.sln not found above " + AppContext.BaseDirectory);
-                return Path.Combine(dir.FullName, "004_EltaTiaCore", "Data");
+                return dir.FullName;
+            }
+        }
+
+        public static string Folder => Path.Combine(Repo, "004_EltaTiaCore", "Data");
+
+        /// <summary>Copies a folder with everything in it, overwriting what is there.</summary>
+        public static void CopyFolder(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(to, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
             }
         }
 

@@ -38,11 +38,10 @@ namespace EltaTia.Tests
 
         public CreatorScreenTests()
         {
-            string repo = Repo();
             _root = Path.Combine(Path.GetTempPath(), "eltatia-screen-" + Guid.NewGuid().ToString("N"));
             string data = Path.Combine(_root, "Data");
-            Copy(Path.Combine(repo, "004_EltaTiaCore", "Data"), data);
-            Resources.Folder = Path.Combine(repo, "003_client", "src", "Runtime", "Unity", "Resources");
+            CoreData.CopyFolder(CoreData.Folder, data);
+            Resources.Folder = Path.Combine(CoreData.Repo, "003_client", "src", "Runtime", "Unity", "Resources");
             AppRoot.CoreDataRootOverride = data;
             AppRoot.AutosaveDirectoryOverride = Path.Combine(_root, "save");
             AppRoot.OfficialDataDirectoryOverride = Path.Combine(_root, "official");
@@ -64,23 +63,6 @@ namespace EltaTia.Tests
             CreatorEditorBridge.Instance = null;
             Resources.Folder = null;
             Directory.Delete(_root, true);
-        }
-
-        private static string Repo()
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                if (File.Exists(Path.Combine(dir.FullName, "EltaTia.sln"))) return dir.FullName;
-            throw new DirectoryNotFoundException("EltaTia.sln");
-        }
-
-        private static void Copy(string from, string to)
-        {
-            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(to, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
         }
 
         private static void Frames(int count = 2)

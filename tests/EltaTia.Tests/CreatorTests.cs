@@ -30,25 +30,11 @@ namespace EltaTia.Tests
         public CreatorTests()
         {
             _root = Path.Combine(Path.GetTempPath(), "eltatia-creator-" + Guid.NewGuid().ToString("N"));
-            string data = CoreDataFolder();
-            foreach (string file in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(_root, Path.GetRelativePath(data, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
+            CoreData.CopyFolder(CoreData.Folder, _root);
             _session = new CreatorSession(new FileCardStore(_root), new ImmediateValidationScheduler());
         }
 
         public void Dispose() => Directory.Delete(_root, true);
-
-        private static string CoreDataFolder()
-        {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                if (Directory.Exists(Path.Combine(dir.FullName, "004_EltaTiaCore", "Data")))
-                    return Path.Combine(dir.FullName, "004_EltaTiaCore", "Data");
-            throw new DirectoryNotFoundException("004_EltaTiaCore/Data");
-        }
 
         private Workspace W => _session.Workspace;
 

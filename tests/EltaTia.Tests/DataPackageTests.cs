@@ -9,7 +9,7 @@ namespace EltaTia.Tests
 {
     public class DataPackageTests
     {
-        private static DataPackage Shipped() => DataPackage.FromFolder(NetProtocolTests.DataFolder, 1);
+        private static DataPackage Shipped() => DataPackage.FromFolder(CoreData.Folder, 1);
 
         /// <summary>The shipped package with its first card renamed or given a type no card has.</summary>
         private static DataPackage WithFirstCard(string field, string value)

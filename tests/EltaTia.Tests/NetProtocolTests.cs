@@ -18,16 +18,6 @@ namespace EltaTia.Tests
 {
     public class NetProtocolTests
     {
-        internal static string DataFolder
-        {
-            get
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (!File.Exists(Path.Combine(dir.FullName, "EltaTia.sln"))) dir = dir.Parent;
-                return Path.Combine(dir.FullName, "004_EltaTiaCore", "Data");
-            }
-        }
-
         /// <summary>A game some way in, with the events it made, as a server would send it to the seat to move.</summary>
         private static Update PlayedUpdate(GameData data, out GameEngine engine)
         {
@@ -92,7 +82,7 @@ namespace EltaTia.Tests
         [Fact]
         public void EveryMessageAndEveryEventRoundTripsThroughFramesPlainAndDeflated()
         {
-            GameData data = DataPackage.FromFolder(DataFolder, 1).Load(out _);
+            GameData data = DataPackage.FromFolder(CoreData.Folder, 1).Load(out _);
             Update update = PlayedUpdate(data, out _);
             update.Events.AddRange(EveryEvent());
             var started = new GameStarted { Seat = PlayerId.P2, Names = new[] { "Ada", "Bo" }, Settings = new MatchSettings { TimeLimit = TimeLimit.Normal }, DataVersion = 3, AgainstComputer = true };
@@ -132,7 +122,7 @@ namespace EltaTia.Tests
         [Fact]
         public void CardsCrossTheWireOnlyAsTheSeatsMaskNumbers()
         {
-            Update update = PlayedUpdate(DataPackage.FromFolder(DataFolder, 1).Load(out _), out _);
+            Update update = PlayedUpdate(DataPackage.FromFolder(CoreData.Folder, 1).Load(out _), out _);
             var visible = update.View.AllVisibleCards().Select(c => c.Id).ToList();
             var mask = new IdMask();
             mask.Begin(visible, Reveals.In(update.Events, update.View.Viewer));

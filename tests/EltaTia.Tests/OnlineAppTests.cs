@@ -41,7 +41,7 @@ namespace EltaTia.Tests
 
         public OnlineAppTests()
         {
-            Resources.Folder = Path.Combine(CoreData.Folder, "..", "..", "003_client", "src", "Runtime", "Unity", "Resources");
+            Resources.Folder = Path.Combine(CoreData.Repo, "003_client", "src", "Runtime", "Unity", "Resources");
             _persistent = Path.Combine(_root, "player");
             Application.persistentDataPath = _persistent;
             // The autosave beside the player's data; any such override also keeps the menu's data prefetch off.
@@ -57,16 +57,6 @@ namespace EltaTia.Tests
             Resources.Folder = null;
             Application.persistentDataPath = _persistentBefore;
             Directory.Delete(_root, true);
-        }
-
-        private static void Copy(string from, string to)
-        {
-            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(to, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target, true);
-            }
         }
 
         // --- the server and the second player ---------------------------------------------------
@@ -89,7 +79,7 @@ namespace EltaTia.Tests
         private string OtherData()
         {
             string folder = Path.Combine(_root, "server-data");
-            Copy(CoreData.Folder, folder);
+            CoreData.CopyFolder(CoreData.Folder, folder);
             string licht = Path.Combine(folder, "Cards", "licht.json");
             var cards = JObject.Parse(File.ReadAllText(licht));
             var queen = cards["cards"].First(c => (string)c["id"] == "eltatia.lichtkoenigin");

@@ -118,7 +118,7 @@ namespace EltaTia.Tests
 
         private static string FindProgram()
         {
-            var root = Path.GetDirectoryName(Path.GetDirectoryName(CoreData.Folder));
+            var root = CoreData.Repo;
             var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
             return Path.Combine(root, "007_EltaTiaServer", "bin", config, "net10.0", "EltaTia.Server.dll");
         }
