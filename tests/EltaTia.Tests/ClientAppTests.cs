@@ -349,11 +349,13 @@ namespace EltaTia.Tests
                 Settle();
             }
             var left = Position();
+            int logLines = Hud.LogForTests.childCount;
 
             Boot();
             Click("Fortsetzen");
             Settle();
             Assert.Equal(left, Position());
+            Assert.Equal(logLines, Hud.LogForTests.childCount);   // the log holds the moves made before
 
             string autosave = Path.Combine(AppRoot.AutosaveDirectoryOverride, "autosave.json");
             EngineLoop.UnloadScene();

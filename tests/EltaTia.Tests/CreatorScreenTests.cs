@@ -144,6 +144,8 @@ namespace EltaTia.Tests
             Assert.Equal("Schattenspäher", Field("name").Q<TextField>().value);
             Assert.Equal("dolch", Effects.Editor.Root.Q<TextField>("cards[4].effects[0].key").value);
             Assert.Equal("Schattenspäher", _screen.Preview.CardImage.tooltip);
+            Select("eltatia.schattenturm");
+            Assert.NotNull(_screen.Preview.Portrait.Face.Data.Stats);   // a realm carries stats
         }
 
         [Fact]
@@ -180,6 +182,10 @@ namespace EltaTia.Tests
             Click(Dialog, "Kennung ändern");
             Assert.Equal("eltatia.sturmgebet", Session.SelectedCardId);
             Assert.Contains("eltatia.sturmgebet", Session.Workspace.Get(FileRef.Deck("lichtorden")).Root["cards"].Select(c => (string)c["id"]));
+            Press(_screen.List.ChangeIdButton);
+            Dialog.Q<TextField>().value = "eltatia.sturmruf";
+            Click(Dialog, "Kennung ändern");
+            Assert.Contains(Dialog.Query<Label>().ToList(), l => l.text == "Die Kennung „eltatia.sturmruf“ hat schon eine andere Karte.");
         }
 
         [Fact]
@@ -409,6 +415,11 @@ namespace EltaTia.Tests
 
             Tap(panel.Root, "Verstaerkt");
             Assert.Equal("Verstaerkt", Session.SelectedKeyword);
+            Press(panel.RenameButton);
+            Dialog.Q<TextField>().value = "Wachsam";
+            Click(Dialog, "Umbenennen");
+            Assert.Contains(Dialog.Query<Label>().ToList(), l => l.text == "Ein Schlüsselwort „Wachsam“ gibt es schon.");
+            Click(Dialog, "OK");
             Press(panel.RenameButton);
             Dialog.Q<TextField>().value = "Robust";
             Click(Dialog, "Umbenennen");

@@ -271,10 +271,7 @@ namespace EltaTia.Tests
             Until(() => Texts.Contains("Zu diesem Code gibt es kein Spiel."));
             Assert.Contains("Spiel eröffnen", Texts);
 
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             new ClientSettings().Server = $"ws://127.0.0.1:{port}/ws";
             Click("Zurück");
             Click("Online spielen");
@@ -291,11 +288,11 @@ namespace EltaTia.Tests
         }
 
         /// <summary>Anna through the client opens a match on the server, Ben joins it; both are ready.</summary>
-        private OnlineSession Meet(GameData data, Uri uri, Uri benTo = null)
+        private OnlineSession Meet(GameData data, Uri uri)
         {
             string code = CreateMatch();
             var ben = Opponent(data);
-            ben.Connect(benTo ?? uri);
+            ben.Connect(uri);
             Until(() => ben.State == OnlineState.Live);
             ben.JoinMatch(code, data.Decks[1].Id);
             Ready(ben);
@@ -342,13 +339,25 @@ namespace EltaTia.Tests
             Play(ben, () => Game.View.TurnNumber >= 2);
         }
 
+        private static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         [Fact]
         public void AGameHostedOnThisPcIsReachedAtItsLoopbackAddress()
         {
-            var (data, uri) = Serve();
+            var data = DataPackage.FromFolder(CoreData.Folder, 1).Load(out _);
             AppRoot.PcHostPortOverride = 0;
-            Boot(uri);
-            Connect();
+            Boot(new Uri($"ws://127.0.0.1:{FreePort()}/ws"));
+            Click("Online spielen");
+            Online.Q<TextField>().value = "Anna";
+            Click("Weiter");
+            Until(() => Texts.Contains("Der Server ist nicht erreichbar."));
             Click("Auf diesem PC hosten");
             var host = App.PcHostForTests;
             Until(() => Texts.Contains("Spiel eröffnen"));
@@ -356,7 +365,7 @@ namespace EltaTia.Tests
             Assert.Contains("Andere Geräte im Netz erreichen dich unter:", Texts);
             Assert.All(host.Addresses(), a => Assert.Contains(a, Texts));
 
-            var ben = Meet(data, uri, new Uri($"ws://127.0.0.1:{host.Port}/ws"));
+            var ben = Meet(data, new Uri($"ws://127.0.0.1:{host.Port}/ws"));
             Play(ben, () => Game.View.TurnNumber >= 2 && ben.Table.Game.View.TurnNumber >= 2);
         }
 

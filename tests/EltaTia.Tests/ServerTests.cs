@@ -128,10 +128,28 @@ namespace EltaTia.Tests
         {
             var dir = Directory.CreateTempSubdirectory("eltatia-server-").FullName;
             var lines = new List<string>();
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            foreach (var arg in new[] { FindProgram(), "--port", "0", "--data", CoreData.Folder, "--catalog", Path.Combine(dir, "catalog"), "--store", Path.Combine(dir, "store") })
-                start.ArgumentList.Add(arg);
-            using var program = Process.Start(start);
+            ProcessStartInfo Start(int port)
+            {
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                foreach (var arg in new[] { FindProgram(), "--port", port.ToString(), "--data", CoreData.Folder, "--catalog", Path.Combine(dir, "catalog"), "--store", Path.Combine(dir, "store") })
+                    start.ArgumentList.Add(arg);
+                return start;
+            }
+
+            // On a port another server holds: one line says so, and the program ends with an error code.
+            var holder = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            holder.Start();
+            using (var refused = Process.Start(Start(((IPEndPoint)holder.LocalEndpoint).Port)))
+            {
+                string said = refused.StandardOutput.ReadToEnd() + refused.StandardError.ReadToEnd();
+                refused.WaitForExit();
+                holder.Stop();
+                Assert.NotEqual(0, refused.ExitCode);
+                Assert.Matches(@"error: cannot listen on 127\.0\.0\.1:\d+: ", said);
+                Assert.DoesNotContain("Exception", said);
+            }
+
+            using var program = Process.Start(Start(0));
             try { RunAgainst(program, lines); }
             finally
             {
@@ -296,14 +314,19 @@ namespace EltaTia.Tests
             host.Until(() => !a.Game.AwaitingAnswer && !b.Game.AwaitingAnswer && a.Game.Seq == b.Game.Seq);
             var before = (a.Game.View.TurnNumber, a.Game.View.Step, a.Game.View.Self.Hand.Count, b.Game.View.Self.Hand.Count);
             var tokens = new[] { a.Seat.Token, b.Seat.Token };
+            var seen = (A: a.Game.Seq, B: b.Game.Seq);
             host.Dispose();
 
             using var again = new Host(Data, new FileMatchStore(store));
             var a2 = again.Connect("Ada");
             var b2 = again.Connect("Bo");
             a2.Reconnect(tokens[0]);
+            again.Until(() => a2.Game?.View != null && !a2.Game.OpponentConnected);
             b2.Reconnect(tokens[1]);
-            again.Until(() => a2.Game?.View != null && b2.Game?.View != null);
+            again.Until(() => b2.Game?.View != null && a2.Game.OpponentConnected);
+            // Each sees the earlier moves again, as a live match's return does.
+            Assert.Contains(Changes(a2), c => c is Resynced r && r.History.Count == seen.A && r.History.Sum(h => h.Events.Count) > 0);
+            Assert.Contains(Changes(b2), c => c is Resynced r && r.History.Count == seen.B);
             Assert.Equal(before, (a2.Game.View.TurnNumber, a2.Game.View.Step, a2.Game.View.Self.Hand.Count, b2.Game.View.Self.Hand.Count));
             int seq = a2.Game.Seq;
             Play(again, new Random(17), 6, a2, b2);

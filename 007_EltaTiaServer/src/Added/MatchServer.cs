@@ -627,7 +627,10 @@ namespace EltaTia.Server
                 SendRematch(match);
                 return;
             }
-            Tell(match.SeatOf(seat.Player.Opponent), new OpponentStatus { Connected = true });
+            var other = match.SeatOf(seat.Player.Opponent);
+            Tell(other, new OpponentStatus { Connected = true });
+            if (!other.Present)
+                Send(client, new OpponentStatus { Connected = false, SecondsLeft = (int)Math.Max(0, (_options.ReconnectWindow - (_now - other.AwaySince.Value)).TotalSeconds) });
             if (match.Humans.All(s => s.Client != null)) match.Clock.Resume(_now);
         }
 
@@ -704,7 +707,7 @@ namespace EltaTia.Server
             }
             var match = new Match
             {
-                Code = record.Code, Settings = record.Settings, Phase = MatchPhase.Running, Data = data, Engine = engine,
+                Code = record.Code, Settings = record.Settings, Phase = MatchPhase.Running, Data = data,
                 CreatedAt = record.StartedAt, StartedAt = record.StartedAt, Clock = new MatchClock(record.Settings.TimeLimit),
             };
             for (int i = 0; i < 2; i++)
@@ -720,7 +723,14 @@ namespace EltaTia.Server
                 seat.ResetForGame();
                 match.Seats[i] = seat;
             }
-            match.Clock.Update(engine, _now);
+            // Each seat's history as the live match sent it: the recorded commands played once more, one by one.
+            var start = Replay.FromJson(record.Replay.ToJson());
+            start.Steps.Clear();
+            match.Engine = ReplayRunner.Run(start, data.Cards, data.Layout);
+            Broadcast(match, Array.Empty<GameEvent>(), null, null);
+            foreach (var step in record.Replay.Steps)
+                Broadcast(match, match.Engine.Submit(PlayerId.FromIndex(step.Player), CommandJson.FromJson(step.Command)).Events, null, null);
+            match.Clock.Update(match.Engine, _now);
             match.Clock.Pause(_now);
             _matches[match.Code] = match;
             _log.Info($"match {match.Code} restored at command {engine.Replay.Steps.Count}");

@@ -45,7 +45,12 @@ namespace EltaTia.Server
             var server = new MatchServer(new ServerOptions { AllowComputer = true }, catalog, store, log);
             using var listener = new WebSocketListener(IPAddress.Parse(address), port);
             server.Listen(listener);
-            listener.Start();
+            try { listener.Start(); }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                log.Error($"cannot listen on {address}:{port}: {e.Message}");
+                return 1;
+            }
             log.Info($"listening on ws://{address}:{listener.Port}/ws (data version {catalog.Current.Version}, catalog {catalogRoot}, store {storeRoot})");
 
             using var stop = new ManualResetEventSlim();

@@ -141,6 +141,7 @@ namespace EltaTia.Client.Unity.UI
             var row = Ui.Box("button-row", panel);
             Ui.Button(_t.Get("settings.back"), () => BackRequested?.Invoke(), "btn", row);
             Ui.Button(_t.Get("online.retry"), () => RetryRequested?.Invoke(), "btn btn-primary", row);
+            Ui.Button(_t.Get("online.hostHere"), () => HostRequested?.Invoke(), "btn", row);
         }
 
         /// <summary>What a failure means to the player: a refusal by the server by its reason, else a lost or unreachable server.</summary>

@@ -32,7 +32,7 @@ public sealed class CardFaceData {
         => (leader ? "Leader " : "") + type + " – " + (attribute == CardAttribute.Light ? "Ethereal" : "Nefarious");
 
     /// <summary>Whether the type shows a stat box; events and field markers don't.</summary>
-    public static bool HasStatTab(CardType type) => type != CardType.Event && type != CardType.Realm;
+    public static bool HasStatTab(CardType type) => type != CardType.Event && type != CardType.Ambush;
 
     /// <summary>A face's data off a card's definition and its visible state: the shown stats are
     /// the visible card's stats (else the definition's), and the Hp half follows the visible

@@ -188,7 +188,7 @@ namespace EltaTia.Client.Unity.Battlefield
                     for (int i = 0; i < 5; i++)
                     {
                         var l = BattlefieldAssets.PointLight(transform, $"RiftLight {(own ? "own" : "opponent")} {i}",
-                            3f, 1.5f);
+                            distance: 3f, radius: 1.5f);
                         l.transform.localPosition = new Vector3(-12f + 6f * i, own ? -0.4f : 0.4f, depth - 0.01f);
                         _riftLights.Add((own, l));
                     }
@@ -283,7 +283,7 @@ namespace EltaTia.Client.Unity.Battlefield
                 foreach (var a in _ambient.Where(a => a.Twinkle <= 0f && a.Light == HalfLight.Morning))
                 {
                     a.Light2D = BattlefieldAssets.PointLight(a.Sr.transform, "Light",
-                        3.4f, 2f);
+                        distance: 3.4f, radius: 2f);
                     a.Light2D.color = Color.Lerp(dawnTint, Color.white, 0.5f);
                 }
             }
