@@ -53,18 +53,3 @@ namespace EltaTia.Core
         public static string ToHex(this ulong value) => Determinism.HexFormat.ToHex(value);
     }
 }
-
-namespace EltaTia.Core.Data
-{
-    public readonly record struct StatLine(int Atk, int Def, int Hp)
-    {
-        public static readonly StatLine Zero = new StatLine(0, 0, 0);
-        public static StatLine operator +(StatLine a, StatLine b) => new StatLine(a.Atk + b.Atk, a.Def + b.Def, a.Hp + b.Hp);
-    }
-}
-
-namespace EltaTia.Core.Effects
-{
-    /// <summary>A chosen target: a soul, realm, captured soul or soul spot on a player's slot.</summary>
-    public sealed record TargetRef(TargetSpecKind Kind, PlayerId Player, SlotId Slot);
-}
