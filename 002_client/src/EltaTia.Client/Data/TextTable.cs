@@ -19,11 +19,8 @@ public sealed class TextTable
 
     private readonly Dictionary<string, string> _texts;
 
-    public string Language { get; }
-
-    private TextTable(string language, Dictionary<string, string> texts)
+    private TextTable(Dictionary<string, string> texts)
     {
-        Language = language;
         _texts = texts;
     }
 
@@ -38,8 +35,7 @@ public sealed class TextTable
 
         if ((int?)root["schemaVersion"] != SchemaVersion)
             errors.Add("text table: schemaVersion must be " + SchemaVersion + ".");
-        var language = (string)root["language"];
-        if (string.IsNullOrEmpty(language)) errors.Add("text table: 'language' is missing.");
+        if (string.IsNullOrEmpty((string)root["language"])) errors.Add("text table: 'language' is missing.");
         var texts = new Dictionary<string, string>(StringComparer.Ordinal);
         if (root["texts"] is JObject entries)
         {
@@ -50,7 +46,7 @@ public sealed class TextTable
         else errors.Add("text table: 'texts' must be an object.");
 
         if (errors.Count > 0) throw new DataValidationException(errors);
-        return new TextTable(language, texts);
+        return new TextTable(texts);
     }
 
     public bool Has(string key) => key != null && _texts.ContainsKey(key);

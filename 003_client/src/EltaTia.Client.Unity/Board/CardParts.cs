@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EltaTia.Client.Data;
 using EltaTia.Core.Data;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace EltaTia.Client.Unity.Board
@@ -13,16 +11,13 @@ namespace EltaTia.Client.Unity.Board
     /// slots (art window, texts, icons) per attribute, the colours per type and attribute, and
     /// the images: frames, symbols, crowns, keyword icons and the back.
     ///
-    /// The built-in layout ("standard") is defined here; further layouts are image sets under
-    /// Resources/EltaTia/Cards/Layouts, listed in its index and each described by its layout file.
-    /// An image a layout lacks comes from the shared card images, and failing those is drawn here,
-    /// so frames, symbols and crowns are never missing.
+    /// The built-in layout ("standard") is defined here. Its images come from the shared card
+    /// images, and failing those are drawn here, so frames, symbols and crowns are never missing.
     /// </summary>
     public sealed class CardParts
     {
         public const string BuiltIn = "standard";
         public const string Root = "EltaTia/Cards/";
-        public const string LayoutRoot = Root + "Layouts/";
         public const string MaterialPath = Root + "card-unlit";
 
         /// <summary>Pixels per millimetre of the frames and backs drawn here.</summary>
@@ -42,18 +37,6 @@ namespace EltaTia.Client.Unity.Board
         public CardParts()
         {
             _layouts[BuiltIn] = LayoutDef.Premium();
-            var index = Resources.Load<TextAsset>(LayoutRoot + "index");
-            if (index != null)
-            {
-                foreach (var name in JObject.Parse(index.text)["layouts"]?.Values<string>() ?? Enumerable.Empty<string>())
-                {
-                    var file = Resources.Load<TextAsset>(LayoutRoot + name + "/layout");
-                    if (file != null && name != BuiltIn)
-                    {
-                        _layouts[name] = LayoutDef.Parse(name, file.text, _layouts[BuiltIn]);
-                    }
-                }
-            }
             Layouts = _layouts.Keys.ToList();
             _current = _layouts[BuiltIn];
         }
@@ -172,12 +155,8 @@ namespace EltaTia.Client.Unity.Board
             return sprite;
         }
 
-        /// <summary>An image of the layout's own set, else of the shared card images.</summary>
-        private Texture2D Image(string name, string sharedFolder)
-        {
-            Texture2D own = _current.Name == BuiltIn ? null : Resources.Load<Texture2D>(LayoutRoot + _current.Name + "/" + name);
-            return own != null ? own : Resources.Load<Texture2D>(Root + sharedFolder + name);
-        }
+        /// <summary>An image of the shared card images.</summary>
+        private static Texture2D Image(string name, string sharedFolder) => Resources.Load<Texture2D>(Root + sharedFolder + name);
 
         private static Sprite Icon(Texture2D texture) => texture == null ? null
             : Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
@@ -322,49 +301,6 @@ namespace EltaTia.Client.Unity.Board
                     Disc = new Color(0.12f, 0.10f, 0.16f), Symbol = new Color(0.73f, 0.54f, 0.94f),
                     Border = new Color(0.45f, 0.35f, 0.60f),
                 };
-                return def;
-            }
-
-            /// <summary>
-            /// A layout file: <c>{ "trim": [w, h], "corner": r, "typeLineOnlyWithoutStats": b, "typeIconFixed": b,
-            /// "slots": [{ "id", "kind", "x", "y", "w", "h", "style", "attribute" }],
-            /// "colors": { "light": { "field": "#RRGGBB", … }, "dark": { … } } }</c>. What it leaves out is the built-in layout's.
-            /// </summary>
-            public static LayoutDef Parse(string name, string json, LayoutDef fallback)
-            {
-                var root = JObject.Parse(json);
-                var trim = root["trim"] as JArray;
-                var def = new LayoutDef
-                {
-                    Name = name,
-                    Trim = trim != null ? new Vector2((float)trim[0], (float)trim[1]) : fallback.Trim,
-                    Corner = (float?)root["corner"] ?? fallback.Corner,
-                    TypeLineOnlyWithoutStats = (bool?)root["typeLineOnlyWithoutStats"] ?? false,
-                    TypeIconFixed = (bool?)root["typeIconFixed"] ?? false,
-                };
-                foreach (var s in root["slots"]?.Children<JObject>() ?? Enumerable.Empty<JObject>())
-                {
-                    var attribute = (string)s["attribute"];
-                    CardAttribute? only = attribute == null ? null : Enum.Parse<CardAttribute>(attribute, true);
-                    def.Slots[(only, (string)s["id"])] = new CardSlot
-                    {
-                        Id = (string)s["id"], Kind = (string)s["kind"], Style = (string)s["style"],
-                        Mm = new Rect((float)s["x"], (float)s["y"], (float)s["w"], (float)s["h"]),
-                    };
-                }
-                foreach (var attribute in fallback.Colors.Keys)
-                {
-                    var given = root["colors"]?[Lower(attribute)] as JObject;
-                    var standard = fallback.Colors[attribute];
-                    Color Pick(string key, Color otherwise) =>
-                        given?[key] is JValue v && Rgb.TryParse((string)v, out var c) ? new Color(c.R, c.G, c.B) : otherwise;
-                    def.Colors[attribute] = new CardColors
-                    {
-                        Field = Pick("field", standard.Field), Text = Pick("text", standard.Text), Bar = Pick("bar", standard.Bar),
-                        BarText = Pick("barText", standard.BarText), Disc = Pick("disc", standard.Disc),
-                        Symbol = Pick("symbol", standard.Symbol), Border = Pick("border", standard.Border),
-                    };
-                }
                 return def;
             }
         }

@@ -67,7 +67,7 @@ namespace EltaTia.Creator.Session
         public int SelectedCardIndex =>
             Cards is JArray cards && _cardIndex >= 0 && cards.Count > 0 ? Math.Min(_cardIndex, cards.Count - 1) : -1;
 
-        public string SelectedCardId => SelectedCardIndex < 0 ? null : Str((Cards[SelectedCardIndex] as JObject)?["id"]);
+        public string SelectedCardId => SelectedCardIndex < 0 ? null : TextUtil.Str((Cards[SelectedCardIndex] as JObject)?["id"]);
 
         public string SelectedKeyword { get; private set; }
 
@@ -111,15 +111,15 @@ namespace EltaTia.Creator.Session
                 if (!(cards[i] is JObject card)) continue;
                 var item = new CardListItem
                 {
-                    Index = i, Id = Str(card["id"]), Name = Str(card["name"]), Type = Str(card["type"]),
+                    Index = i, Id = TextUtil.Str(card["id"]), Name = TextUtil.Str(card["name"]), Type = TextUtil.Str(card["type"]),
                     Rank = card["rank"]?.Type == JTokenType.Integer ? (int)card["rank"] : (int?)null,
-                    Attribute = Str(card["attribute"]),
+                    Attribute = TextUtil.Str(card["attribute"]),
                 };
                 if (!Passes(item)) continue;
                 List<Finding> findings = Validation.Findings.Where(f => f.File == CurrentSet && f.CardIndex == i).ToList();
                 item.HasErrors = findings.Any(f => f.Severity == FindingSeverity.Error);
                 item.HasWarnings = findings.Any(f => f.Severity == FindingSeverity.Warning);
-                JObject saved = baseline?.OfType<JObject>().FirstOrDefault(b => Str(b["id"]) == item.Id);
+                JObject saved = baseline?.OfType<JObject>().FirstOrDefault(b => TextUtil.Str(b["id"]) == item.Id);
                 item.IsDirty = saved == null || !JToken.DeepEquals(saved, card);
                 items.Add(item);
             }
@@ -132,7 +132,7 @@ namespace EltaTia.Creator.Session
             JArray definitions = Workspace.Keywords.Root?["keywords"] as JArray;
             for (int i = 0; i < (definitions?.Count ?? 0); i++)
             {
-                string name = Str((definitions[i] as JObject)?["keyword"]);
+                string name = TextUtil.Str((definitions[i] as JObject)?["keyword"]);
                 if (name == null) continue;
                 items.Add(new KeywordListItem
                 {
@@ -265,7 +265,7 @@ namespace EltaTia.Creator.Session
             && (_filter.Rank == null || item.Rank == _filter.Rank)
             && (_filter.Attribute == null || item.Attribute == _filter.Attribute.ToString());
 
-        private int IndexOf(string id) => Cards?.Select(c => Str((c as JObject)?["id"])).ToList().IndexOf(id) ?? -1;
+        private int IndexOf(string id) => Cards?.Select(c => TextUtil.Str((c as JObject)?["id"])).ToList().IndexOf(id) ?? -1;
 
         /// <summary>Every change is validated; the result lands when the scheduler runs it.</summary>
         private void OnWorkspaceChanged()
@@ -281,7 +281,5 @@ namespace EltaTia.Creator.Session
             });
             Changed?.Invoke();
         }
-
-        private static string Str(JToken token) => token is JValue v && v.Type == JTokenType.String ? (string)v : null;
     }
 }

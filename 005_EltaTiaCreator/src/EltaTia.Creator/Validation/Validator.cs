@@ -44,7 +44,7 @@ namespace EltaTia.Creator.Validation
             }
 
             var ids = new HashSet<string>(sets.SelectMany(s => (s.Root["cards"] as JArray)?.OfType<JObject>() ?? Enumerable.Empty<JObject>())
-                .Select(c => Str(c["id"])).Where(id => id != null), StringComparer.Ordinal);
+                .Select(c => TextUtil.Str(c["id"])).Where(id => id != null), StringComparer.Ordinal);
             foreach (SnapshotFile deck in snapshot.Decks.Where(d => !d.IsBroken))
                 CheckDeck(deck, ids, cards, findings);
 
@@ -82,11 +82,11 @@ namespace EltaTia.Creator.Validation
                 if (file.File.Kind == FileKind.CardSet && segments[0].PropertyName == "cards")
                 {
                     cardIndex = segments[1].Index;
-                    cardId ??= Str(JsonPath.Resolve(file.Root, JsonPath.Property(item, "id")));
+                    cardId ??= TextUtil.Str(JsonPath.Resolve(file.Root, JsonPath.Property(item, "id")));
                 }
                 else if (file.File.Kind == FileKind.Keywords && segments[0].PropertyName == "keywords")
                 {
-                    keywordName ??= Str(JsonPath.Resolve(file.Root, JsonPath.Property(item, "keyword")));
+                    keywordName ??= TextUtil.Str(JsonPath.Resolve(file.Root, JsonPath.Property(item, "keyword")));
                     keywordPath ??= path;
                 }
             }
@@ -126,7 +126,7 @@ namespace EltaTia.Creator.Validation
             JArray entries = deck.Root["cards"] as JArray ?? new JArray();
             for (int i = 0; i < entries.Count; i++)
             {
-                string id = Str((entries[i] as JObject)?["id"]);
+                string id = TextUtil.Str((entries[i] as JObject)?["id"]);
                 if (id == null || ids.Contains(id)) continue;
                 allKnown = false;
                 findings.Add(Make(deck, FindingSeverity.Error, "unknown-card", "unknown card '" + id + "'.",
@@ -158,8 +158,6 @@ namespace EltaTia.Creator.Validation
         }
 
         private static string Json(SnapshotFile file) => file.Root.ToString(Formatting.None);
-
-        private static string Str(JToken token) => token is JValue v && v.Type == JTokenType.String ? (string)v : null;
     }
 
     /// <summary>A card whose rules text was accepted for other keywords or effects than it has now (a card without text has none to be stale).</summary>

@@ -33,7 +33,6 @@ namespace EltaTia.Net.Client
         public LobbyRefused LastRefusal { get; private set; }
         /// <summary>The match, from its GameStarted or Resync on.</summary>
         public ClientGame Game { get; private set; }
-        public string LastNotice { get; private set; }
         /// <summary>The server's last error message, or why a frame from it could not be read.</summary>
         public string LastError { get; private set; }
 
@@ -102,7 +101,7 @@ namespace EltaTia.Net.Client
                     Game ??= new ClientGame(r.Game);
                     Game.Apply(r, now);
                     break;
-                case ServerNotice n: LastNotice = n.Kind; break;
+                case ServerNotice _: break;
                 case ErrorMessage e: LastError = e.Detail; break;
                 case Pong _: break;
                 default: Game?.Apply(message, now); break;
