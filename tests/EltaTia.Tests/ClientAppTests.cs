@@ -337,6 +337,12 @@ namespace EltaTia.Tests
                 Assert.Equal(next, Game.Session.Viewer);
                 last = next;
             }
+
+            var left = Position();   // continued, the game waits behind the handover where it was left
+            Boot();
+            Click("Fortsetzen");
+            Click("OK");
+            Assert.Equal(left, Position());
         }
 
         [Fact]

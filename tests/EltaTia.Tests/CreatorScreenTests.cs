@@ -139,6 +139,9 @@ namespace EltaTia.Tests
             Pick(_screen.List.TypeFilter, "Soul");
             Assert.Equal(new[] { "eltatia.schattenfuerst", "eltatia.schattenklinge", "eltatia.schattenspaeher" },
                 _screen.List.Items.Select(i => i.Id));
+            _screen.List.SearchField.value = "SPÄHER";   // the search ignores case
+            Frames();
+            Assert.Equal(new[] { "eltatia.schattenspaeher" }, _screen.List.Items.Select(i => i.Id));
 
             Tap(_screen.Root, "Schattenspäher");
             Assert.Equal("Schattenspäher", Field("name").Q<TextField>().value);
@@ -159,6 +162,11 @@ namespace EltaTia.Tests
             Dialog.Q<TextField>().value = "Sturmruf";
             Click(Dialog, "OK");
             Assert.Equal(("sturm", "eltatia.sturmruf", "Event"), (Session.CurrentSet.Name, Session.SelectedCardId, (string)Card["type"]));
+            Press(_screen.List.NewCardButton);
+            Dialog.Q<TextField>().value = "Sturmgeist";   // a soul, the first type offered, comes with its stats
+            Click(Dialog, "OK");
+            Validated();
+            Assert.DoesNotContain(Session.Validation.Findings, f => f.File == Session.CurrentSet);
 
             Press(_screen.List.SetButton);
             Click(_screen.List.SetPopup, "licht");
@@ -321,6 +329,8 @@ namespace EltaTia.Tests
             Frames();
             Assert.Contains("Draw 2 Cards.", rules.SuggestionLabel.text);
             Assert.Equal(DisplayStyle.Flex, rules.StaleBanner.style.display.value);
+            Validated();
+            Assert.Contains(Session.Validation.Findings, f => f.Code == "stale-text" && f.CardId == "eltatia.novize");
             Press(rules.StaleAcceptButton);
             Assert.Equal(rules.SuggestionLabel.text, (string)Card["text"]);
 
@@ -375,6 +385,12 @@ namespace EltaTia.Tests
             Assert.False(Session.HasUnsavedChanges);
             Assert.Equal("Novizin", (string)Card["name"]);
             Assert.Contains("\"Knappin\"", File.ReadAllText(file));
+
+            Field("name").Q<TextField>().value = "Novizinnen";
+            File.AppendAllText(file, "\n");   // changed on disk once more, and this time overwritten
+            Keys("ctrl+s");
+            Click(Dialog, "Überschreiben");
+            Assert.Contains("\"name\": \"Novizinnen\"", File.ReadAllText(file));
         }
 
         [Fact]
@@ -424,6 +440,8 @@ namespace EltaTia.Tests
             Dialog.Q<TextField>().value = "Robust";
             Click(Dialog, "Umbenennen");
             Assert.Equal("Robust", (string)Session.Workspace.Get(FileRef.CardSet("licht")).Root["cards"][1]["keywords"][0]["keyword"]);
+            Click(panel.Root, "Entfernen");   // the parameter goes, its default stays in the effect
+            Assert.Equal(5, (int)Session.Workspace.Keywords.Root["keywords"][1]["effects"][0]["continuous"]["modify"]["stats"]["atk"]);
             Press(panel.DeleteButton);
             Assert.Contains(Dialog.Query<Label>().ToList(), l => l.text == "Das Schlüsselwort wird noch benutzt: eltatia.torwaechter.");
             Click(Dialog, "OK");

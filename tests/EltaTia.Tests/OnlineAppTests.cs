@@ -364,6 +364,7 @@ namespace EltaTia.Tests
             Assert.Contains("Server: " + host.Local, Texts);
             Assert.Contains("Andere Geräte im Netz erreichen dich unter:", Texts);
             Assert.All(host.Addresses(), a => Assert.Contains(a, Texts));
+            Assert.All(host.Addresses(), a => Assert.EndsWith($":{host.Port}/ws", a));
 
             var ben = Meet(data, new Uri($"ws://127.0.0.1:{host.Port}/ws"));
             Play(ben, () => Game.View.TurnNumber >= 2 && ben.Table.Game.View.TurnNumber >= 2);
