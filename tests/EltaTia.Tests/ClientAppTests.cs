@@ -355,13 +355,13 @@ namespace EltaTia.Tests
                 Settle();
             }
             var left = Position();
-            int logLines = Hud.LogForTests.childCount;
+            var log = Hud.LogForTests.Query<Label>().ToList().Select(l => l.text).ToList();
 
             Boot();
             Click("Fortsetzen");
             Settle();
             Assert.Equal(left, Position());
-            Assert.Equal(logLines, Hud.LogForTests.childCount);   // the log holds the moves made before
+            Assert.Equal(log, Hud.LogForTests.Query<Label>().ToList().Select(l => l.text).Take(log.Count));   // the log holds the moves made before
 
             string autosave = Path.Combine(AppRoot.AutosaveDirectoryOverride, "autosave.json");
             EngineLoop.UnloadScene();
