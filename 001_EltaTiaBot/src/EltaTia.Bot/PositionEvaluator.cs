@@ -84,8 +84,8 @@ public sealed class PositionEvaluator
 
         // Threats against our front line count against us, threats against
         // theirs count for us.
-        v -= Threats(view.Self, view.Opponent, cards, layout, s.Rules.DamageStep) * ThreatFactor(view, view.Self.Player);
-        v += Threats(view.Opponent, view.Self, cards, layout, s.Rules.DamageStep) * ThreatFactor(view, view.Opponent.Player);
+        v -= Threats(view.Self, view.Opponent, cards, layout, s.Rules.DamageStep) * ThreatFactor(view, view.Opponent.Player);
+        v += Threats(view.Opponent, view.Self, cards, layout, s.Rules.DamageStep) * ThreatFactor(view, view.Self.Player);
 
         return v;
     }
@@ -102,7 +102,7 @@ public sealed class PositionEvaluator
         return view.TurnPlayer != player || view.Step == Step.EscalationChoice;
     }
 
-    // Threats against the side on turn count in full; the other side's are
+    // Threats from the side on turn count in full; the other side's are
     // discounted.
     private double ThreatFactor(PlayerView view, PlayerId side) =>
         view.TurnPlayer == side ? 1.0 : _w.LaterThreatFactor;
