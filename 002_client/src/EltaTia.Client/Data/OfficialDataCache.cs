@@ -58,6 +58,7 @@ namespace EltaTia.Client.Data
             foreach (var dir in Directory.GetDirectories(folder))
             {
                 var name = Path.GetFileName(dir);
+                if (name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) continue;
                 var dash = name.IndexOf('-');
                 int version;
                 if (dash <= 0 || !int.TryParse(name.Substring(0, dash),
@@ -82,6 +83,13 @@ namespace EltaTia.Client.Data
             // so retry a couple of beats and let Read take what's there (P4).
             for (int attempt = 1; ; attempt++)
             {
+                if (Directory.Exists(folder))
+                {
+                    try { Directory.Delete(tmp, true); }
+                    catch (IOException) { }
+                    catch (UnauthorizedAccessException) { }
+                    break;
+                }
                 try { Directory.Move(tmp, folder); break; }
                 catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 5)
                 { System.Threading.Thread.Sleep(40 * attempt); }
