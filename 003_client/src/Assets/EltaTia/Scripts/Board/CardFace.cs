@@ -56,6 +56,7 @@ namespace EltaTia.Client.Unity.Board
         private SpriteMask _mask;
         private Sprite _artSprite;
         private Texture2D _artSource;
+        private float _artRatio;
         private string _layout;
 
         public CardFaceData Data { get; private set; }
@@ -343,7 +344,7 @@ namespace EltaTia.Client.Unity.Board
             var texture = d.Art;
             if (texture != null)
             {
-                if (_artSource != texture)
+                if (_artSource != texture || _artRatio != size.x / size.y)
                 {
                     SetArtSprite(texture, size.x / size.y);
                 }
@@ -381,6 +382,7 @@ namespace EltaTia.Client.Unity.Board
             DestroySprite();
             _artSprite = null;
             _artSource = texture;
+            _artRatio = ratio;
             if (texture == null)
             {
                 return;
