@@ -532,6 +532,12 @@ namespace EltaTia.Client.Unity.Game
         {
             _overlayContent.Clear();
             Ui.Show(_overlayBackdrop.Root, false);
+            if (_handoverClick != null)
+            {
+                _overlay.UnregisterCallback(_handoverClick);
+                _handoverClick = null;
+            }
+
             _overlay.RemoveFromClassList("overlay--handover");
             var panel = Ui.Panel("dialog game-over", _overlayContent);
             Ui.Label(title, "game-over-title", panel);
