@@ -422,6 +422,11 @@ namespace EltaTia.Tests
             Assert.Contains("Online spielen", Texts);
             Assert.False(App.Game.Running);
             Assert.False(App.Online.HoldsSeat);
+
+            // A game against the computer started next is played, not held by the lost link.
+            Click("Gegen den Computer");
+            Click("Spiel starten");
+            Until(() => Texts.Contains("Wähle deinen Anführer."));
         }
 
         [Fact]

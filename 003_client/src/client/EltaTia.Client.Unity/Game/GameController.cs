@@ -239,6 +239,7 @@ namespace EltaTia.Client.Unity.Game
         private void Begin(GameTable table)
         {
             _pauseOpen = false;
+            _connectionLost = false;
             _table?.Dispose();
             _table = table;
             _table.Failed += OnFailed;
