@@ -10,10 +10,10 @@ using Newtonsoft.Json.Linq;
 
 namespace EltaTia.Net.Protocol
 {
-    /// <summary>Carries a <see cref="Message"/> as a slot and back.</summary>
+    /// <summary>Carries a <see cref="Message"/> as JSON and back.</summary>
     public static class MessageJson
     {
-        /// <summary>The slot an in-memory message is carried as.
+        /// <summary>The JSON object an in-memory message is carried as.
         ///
         /// <paramref name="ids"/> is the way card identities are written for the
         /// document (see <see cref="WireIds"/>); left out, identities are written
@@ -224,12 +224,12 @@ namespace EltaTia.Net.Protocol
         static Dictionary<int, CardId> ReadKnown(JObject o, IIdReader ids)
         {
             var known = new Dictionary<int, CardId>();
-            var slot = Wire.ObjOrNull(o, "known");
-            if (slot == null) return known;
-            foreach (var p in slot.Properties())
+            var json = Wire.ObjOrNull(o, "known");
+            if (json == null) return known;
+            foreach (var p in json.Properties())
             {
                 if (!int.TryParse(p.Name, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number)) throw Wire.Bad("known", $"has a key '{p.Name}' that is not a card id");
-                known[ids.Read(number).Value] = Wire.ReadCardId(slot, p.Name);
+                known[ids.Read(number).Value] = Wire.ReadCardId(json, p.Name);
             }
             return known;
         }

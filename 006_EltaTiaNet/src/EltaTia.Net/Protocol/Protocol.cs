@@ -7,8 +7,8 @@ namespace EltaTia.Net.Protocol
     public sealed class Hello : Message
     {
         public string Build;
-        public string EngineVersion = "0.2.0";
-        public int Protocol = 1;
+        public string EngineVersion = EltaTia.Core.GameEngine.Version;
+        public int Protocol = ProtocolInfo.Version;
         public string Name;
         public int DataVersion;
         public string DataHash;

@@ -158,12 +158,12 @@ namespace EltaTia.Net.Protocol
 
             // When any card the event names is hidden from the recipient, its card ids are
             // sent as null.
-            bool hasHidden = shape.Fields.All(f => AllCardsKnown(f.Property.GetValue(e), ids));
+            bool allKnown = shape.Fields.All(f => AllCardsKnown(f.Property.GetValue(e), ids));
 
             foreach (var f in shape.Fields)
             {
                 object value = f.Property.GetValue(e);
-                if (f.Type == typeof(CardId) && !hasHidden)
+                if (f.Type == typeof(CardId) && !allKnown)
                 {
                     o[f.Name] = JValue.CreateNull();
                     continue;
@@ -195,8 +195,7 @@ namespace EltaTia.Net.Protocol
                 Field f = shape.Fields[i];
                 try
                 {
-                    JToken v = o[f.Name];
-                    args[i] = f.Type == typeof(CardId) && Wire.IsNull(v)
+                    args[i] = f.Type == typeof(CardId) && Wire.IsNull(o[f.Name])
                         ? default(CardId)
                         : Readers[f.Type](o, f.Name, ids);
                 }

@@ -86,10 +86,10 @@ namespace EltaTia.Server
                 if (_versions.TryGetValue(version, out var held)) return held;
             }
             if (_root == null || !Directory.Exists(VersionFolder(version))) return null;
-            var loaded = Load(version, out var data);
-            if (loaded.Count > 0)
+            var errors = Load(version, out var data);
+            if (errors.Count > 0)
             {
-                _log.Error($"data: version {version} does not load: {string.Join("; ", loaded)}");
+                _log.Error($"data: version {version} does not load: {string.Join("; ", errors)}");
                 return null;
             }
             lock (_gate) _versions[version] = data;

@@ -194,7 +194,7 @@ namespace EltaTia.Server
         {
             var legal = engine.GetLegalCommands(seat).Where(c => !(c is Concede)).ToList();
             return legal.FirstOrDefault(c => c is PassPriority || c is EndPhase || c is PassSetupRecruit || c is MulliganDone)
-                ?? legal.FirstOrDefault() ?? (Command)new Concede();
+                ?? legal.FirstOrDefault() ?? new Concede();
         }
     }
 
@@ -223,7 +223,7 @@ namespace EltaTia.Server
             Code = Code,
             Settings = Settings,
             DataVersion = Data.Version,
-            EngineVersion = "0.2.0",
+            EngineVersion = GameEngine.Version,
             StartedAt = StartedAt,
             Seats = Seats.Select(s => new SeatRecord { Name = s.Name, DeckId = s.DeckId, Computer = s.Computer?.ToString(), TokenHash = s.TokenHash }).ToArray(),
             Replay = Engine.Replay,

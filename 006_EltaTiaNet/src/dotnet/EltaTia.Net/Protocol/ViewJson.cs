@@ -250,7 +250,7 @@ namespace EltaTia.Net.Protocol
         // ---- shared sub-shapes ----
 
         private static JToken CardList(IReadOnlyList<VisibleCard> cards, IIdWriter ids) =>
-            new JArray(cards.Select(c => (JToken)Card(c, ids)));
+            new JArray(cards.Select(c => Card(c, ids)));
 
         private static IReadOnlyList<VisibleCard> ReadCardList(JObject o, string name, IIdReader ids) =>
             Wire.Arr(o, name).Select((t, i) =>
