@@ -6,11 +6,11 @@ namespace EltaTia.Core.Data
     {
         public static string Prop(string name)
         {
-            bool ordinal = !string.IsNullOrEmpty(name);
-            if (ordinal)
+            bool plain = !string.IsNullOrEmpty(name);
+            if (plain)
                 foreach (char ch in name)
-                    if (!(char.IsLetterOrDigit(ch) || ch == '_')) { ordinal = false; break; }
-            return ordinal ? "." + name
+                    if (!(char.IsLetterOrDigit(ch) || ch == '_')) { plain = false; break; }
+            return plain ? "." + name
                            : "['" + (name ?? "").Replace("\\", "\\\\").Replace("'", "\\'") + "']";
         }
 

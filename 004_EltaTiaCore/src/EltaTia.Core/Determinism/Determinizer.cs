@@ -52,15 +52,15 @@ namespace EltaTia.Core.Determinism
                     var candidates = Enumerable.Range(0, pool.Count).Where(k => fits(s.Cards.Get(pool[k]))).ToList();
                     if (candidates.Count == 0)
                     {
-                        var real1 = pool.IndexOf(place.CardId);
-                        if (real1 < 0)
+                        var realIndex = pool.IndexOf(place.CardId);
+                        if (realIndex < 0)
                         {
                             // Cannot happen for a legal state. Fail soft: the card keeps its real identity,
                             // which reduces determinization quality but never corrupts the state or crashes.
                             assigned[place.Id] = place.CardId;
                             continue;
                         }
-                        candidates.Add(real1);
+                        candidates.Add(realIndex);
                     }
                     var pick = candidates[rng.NextInt(candidates.Count)];
                     assigned[place.Id] = pool[pick];

@@ -133,7 +133,7 @@ namespace EltaTia.Core.Effects
         {
             var inst = s.Instance(c.Carrier);
             var wielder = inst.Zone == Zone.Armament && inst.Slot is { } sl
-                ? s.Player(inst.Controller).SoulSlot(sl).Soul : (InstanceId?)null;
+                ? s.Player(inst.Controller).SoulSlot(sl).Soul : null;
             return new EvalContext(s, c.Controller, self: c.Carrier, wielder: wielder);
         }
 

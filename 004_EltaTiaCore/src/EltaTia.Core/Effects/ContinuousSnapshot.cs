@@ -74,7 +74,7 @@ namespace EltaTia.Core.Effects
         public IReadOnlyList<CarriedEffect> EffectsOf(InstanceId id)
         {
             List<CarriedEffect> list;
-            return Effects.TryGetValue(id.Value, out list) ? (IReadOnlyList<CarriedEffect>)list : None;
+            return Effects.TryGetValue(id.Value, out list) ? list : None;
         }
 
         public int AttackLimit(InstanceId id, int fallback)
@@ -111,11 +111,11 @@ namespace EltaTia.Core.Effects
 
         public bool IsTauntProtected(GameState s, InstanceId target)
         {
-            CardInstance target_ = s.Instance(target);
+            CardInstance targetCard = s.Instance(target);
             foreach (TauntEntry t in Taunts)
             {
                 if (t.Taunter == target) continue;
-                if (t.Controller != target_.Controller) continue;
+                if (t.Controller != targetCard.Controller) continue;
                 if (!Evaluator.Test(new EvalContext(s, t.Controller, t.Taunter), t.Radius, target)) continue;
                 bool exceptRank = false;
                 foreach (TauntEntry other in Taunts)

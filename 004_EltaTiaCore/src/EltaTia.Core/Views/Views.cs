@@ -92,7 +92,7 @@ public sealed class CascadeEntryView
     /// <summary>
     /// Canonical key for the entry's ability effect (the wording's apostrophized, abbreviation-expanded
     /// translation) — a client maps this to its own description text, since ability texts are
-    /// client-localized (ARCH §10.1, open since the M6 probe).
+    /// client-localized (ARCH §10.1).
     /// </summary>
     public string EffectKey { get; init; }
 

@@ -56,7 +56,7 @@ namespace EltaTia.Core
             Replay replay = new Replay
             {
                 EngineVersion = Version,
-                HashFormat = 2,
+                HashFormat = Replay.CurrentHashFormat,
                 Rules = config.Clone(),
                 CardDataHash = cards.ContentHash.ToHex(),
                 LayoutHash = layout.ContentHash.ToHex(),

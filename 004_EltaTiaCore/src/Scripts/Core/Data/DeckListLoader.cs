@@ -31,7 +31,7 @@ namespace EltaTia.Core.Data
             if (o == null) throw new DataValidationException(errors.Details);
             JsonRead.WarnUnknown(o, RootFields, ctx, warned);
 
-            // --- スキーマ版（deck0002-q1-01/02）---
+            // --- スキーマ版 ---
             var schema = JsonRead.ReadInt(o, "schemaVersion", ctx, errors, required: true);
             if (schema.HasValue && schema.Value != SchemaVersion)
                 errors.Add(ctx, $"unsupported schemaVersion {schema.Value} (expected {SchemaVersion}).",

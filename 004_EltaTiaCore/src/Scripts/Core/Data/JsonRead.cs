@@ -7,8 +7,8 @@ namespace EltaTia.Core.Data
 {
     /// <summary>
     /// JSON 読込の共有ヘルパ（共通契約 v0.2 §11.6）。欠落・型不一致の意味付けは呼出し側。
-    /// 値取得は Newtonsoft の既定パーサに任せる（既存方針「最小依存」R-001）。
-    /// レガシー string errors オーバロードはアダプタ（方針 a）。
+    /// 値取得は Newtonsoft の既定パーサに任せる（既存方針「最小依存」）。
+    /// レガシー string errors オーバロードはアダプタ。
     /// </summary>
     internal static class JsonRead
     {
@@ -103,7 +103,7 @@ namespace EltaTia.Core.Data
                     warnings.Add(ctx, $"unknown field '{p.Name}' ignored.", DataPath.Prop(p.Name));
         }
 
-        // --- レガシー string errors アダプタ（方針 a）---
+        // --- レガシー string errors アダプタ ---
         private static T Legacy<T>(string ctx, List<string> errors, Func<DataContext, DataErrorSink, T> read)
         {
             var sink = new DataErrorSink();

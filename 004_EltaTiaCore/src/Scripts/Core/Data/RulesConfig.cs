@@ -13,8 +13,8 @@ namespace EltaTia.Core.Data
     public sealed class RulesConfig
     {
         // --- 簡易ゲーム前半の設定バリアント（manual §2.4）---
-        public SetupVariant Setup { get; set; } // manual §2.4 / sec2.4-q-04b
-        public LineRule Lines { get; set; }     // sec2.1-02c
+        public SetupVariant Setup { get; set; } // manual §2.4
+        public LineRule Lines { get; set; }
 
         /// <summary>Escalation の規則。</summary>
         public EscalationRule Escalation { get; set; }
@@ -29,18 +29,18 @@ namespace EltaTia.Core.Data
         public int MaxDeckSize { get; set; } = 80;
         public int MaxCopiesPerCard { get; set; } = 3;
 
-        public int InitialDrawPlayerA { get; set; } = 10;   // sec2.4-q-04: プレイヤー別
+        public int InitialDrawPlayerA { get; set; } = 10;   // プレイヤー別
         public int InitialDrawPlayerB { get; set; } = 9;
 
         public int Section2_3DrawCount { get; set; } = 10;   // sec2.3
         public int Section2_3KeepCount { get; set; } = 6;
 
-        public int SetupRecruitsPlayerA { get; set; } = 4;   // 初期配備 sec2.4-q-08
+        public int SetupRecruitsPlayerA { get; set; } = 4;   // 初期配備
         public int SetupRecruitsPlayerB { get; set; } = 3;
 
-        public int DeckedOutTurnsUntilLoss { get; set; } = 3; // sec2.4-q-12
-        public int DamageStep { get; set; } = 5; // Deck切れペナルティ増分5 sec2.4-q-12,11
-        public int AttacksPerCombat { get; set; } = 1;                                               // sec2.4-q-10
+        public int DeckedOutTurnsUntilLoss { get; set; } = 3;
+        public int DamageStep { get; set; } = 5; // Deck切れペナルティ増分5
+        public int AttacksPerCombat { get; set; } = 1;
         public bool AnySoulIgnoresFrontLine { get; set; } = true;  // manual
 
         public int LoopThreshold { get; set; } = 50;

@@ -7,9 +7,9 @@ using EltaTia.Core.Data;
 namespace EltaTia.Core.Effects
 {
     /// <summary>
-    /// Classify and link. Per the plan:
+    /// Classify and link:
     /// keywords expand first (their templates are already validated and generate effects that go through
-    /// the same classifier, Q8); every reference is scope-checked; the Instant wrap is applied here.
+    /// the same classifier); every reference is scope-checked; the Instant wrap is applied here.
     /// </summary>
     internal sealed class EffectParser
     {
@@ -185,7 +185,7 @@ namespace EltaTia.Core.Effects
                             _errors.Add(ctx, "Static effects must not have resolve, cost or trigger.");
                         break;
                 }
-                // Q2: SelfTargetedByEffect translates a damage effect, so a mandatory Timing effect would be
+                // SelfTargetedByEffect translates a damage effect, so a mandatory Timing effect would be
                 // forced to pay the trigger's large cost for nothing and a zero-cost one would be a free loop;
                 // only Ambush, which has a resolving player to decline, may answer damage mandatorily.
                 if (kind == EffectKind.Timing && trigger == TriggerEvent.SelfTargetedByEffect && !optional && cardType != CardType.Ambush)
@@ -207,10 +207,10 @@ namespace EltaTia.Core.Effects
             }
 
             if (_errors.Count > before) return null;
-            var ed2 = new EffectDefinition(id, key, kind, fast, optional, trigger, condition, source,
+            var ed = new EffectDefinition(id, key, kind, fast, optional, trigger, condition, source,
                 perTurn, perGame, targets, cost, resolve, continuous, keywordName);
-            _registry[id] = ed2;
-            return ed2;
+            _registry[id] = ed;
+            return ed;
         }
 
         private TargetSpec ParseTarget(JToken token, DataContext ctx, Scope scope)
@@ -256,7 +256,7 @@ namespace EltaTia.Core.Effects
                 var name = t.Substring(2);
                 if (!scope.Targets.ContainsKey(name))
                 {
-                    _errors.Add(ctx, $"undeclared target '{name}'.");   // Q2: scope-checked, pre-load
+                    _errors.Add(ctx, $"undeclared target '{name}'.");   // scope-checked, pre-load
                     return null;
                 }
                 return new EffectRef(RefKind.Target, name);
@@ -755,7 +755,7 @@ namespace EltaTia.Core.Effects
                     {
                         case "stats":
                             stats = ParseStats(prop.Value, mctx, scope);
-                            // Q2: continuous stat expressions cannot read atk/def/hp (no recursion), so that
+                            // Continuous stat expressions cannot read atk/def/hp (no recursion), so that
                             // "while" forcings and immunity computations cannot loop once multiple coexist.
                             if (stats != null && new[] { stats.Atk, stats.Def, stats.Hp }.Any(UsesVolatileStat))
                                 _errors.Add(mctx, "continuous stat expressions may not read atk/def/hp (would recurse).");

@@ -73,12 +73,12 @@ public static class Hierarchy
     {
         var under = DirectUnderlings(s, p, slot);
         if (under.Count == 0) return 1;
-        bool onePlus = s.Rules.Lines == LineRule.OnePlusMaxOfUnderlings;
-        int agg = onePlus ? int.MinValue : int.MaxValue;
+        bool useMax = s.Rules.Lines == LineRule.OnePlusMaxOfUnderlings;
+        int agg = useMax ? int.MinValue : int.MaxValue;
         foreach (var u in under)
         {
             int v = Line(s, p, u);
-            agg = onePlus ? System.Math.Max(agg, v) : System.Math.Min(agg, v);
+            agg = useMax ? System.Math.Max(agg, v) : System.Math.Min(agg, v);
         }
         return 1 + agg;
     }

@@ -189,7 +189,7 @@ public static class Evaluator
             case NotRefPred nr:
                 {
                     InstanceId? excluded = Resolve(ctx, nr.Ref);
-                    return excluded == null || (InstanceId)excluded != candidate;
+                    return excluded == null || excluded != candidate;
                 }
             case UnderlingOfPred u:
                 return RelatedSlots(ctx, u.Ref, inst, (o, oSlot) =>

@@ -99,8 +99,8 @@ namespace EltaTia.Core.Determinism
                 SubmitResult result;
                 try
                 {
-                    result = command is EndMatch surrender
-                        ? engine.EndMatch(surrender.Winner, surrender.Reason)
+                    result = command is EndMatch endMatch
+                        ? engine.EndMatch(endMatch.Winner, endMatch.Reason)
                         : engine.Submit(PlayerId.FromIndex(step.Player), command);
                 }
                 catch (ArgumentException error)
