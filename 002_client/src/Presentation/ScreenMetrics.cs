@@ -201,8 +201,8 @@ public sealed class CameraRig
             var mid = (lo + hi) / 2f;
             // A board that does not project at all steers the search back.
             if (!Extent(new CameraPose(pitch, fov, distance, _bounds.CenterX,
-                    _bounds.CenterY + mid), out _, out _, out var lo2, out var hi2)) hi = mid;
-            else if ((lo2 + hi2) / 2f > bandY) lo = mid;
+                    _bounds.CenterY + mid), out _, out _, out var bottom, out var top)) hi = mid;
+            else if ((bottom + top) / 2f > bandY) lo = mid;
             else hi = mid;
         }
         offsetY = (lo + hi) / 2f;

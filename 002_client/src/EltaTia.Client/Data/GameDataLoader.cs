@@ -38,7 +38,7 @@ namespace EltaTia.Client.Data
         public TextTable Text;
         public IReadOnlyList<DeckList> Decks;
         /// <summary>The folder-agnostic form of this content — the thing a host
-        /// sends and clients cache (SP3a.1). Null only when assembled outside
+        /// sends and clients cache. Null only when assembled outside
         /// the loader.</summary>
         public DataPackage Package;
         /// <summary>The host's DataPackage version; standalone is version 0.</summary>
@@ -50,15 +50,15 @@ namespace EltaTia.Client.Data
     }
 
     /// <summary>
-    /// Card/deck/keyword/board JSON loading and validation
-    /// (implementation-plan.md, SP1). Any fatal validation issue leaves the
+    /// Card/deck/keyword/board JSON loading and validation.
+    /// Any fatal validation issue leaves the
     /// data unusable — the caller stays blocked.
     /// </summary>
     public static class GameDataLoader
     {
         /// <summary>
         /// Loads and validates everything from in-memory JSON. Used for card
-        /// packages received from a host (SP3a.1) — the Core still never reads
+        /// packages received from a host — the Core still never reads
         /// files. On failure returns null and fills `errors`.
         /// </summary>
         public static LoadedContent Load(ContentTexts texts, out List<string> errors)
@@ -74,9 +74,9 @@ namespace EltaTia.Client.Data
                 foreach (var e in content.Rules.Validate()) errors.Add("rules: " + e);
 
                 var keywords = KeywordLibrary.Load(texts.Keywords);
-                IReadOnlyList<string> setWhere;
-                content.Cards = CardDatabaseLoader.Load(texts.CardSets, keywords, out setWhere);
-                content.Warnings = setWhere;
+                IReadOnlyList<string> warnings;
+                content.Cards = CardDatabaseLoader.Load(texts.CardSets, keywords, out warnings);
+                content.Warnings = warnings;
                 content.Layout = BoardLayoutLoader.Load(texts.Board);
                 content.Positions = BoardPositionsLoader.Load(texts.Positions, content.Layout);
                 content.Text = TextTable.Load(texts.German);

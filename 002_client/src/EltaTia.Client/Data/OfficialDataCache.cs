@@ -8,8 +8,8 @@ using EltaTia.Net.Protocol;
 namespace EltaTia.Client.Data
 {
     /// <summary>
-    /// The official signed data of each host, versioned on disk
-    /// (implementation-plan SP3a.2). Old versions stay valid for games
+    /// The official signed data of each host, versioned on disk.
+    /// Old versions stay valid for games
     /// already running.
     ///
     /// Layout: {root}/{serverKey}/{version}-{hash}/ — a DataPackage folder each;
@@ -33,7 +33,7 @@ namespace EltaTia.Client.Data
         public static string ServerKey(Uri server)
         {
             // Builder/bot runs have no host — their own scope, so their first
-            // host download can't read another machine's cache slot (SP3b.8a).
+            // host download can't read another machine's cache slot.
             if (server == null) return "local";
             return (server.IsDefaultPort ? server.Host : server.Host + "_" + server.Port)
                 .ToLowerInvariant();
@@ -80,7 +80,7 @@ namespace EltaTia.Client.Data
             // The game-process Client and an elevated builder/bot process can
             // store the same version at once; the loser's rename finds the
             // winner's folder and fails. The content is identical either way,
-            // so retry a couple of beats and let Read take what's there (P4).
+            // so retry a couple of beats and let Read take what's there.
             for (int attempt = 1; ; attempt++)
             {
                 if (Directory.Exists(folder))

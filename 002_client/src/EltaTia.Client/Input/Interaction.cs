@@ -7,7 +7,7 @@ using EltaTia.Core.Views;
 
 namespace EltaTia.Client.Input;
 
-/// A walk through the legal command tree, one pick at a time: the island offers
+/// A walk through the legal command tree, one pick at a time: the interaction offers
 /// its candidates, the player narrows them, and the walk ends — with the
 /// command the path names — once a single command is left.
 ///
@@ -17,8 +17,8 @@ public sealed class Interaction
 {
     /// Every command still reachable, each with its whole pick path, in the
     /// engine's order.
-    private readonly List<(Command Command, IReadOnlyList<Pick> Candidates)> _candidates;
-    /// The island back at the root, whatever fork a cancel sits under.
+    private readonly List<(Command Command, IReadOnlyList<Pick> Picks)> _candidates;
+    /// The interaction back at the root, whatever fork a cancel sits under.
     private readonly Interaction _root;
 
     /// The picks made so far, in the order they were made. Empty at the root.
@@ -38,7 +38,7 @@ public sealed class Interaction
 
     /// A step of the walk over the given candidates. `root` is the walk's root
     /// (null at the root itself) — where a cancel returns to.
-    private Interaction(List<(Command Command, IReadOnlyList<Pick> Candidates)> candidates,
+    private Interaction(List<(Command Command, IReadOnlyList<Pick> Picks)> candidates,
         IReadOnlyList<Pick> path,
         Interaction? root)
     {
@@ -92,9 +92,9 @@ public sealed class Interaction
 
         var path = Path.Concat(new[] { pick }).ToList();
         var narrowed = _candidates
-            .Where(c => c.Candidates.Count >= path.Count && c.Candidates[path.Count - 1].Equals(pick))
+            .Where(c => c.Picks.Count >= path.Count && c.Picks[path.Count - 1].Equals(pick))
             .ToList();
-        var done = narrowed.Where(c => c.Candidates.Count == path.Count).ToList();
+        var done = narrowed.Where(c => c.Picks.Count == path.Count).ToList();
         if (done.Count > 1)
         {
             throw new System.InvalidOperationException(

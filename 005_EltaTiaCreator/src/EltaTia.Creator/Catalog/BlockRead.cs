@@ -199,10 +199,9 @@ namespace EltaTia.Creator.Catalog
                     {
                         foreach (JProperty property in interp.FieldsObject.Properties())
                         {
-                            JProperty prop = property;
-                            if (prop.Name != interp.Block.TagField
-                                && interp.Block.Fields.All(f => f.Name != prop.Name || f.Flattened))
-                                (unrecognized ?? (unrecognized = new List<string>())).Add(prop.Name);
+                            if (property.Name != interp.Block.TagField
+                                && interp.Block.Fields.All(f => f.Name != property.Name || f.Flattened))
+                                (unrecognized ?? (unrecognized = new List<string>())).Add(property.Name);
                         }
                     }
                 }

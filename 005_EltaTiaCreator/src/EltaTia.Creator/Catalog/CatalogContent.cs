@@ -34,9 +34,9 @@ namespace EltaTia.Creator.Catalog
         private static JToken J(string json) => JToken.Parse(json);
 
         private static FieldSpec Field(string name, FieldType type, bool required, JToken @default = null,
-            IEnumerable<string> choices = null, Dictionary<string, string> aliases = null, int? step = null,
-            int? min = null, int? max = null, string visibleWhen = null, bool declared = false)
-            => new FieldSpec(name, type, required, @default, choices, aliases, step, min, max, visibleWhen, declared);
+            IEnumerable<string> choices = null, Dictionary<string, string> choiceRequires = null, int? step = null,
+            int? min = null, int? max = null, string visibleWhen = null, bool flattened = false)
+            => new FieldSpec(name, type, required, @default, choices, choiceRequires, step, min, max, visibleWhen, flattened);
 
         private static FieldSpec Required(string name, FieldType type, JToken @default,
             IEnumerable<string> choices = null, string visibleWhen = null)
@@ -93,10 +93,10 @@ namespace EltaTia.Creator.Catalog
                 Required("type", FieldType.Choice, J("\"Soul\""), CardTypes),
                 Field("rank", FieldType.Integer, true, J("0"), min: 0, max: 3),
                 Required("attribute", FieldType.Choice, J("\"Light\""), Attributes),
-                Field("stats", FieldType.CardStats, true, J("{ 'atk': 0, 'def': 0, 'hp': 5 }"), StatKeys, step: 5, min: 0,
+                Field("stats", FieldType.CardStats, true, J("{ 'atk': 0, 'def': 0, 'hp': 5 }"), StatKeys, step: EltaTia.Core.Data.CardDatabaseLoader.StatStep, min: 0,
                     visibleWhen: "CardHasStats"),
                 Field("labels", FieldType.Labels, false, choices: new[] { LeaderLabel },
-                    aliases: new Dictionary<string, string>
+                    choiceRequires: new Dictionary<string, string>
                         { { LeaderLabel, "CardIsSoul" } }),
                 Optional("keywords", FieldType.CardKeywords),
                 Optional("effects", FieldType.CardEffects),
@@ -392,7 +392,7 @@ namespace EltaTia.Creator.Catalog
             yield return new BlockSpec(BlockCategory.KeywordUse, "KeywordUse", BlockShape.Object, null, new[]
             {
                 Required("keyword", FieldType.KeywordName, J("\"Range\"")),
-                Field("params", FieldType.KeywordParams, false, declared: true)
+                Field("params", FieldType.KeywordParams, false, flattened: true)
             });
             yield return new BlockSpec(BlockCategory.KeywordDefinition, "KeywordDefinition",
                 BlockShape.Object, null, new[]

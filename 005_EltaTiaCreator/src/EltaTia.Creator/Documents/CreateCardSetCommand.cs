@@ -29,7 +29,7 @@ namespace EltaTia.Creator.Documents
                 if (workspace.Store.CurrentHash(FileKind.CardSet, _ref.Name) != null)
                     throw new System.ArgumentException(
                         $"A card set file named '{_ref.Name}' already exists in the store.");
-                _file = workspace.CreateNewFile(_ref, new JObject { ["schemaVersion"] = 1, ["cards"] = new JArray() });
+                _file = workspace.CreateNewFile(_ref, new JObject { ["schemaVersion"] = EltaTia.Core.Data.CardDatabaseLoader.SchemaVersion, ["cards"] = new JArray() });
                 return;
             }
 

@@ -56,7 +56,7 @@ public static class KeywordOperations {
         var path = JsonPath.Index("cards", i);
         if (card["keywords"] is JArray kw) {
           for (var j = 0; j < kw.Count; j++) {
-            if (kw[j] is JObject ref_ && IsName(ref_["keyword"], keyword))
+            if (kw[j] is JObject use && IsName(use["keyword"], keyword))
               usages.Add(new KeywordUsage(file.Ref, cardIndex, cardId, null, JsonPath.Property(JsonPath.Index(JsonPath.Property(path, "keywords"), j), "keyword")));
           }
         }
@@ -67,8 +67,8 @@ public static class KeywordOperations {
       for (var i = 0; i < defs.Count; i++) {
         if (defs[i] is not JObject def) continue;
         var name = def["keyword"] is JValue v && v.Type == JTokenType.String ? (string)v : null;
-        foreach (var text in def.Properties().Where(p => p.Name != "keyword"))
-          Walk(text.Value, JsonPath.Property(JsonPath.Index("keywords", i), text.Name), text.Name, keyword, p => usages.Add(new KeywordUsage(FileRef.Keywords, -1, null, name, p)));
+        foreach (var property in def.Properties().Where(p => p.Name != "keyword"))
+          Walk(property.Value, JsonPath.Property(JsonPath.Index("keywords", i), property.Name), property.Name, keyword, p => usages.Add(new KeywordUsage(FileRef.Keywords, -1, null, name, p)));
       }
     }
     return usages;
@@ -130,10 +130,10 @@ public static class KeywordOperations {
     var def = (JObject)defs[at].DeepClone();
     var ps = ParamsOf(def, param);
     var spec = ps[param] as JObject;
-    var def_ = spec?["default"];
+    var defaultValue = spec?["default"];
     ps.Remove(param);
-    if (def_ != null)
-      foreach (var v in StringsIn(def["effects"], "$" + param)) v.Replace(def_.DeepClone());
+    if (defaultValue != null)
+      foreach (var v in StringsIn(def["effects"], "$" + param)) v.Replace(defaultValue.DeepClone());
     ReplaceInTexts(def, "{" + param + "}", "…");
     return OperationResult.Ok(Edits.Replace(FileRef.Keywords, JsonPath.Index("keywords", at), def, "Delete keyword parameter"));
   }

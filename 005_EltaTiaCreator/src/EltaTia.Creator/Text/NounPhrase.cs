@@ -262,17 +262,17 @@ namespace EltaTia.Creator.Text
             // an ordinary verb, e.g. "deals damage" → "deal damage"
             int space = vp.IndexOf(' ');
             var verb = space < 0 ? vp : vp.Substring(0, space);
-            var rest2 = space < 0 ? "" : vp.Substring(space);
+            var afterVerb = space < 0 ? "" : vp.Substring(space);
             if (verb.EndsWith("shes", StringComparison.Ordinal)
                 || verb.EndsWith("ches", StringComparison.Ordinal)
                 || verb.EndsWith("sses", StringComparison.Ordinal)
                 || verb.EndsWith("xes", StringComparison.Ordinal))
             {
-                return verb.Substring(0, verb.Length - 2) + rest2;
+                return verb.Substring(0, verb.Length - 2) + afterVerb;
             }
             if (verb.EndsWith("s", StringComparison.Ordinal))
             {
-                return verb.Substring(0, verb.Length - 1) + rest2;
+                return verb.Substring(0, verb.Length - 1) + afterVerb;
             }
             return vp;
         }

@@ -154,12 +154,12 @@ internal sealed class Renderer(JObject? library)
         // says about them: leading prose as its own paragraph, then an `Effect: ` one
         // when there is prose after them in the same sentence.
         int bi = cardText.IndexOf("{" + block + "}", StringComparison.Ordinal);
-        string lead2 = TextUtil.Fill(cardText[..bi], value).TrimEnd();
+        string prose = TextUtil.Fill(cardText[..bi], value).TrimEnd();
         string trail = scope.Finish("Effect: " + TextUtil.Fill(cardText[bi..], value));
         List<string> lines = [];
-        if (lead2.Length > 0)
+        if (prose.Length > 0)
         {
-            lines.Add(lead2);
+            lines.Add(prose);
         }
         lines.AddRange(extras);
         lines.Add(trail);
@@ -551,7 +551,7 @@ internal sealed class Renderer(JObject? library)
                 toText += " each";
             }
         }
-        string? value2(string n) => n switch
+        string? placeholderValue(string n) => n switch
         {
             "to" => toFirst ? toText : TextUtil.Decapitalize(toText),
             "s" => plural ? "" : "s",
@@ -577,7 +577,7 @@ internal sealed class Renderer(JObject? library)
             "self" => Ref("self", ctx, scope),
             _ => null,
         };
-        return scope.Finish(TextUtil.Capitalize(TextUtil.Fill(spec.TextTemplate, value2)) + ".");
+        return scope.Finish(TextUtil.Capitalize(TextUtil.Fill(spec.TextTemplate, placeholderValue)) + ".");
     }
 
     /// The attackRule parameter's own structure as `attack sentence fragments`.
@@ -726,7 +726,7 @@ internal sealed class Renderer(JObject? library)
             "filter" => ((Func<string>)(() =>
             {
                 NounPhrase draw = new(Analyze(o["filter"], ctx, scope), "Card");
-                JToken count = o["count"] ?? (JToken)1;
+                JToken count = o["count"] ?? 1;
                 return Equals(TextUtil.Const(count), 1L) ? TextUtil.Capitalize(draw.Indefinite()) : draw.Counted(Quantity(count, ctx, scope), false);
             }))(),
             "keyword" => KeywordRef(TextUtil.Str(o["keyword"]), o["params"] as JObject, TextContext.Granted()),

@@ -5,7 +5,7 @@ namespace EltaTia.Creator.Text
 {
     /// <summary>
     /// Produces a card's rules text by reading its <em>structure</em> — the effect tree —
-    /// rather than its authored <c>GUI</c> prose.
+    /// rather than its authored <c>text</c> prose.
     /// </summary>
     /// <remarks>
     /// <para>The tree is what the game executes and what the integrity checks already
