@@ -134,7 +134,7 @@ namespace EltaTia.Client.Unity.Creator
             if (!IsOpen || _hidden)
                 return;
             CommitPendingEdits();
-            (_root.panel?.focusController?.focusedElement as VisualElement)?.Blur();
+            _root.panel?.focusController?.focusedElement?.Blur();
             _dialogs.HideTooltip();
             _hidden = true;
             _root.style.visibility = Visibility.Hidden;

@@ -108,7 +108,7 @@ namespace UnityEngine
                 foreach (var item in json.EnumerateArray())
                 {
                     if (typeof(Object).IsAssignableFrom(element) && item.ValueKind == JsonValueKind.String)
-                        items.AddRange(Files(baseDir, item.GetString()).Select(f => (object)FromFile(f, element)));
+                        items.AddRange(Files(baseDir, item.GetString()).Select(f => FromFile(f, element)));
                     else items.Add(Value(item, element, baseDir));
                 }
                 var array = Array.CreateInstance(element, items.Count);

@@ -68,12 +68,12 @@ public static class CaptureEffects {
         go.transform.localPosition = card.transform.localPosition;
         go.transform.localScale = card.transform.localScale;
 
-        bool gold = look == DeathLook.Shattered;
+        bool shattered = look == DeathLook.Shattered;
         var smoke = go.AddComponent<ParticleSystem>();
-        Smoke(smoke, gold ? DustDark : SmokeDark, gold ? DustLight : SmokeLight, puffs);
+        Smoke(smoke, shattered ? DustDark : SmokeDark, shattered ? DustLight : SmokeLight, puffs);
         smoke.GetComponent<ParticleSystemRenderer>().sharedMaterial = smokeMat;
 
-        if (gold && FxAssets.RichParticles && FxAssets.ShardParticles != null) {
+        if (shattered && FxAssets.RichParticles && FxAssets.ShardParticles != null) {
             // The kick-up — its own child of the burst.
             var shardsGo = new GameObject("Shards");
             shardsGo.transform.SetParent(go.transform, false);

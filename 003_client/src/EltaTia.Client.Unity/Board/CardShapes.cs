@@ -31,9 +31,9 @@ namespace EltaTia.Client.Unity.Board
                 r.sharedMaterial = lit;
             }
             r.sprite = _glow ? _glow : (_glow = Make(Feather));
-            float sprite = spread / Feather * 100f;
-            r.transform.localScale = Vector3.one * sprite;
-            r.size = (size + Vector2.one * 2f * spread) / sprite;
+            float scale = spread / Feather * 100f;
+            r.transform.localScale = Vector3.one * scale;
+            r.size = (size + Vector2.one * 2f * spread) / scale;
             r.color = color;
             return r;
         }

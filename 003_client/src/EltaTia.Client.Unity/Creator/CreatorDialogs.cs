@@ -50,7 +50,7 @@ namespace EltaTia.Client.Unity.Creator
             }
             _cancel = buttons.FirstOrDefault(b => b.IsCancel);
             Ui.Show(_layer, true);
-            box.schedule.Execute(() => (box.Q<TextField>() as Focusable)?.Focus());
+            box.schedule.Execute(() => box.Q<TextField>()?.Focus());
             return box;
         }
 

@@ -23,9 +23,9 @@ namespace EltaTia.Client.Unity.Creator
         /// <summary>artRef when the card has one (it matches the in-game art file), else the id with the ART overlay naming rule.</summary>
         public static string FileName(JObject card)
         {
-            var named = (card["artRef"] as JValue)?.Type == JTokenType.String ? (string)(JToken)(card["artRef"] as JValue) : null;
+            var named = (card["artRef"] as JValue)?.Type == JTokenType.String ? (string)(card["artRef"] as JValue) : null;
             if (!string.IsNullOrEmpty(named) && named.IndexOfAny(Path.GetInvalidFileNameChars()) < 0) return named;
-            return CreatorArtFiles.ArtName((card["id"] as JValue)?.Type == JTokenType.String ? (string)(JToken)(card["id"] as JValue) : null);
+            return CreatorArtFiles.ArtName((card["id"] as JValue)?.Type == JTokenType.String ? (string)(card["id"] as JValue) : null);
         }
 
         public CreatorExport(Func<string, Texture2D> artLoader) => _artLoader = artLoader;
@@ -34,9 +34,9 @@ namespace EltaTia.Client.Unity.Creator
         public IReadOnlyList<string> ExportCard(JObject card, string name = null)
         {
             name = name ?? FileName(card) ?? throw new InvalidOperationException("the card has no id");
-            var text = (card["text"] as JValue)?.Type == JTokenType.String ? (string)(JToken)(card["text"] as JValue) : "";
+            var text = (card["text"] as JValue)?.Type == JTokenType.String ? (string)(card["text"] as JValue) : "";
             var face = CreatorPreview.Face(card, text) ?? throw new InvalidOperationException(name + ": unknown card type");
-            var artRef = (card["artRef"] as JValue)?.Type == JTokenType.String ? (string)(JToken)(card["artRef"] as JValue) : null;
+            var artRef = (card["artRef"] as JValue)?.Type == JTokenType.String ? (string)(card["artRef"] as JValue) : null;
             if (!string.IsNullOrEmpty(artRef)) face.Art = _artLoader?.Invoke(artRef); // cut in exactly as on the board
             if (_portrait == null) _portrait = CardPortrait.Create(); // board size, so text scales as on the board
 

@@ -713,7 +713,7 @@ namespace EltaTia.Client.Unity.Creator
             _highlighted = field;
             field.AddToClassList("cr-field--highlight");
             _highlightEnd = field.schedule.Execute(() => field.RemoveFromClassList("cr-field--highlight"));
-            _highlightEnd.ExecuteLater(2500);
+            _highlightEnd.ExecuteLater((long)(CreatorScreen.HighlightSeconds * 1000));
             _middle.schedule.Execute(() =>
             {
                 if (field.panel != null) { _middle.ScrollTo(field); }

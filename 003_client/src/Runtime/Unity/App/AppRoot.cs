@@ -424,7 +424,7 @@ namespace EltaTia.Client.Unity.App
             if (_online.State != OnlineState.Offline)
             {
                 _onlineScreens.Render(_online, OnlineDecks(),
-                    (_pcHost != null ? (Uri)_pcHost.Local : _settings.ServerUri)?.ToString() ?? _settings.Server, _pcHost?.Addresses(), _hostError);
+                    (_pcHost != null ? _pcHost.Local : _settings.ServerUri)?.ToString() ?? _settings.Server, _pcHost?.Addresses(), _hostError);
             }
         }
 

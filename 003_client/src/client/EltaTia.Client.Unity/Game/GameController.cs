@@ -406,9 +406,9 @@ namespace EltaTia.Client.Unity.Game
                     {
                         _history[viewer.Index].AddRange(_log.Describe(acting, viewer, batch.Events));
                     }
-                    if (_history[viewer.Index].Count > 300)
+                    if (_history[viewer.Index].Count > Hud.MaxLogLines)
                     {
-                        _history[viewer.Index].RemoveRange(0, _history[viewer.Index].Count - 300);
+                        _history[viewer.Index].RemoveRange(0, _history[viewer.Index].Count - Hud.MaxLogLines);
                     }
                     _hud.ClearLog();
                     _hud.AppendLog(_history[viewer.Index]);
@@ -500,9 +500,9 @@ namespace EltaTia.Client.Unity.Game
             var lines = _log.Describe(viewerFacts, viewer, events);
             var log = _history[viewer.Index];
             log.AddRange(lines);
-            if (log.Count > 300)
+            if (log.Count > Hud.MaxLogLines)
             {
-                log.RemoveRange(0, log.Count - 300);
+                log.RemoveRange(0, log.Count - Hud.MaxLogLines);
             }
             _hud.ClearLog();
             _hud.AppendLog(log);
@@ -836,12 +836,12 @@ namespace EltaTia.Client.Unity.Game
                         }
                         break;
                     case PickOption po when choice?.Options is not null && po.Index < choice.Options.Count:
-                        var option1 = choice.Options[po.Index];
-                        if (option1.Slot is { } slot && option1.Player is { } player)
+                        var chosen = choice.Options[po.Index];
+                        if (chosen.Slot is { } slot && chosen.Player is { } player)
                         {
                             h.Slots.Add((player, slot));
                         }
-                        if (option1.Target is { } target)
+                        if (chosen.Target is { } target)
                         {
                             h.Slots.Add((target.Player, target.Slot));
                         }
@@ -1427,7 +1427,7 @@ namespace EltaTia.Client.Unity.Game
                 return;
             }
             const float margin = 0.08f; // keep the artwork clear of the battlefield wallpaper's lower edge
-            var target = -BoardCamera.HandHalfHeight + margin + CardView.Size.y * 1.9f / 2f;
+            var target = -BoardCamera.HandHalfHeight + margin + CardView.Size.y * CardView.ZoomScale / 2f;
             wanted.SetZoom(true, Mathf.Max(0f, target - wanted.transform.localPosition.y));
             _zoomed = wanted;
         }
@@ -1501,7 +1501,7 @@ namespace EltaTia.Client.Unity.Game
             {
                 return (null, null);
             }
-            CardView card2 = null;
+            CardView topCard = null;
             SlotView slot = null;
             var best = int.MinValue;
             foreach (var collider in Physics2D.OverlapPointAll(point))
@@ -1513,7 +1513,7 @@ namespace EltaTia.Client.Unity.Game
                     if (c.Order > best)
                     {
                         best = c.Order;
-                        card2 = c;
+                        topCard = c;
                     }
                 }
                 else if (collider.TryGetComponent<SlotView>(out var s))
@@ -1521,7 +1521,7 @@ namespace EltaTia.Client.Unity.Game
                     slot = s;
                 }
             }
-            return (card2, slot);
+            return (topCard, slot);
         }
 
         /// <summary>True when the click took part in a selection; false when it matched
@@ -1564,11 +1564,11 @@ namespace EltaTia.Client.Unity.Game
                         Apply(option);
                         return true;
                     case PickOption po when choice?.Options is not null && po.Index < choice.Options.Count:
-                        var option1 = choice.Options[po.Index];
-                        var atSlot = option1.Slot is not null && option1.Player == player && option1.Slot == slotId;
-                        var atTarget = option1.Target is { } targetRef
+                        var chosen = choice.Options[po.Index];
+                        var atSlot = chosen.Slot is not null && chosen.Player == player && chosen.Slot == slotId;
+                        var atTarget = chosen.Target is { } targetRef
                             && player == targetRef.Player && slotId == targetRef.Slot;
-                        if (atSlot || atTarget || (option1.Card is { } optionCard && card?.Id == optionCard))
+                        if (atSlot || atTarget || (chosen.Card is { } optionCard && card?.Id == optionCard))
                         {
                             Apply(option);
                             return true;

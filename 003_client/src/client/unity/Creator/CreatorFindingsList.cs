@@ -46,7 +46,7 @@ namespace EltaTia.Client.Unity.Creator
         internal Toggle ErrorsOnlyToggle => _errorsOnly;
 
         /// <summary>The "N more" hint text, or null when nothing was cut.</summary>
-        internal string MoreText => _more.parent == null ? (string)null : _more.text;
+        internal string MoreText => _more.parent == null ? null : _more.text;
 
         /// <summary>The list row a diagnostic is shown at — for tests.</summary>
         internal VisualElement RowOf(Finding finding)

@@ -145,8 +145,8 @@ namespace EltaTia.Client.Unity.Creator
             Ui.Label("", "cr-list-name", texts);
             Ui.Label("", "cr-list-sub", texts);
             var markers = Ui.Box("cr-list-markers", row);
-            Ui.Label("●", "cr-marker cr-marker--error", markers);   // S35: has errors
-            Ui.Label("•", "cr-marker cr-marker--unsaved", markers);  // S35: unsaved changes
+            Ui.Label("●", "cr-marker cr-marker--error", markers);   // has errors
+            Ui.Label("•", "cr-marker cr-marker--unsaved", markers);  // unsaved changes
             row.RegisterCallback<ClickEvent>(_ =>
             {
                 if (row.userData is not CardListItem item || item.Id == null) return;
@@ -182,7 +182,7 @@ namespace EltaTia.Client.Unity.Creator
             {
                 if (broken)
                 {
-                    // S82: unavailable sets are listed, non-selectable, with the reason.
+                    // Unavailable sets are listed, non-selectable, with the reason.
                     var label = Ui.Label("⚠ " + _t.Get("creator.setBroken", file.Name), "cr-set-item cr-set-item--broken", _setPopup);
                     label.tooltip = error;
                     _ctx.Dialogs.Tooltip(label, () => error);
@@ -218,7 +218,7 @@ namespace EltaTia.Client.Unity.Creator
             CloseSetPopup();
         }
 
-        /// <summary>S34: make a newly chosen or navigated card visible in the filtered list.</summary>
+        /// <summary>Make a newly chosen or navigated card visible in the filtered list.</summary>
         internal void ShowSelection()
         {
             var session = _ctx.Session;

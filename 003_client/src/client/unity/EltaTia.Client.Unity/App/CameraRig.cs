@@ -130,8 +130,8 @@ public sealed class BoardCamera : MonoBehaviour
         var size = CameraFit.SizeFor(width, height);
         var unitsPerPixel = height / (2f * size);
         var reserve = CameraFit.SideReservePixels * CameraFit.PanelScale(width, height);
-        var ownHand = CameraFit.OwnHandVisible * positions.CardSize.Y * 1.4f * unitsPerPixel;
-        var opponentHand = CameraFit.OpponentHandVisible * positions.CardSize.Y * 0.8f * unitsPerPixel;
+        var ownHand = CameraFit.OwnHandVisible * positions.CardSize.Y * Board.BoardView.HandScale * unitsPerPixel;
+        var opponentHand = CameraFit.OpponentHandVisible * positions.CardSize.Y * Board.BoardView.OpponentHandScale * unitsPerPixel;
         return new ScreenFrame(width, height, reserve, reserve,
             Mathf.Max(0f, ownHand), Mathf.Max(0f, opponentHand));
     }

@@ -27,7 +27,7 @@ public static class OnlineConfig
             {
                 var file = Path.Combine(Application.streamingAssetsPath, "online.json");
                 if (File.Exists(file))
-                    _server = (string?)((JObject)JObject.Parse(File.ReadAllText(file)))["server"];
+                    _server = (string?)JObject.Parse(File.ReadAllText(file))["server"];
             }
             catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonException || e is InvalidCastException)
             {

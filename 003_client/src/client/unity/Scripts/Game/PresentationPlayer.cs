@@ -186,13 +186,13 @@ namespace EltaTia.Client.Unity.Game
 
                 case DamageStep d:
                     Popup(d.Card, "-" + d.Amount, Palette.Damage);
-                    _board.Find(d.Card)?.Flash(Palette.Damage, D(0.55f));
-                    yield return Shake(d.Card, D(0.55f));
+                    _board.Find(d.Card)?.Flash(Palette.Damage, D(PopupSeconds));
+                    yield return Shake(d.Card, D(PopupSeconds));
                     break;
 
                 case HealStep h:
                     Popup(h.Card, "+" + h.Amount, Palette.Heal);
-                    yield return Wait(D(0.55f));
+                    yield return Wait(D(PopupSeconds));
                     break;
 
                 case CapturedStep cap:
@@ -211,7 +211,7 @@ namespace EltaTia.Client.Unity.Game
 
                 case NegatedStep n:
                     Popup(n.Card, _text.Get("popup.negated"), Palette.Highlight);
-                    yield return Wait(D(0.55f));
+                    yield return Wait(D(PopupSeconds));
                     break;
 
                 case ShuffleStep sh:
@@ -369,7 +369,7 @@ namespace EltaTia.Client.Unity.Game
                 card.SetOrder(200 + 2 * running); // the last dealt stands in front
                 running++;
                 StartCoroutine(Then(DrawFlight(card, _board.HandPos(draw.Owner, index, count),
-                                               _board.HandCardScale(draw.Owner), face, D(0.55f)),
+                                               _board.HandCardScale(draw.Owner), face, D(DrawSeconds)),
                                () => running--));
                 yield return Wait(D(DrawStagger));
             }
@@ -535,7 +535,7 @@ namespace EltaTia.Client.Unity.Game
             tmp.rectTransform.sizeDelta = new Vector2(2.4f, 0.6f);
             tmp.sortingOrder = 400;
             _effects.Add(go);
-            StartCoroutine(FloatAndFade(go, tmp, Mathf.Max(0.5f, D(0.55f) * 1.6f)));
+            StartCoroutine(FloatAndFade(go, tmp, Mathf.Max(0.5f, D(PopupSeconds) * 1.6f)));
         }
 
         private IEnumerator FloatAndFade(GameObject go, TMPro.TextMeshPro tmp, float seconds)

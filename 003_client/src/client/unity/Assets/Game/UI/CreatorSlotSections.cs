@@ -60,7 +60,7 @@ namespace EltaTia.Client.Unity.Creator
 
         public void Refresh()
         {
-            var artRef = (_ctx.Card?["artRef"] as JValue)?.Type == JTokenType.String ? (string)(JToken)(_ctx.Card["artRef"] as JValue) : null;
+            var artRef = (_ctx.Card?["artRef"] as JValue)?.Type == JTokenType.String ? (string)(_ctx.Card["artRef"] as JValue) : null;
             _value.text = string.IsNullOrEmpty(artRef) ? _ctx.Text.Get("creator.artNone") : artRef;
         }
 

@@ -160,7 +160,6 @@ namespace EltaTia.Client.Unity.Board
             };
             var px = new Color32[size * size];
             float center = size / 2f;
-            float maxR = size / 2f;
             for (int y = 0; y < size; y++)
             for (int x = 0; x < size; x++)
             {
@@ -172,8 +171,7 @@ namespace EltaTia.Client.Unity.Board
                 // Full in the middle, fading to the edge with a smoothed falloff.
                 var normalized = r; // 0 at center, 1 at edge
                 var fade = 1.0f - Mathf.SmoothStep(0, 1, Mathf.InverseLerp(0.6f, 1.0f, normalized));
-                var a = fade;
-                px[y * size + x] = new Color32(255, 255, 255, (byte)(a * 255));
+                px[y * size + x] = new Color32(255, 255, 255, (byte)(fade * 255));
             }
             tex.SetPixels32(px);
             tex.Apply();
@@ -209,7 +207,7 @@ namespace EltaTia.Client.Unity.Board
             tex.Apply();
             // 16 px of the 64 are fixed corner: the sprite stretches to any
             // size without the corners changing.
-            return Sprite.Create(tex, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f), 64f,
+            return Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), PixelsPerUnit,
                 0, SpriteMeshType.FullRect, new Vector4(16, 16, 16, 16));
         }
 
