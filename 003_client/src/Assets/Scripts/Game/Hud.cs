@@ -532,13 +532,7 @@ namespace EltaTia.Client.Unity.Game
         {
             _overlayContent.Clear();
             Ui.Show(_overlayBackdrop.Root, false);
-            if (_handoverClick != null)
-            {
-                _overlay.UnregisterCallback(_handoverClick);
-                _handoverClick = null;
-            }
-
-            _overlay.RemoveFromClassList("overlay--handover");
+            EndHandover();
             var panel = Ui.Panel("dialog game-over", _overlayContent);
             Ui.Label(title, "game-over-title", panel);
             Ui.Divider(panel);
@@ -556,6 +550,12 @@ namespace EltaTia.Client.Unity.Game
 
         public void HideOverlay()
         {
+            EndHandover();
+            Ui.Show(_overlay, false);
+        }
+
+        private void EndHandover()
+        {
             if (_handoverClick != null)
             {
                 _overlay.UnregisterCallback(_handoverClick);
@@ -563,7 +563,6 @@ namespace EltaTia.Client.Unity.Game
             }
 
             _overlay.RemoveFromClassList("overlay--handover");
-            Ui.Show(_overlay, false);
         }
 
         // ---------- options dialog ----------

@@ -188,7 +188,6 @@ namespace EltaTia.Client.Unity.Game
                 _regular = _content;
                 ApplyContent(content);
             }
-            _connectionLost = false;
             Begin(table);
         }
 
