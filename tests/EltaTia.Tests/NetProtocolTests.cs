@@ -126,16 +126,13 @@ namespace EltaTia.Tests
             var visible = update.View.AllVisibleCards().Select(c => c.Id).ToList();
             var mask = new IdMask();
             mask.Begin(visible, Reveals.In(update.Events, update.View.Viewer));
-            // Known goes out as the server fills it: keyed by the numbers the seat was given.
-            var engineKnown = update.Known;
-            update.Known = engineKnown.ToDictionary(k => mask.Write(new InstanceId(k.Key)), k => k.Value);
             JObject sent = MessageJson.ToJson(update, mask);
             mask.End(visible);
 
             var client = (Update)MessageJson.FromJson(sent);
             Assert.Equal(visible, client.View.AllVisibleCards().Select(c => mask.Issued[c.Id.Value]));
             Assert.NotEmpty(client.Known);
-            Assert.All(client.Known, k => Assert.Equal(engineKnown[mask.Issued[k.Key].Value], k.Value));
+            Assert.All(client.Known, k => Assert.Equal(update.Known[mask.Issued[k.Key].Value], k.Value));
             Assert.Contains(client.Legal, c => c is RecruitSoul);
             Assert.Equal(update.Legal.Select(c => CommandJson.ToJson(c).ToString()),
                 client.Legal.Select(c => CommandJson.ToJson(CommandWire.FromJson(CommandJson.ToJson(c), mask)).ToString()));

@@ -63,7 +63,7 @@ namespace EltaTia.Net.Protocol
                     ["game"] = Started(x.Game),
                     ["history"] = new JArray(x.History.Select(h => (object)new JObject {
                         ["events"] = new JArray(h.Events.Select(e => (object)EventJson.ToJson(e, ids))),
-                        ["known"] = KnownJson(h.Known) })),
+                        ["known"] = KnownJson(h.Known, ids) })),
                     ["current"] = UpdateJson(x.Current, ids) });
                 case OpponentStatus x: return Named("OpponentStatus", new JObject {
                     ["connected"] = x.Connected, ["secondsLeft"] = Wire.Int(x.SecondsLeft) });
@@ -193,7 +193,7 @@ namespace EltaTia.Net.Protocol
             ["events"] = new JArray(x.Events.Select(e => (object)EventJson.ToJson(e, ids))),
             ["view"] = ViewJson.ToJson(x.View, ids),
             ["legal"] = new JArray(x.Legal.Select(c => (object)CommandWire.ToJson(c, ids))),
-            ["known"] = KnownJson(x.Known),
+            ["known"] = KnownJson(x.Known, ids),
             ["clock"] = x.Clock == null ? null : new JObject {
                 ["running"] = Wire.Player(x.Clock.Running), ["secondsLeft"] = x.Clock.SecondsLeft,
                 ["timeouts"] = new JArray(x.Clock.Timeouts[0], x.Clock.Timeouts[1]) } };
@@ -218,8 +218,8 @@ namespace EltaTia.Net.Protocol
             return u;
         }
 
-        static JObject KnownJson(Dictionary<int, CardId> known) => new JObject(
-            known.OrderBy(k => k.Key).Select(k => (object)new JProperty(k.Key.ToString(CultureInfo.InvariantCulture), k.Value.Value)));
+        static JObject KnownJson(Dictionary<int, CardId> known, IIdWriter ids) => new JObject(
+            known.OrderBy(k => k.Key).Select(k => (object)new JProperty(ids.Write(new InstanceId(k.Key)).ToString(CultureInfo.InvariantCulture), k.Value.Value)));
 
         static Dictionary<int, CardId> ReadKnown(JObject o, IIdReader ids)
         {

@@ -498,9 +498,9 @@ namespace EltaTia.Server
             var visible = view.AllVisibleCards().Select(c => c.Id).Concat(offered).ToList();
             var revealed = Reveals.In(events, seat.Player).ToList();
             seat.Mask.Begin(visible, revealed);
-            // The cards the events showed or the commands offer, by the seat's numbers, for when they are out of sight.
+            // The cards the events showed or the commands offer, for when they are out of sight; written in the seat's numbers.
             var known = new Dictionary<int, CardId>();
-            foreach (var id in revealed.Concat(offered)) known[seat.Mask.Write(id)] = engine.State.Instance(id).CardId;
+            foreach (var id in revealed.Concat(offered)) known[id.Value] = engine.State.Instance(id).CardId;
             var update = new Update
             {
                 Seq = ++seat.Seq, Answers = answers, View = view, Events = events.ToList(), Known = known, Legal = legal,
